@@ -1,0 +1,10 @@
+namespace LoadManagementPv.Enums;
+
+/// <summary>
+/// Whether all smart-meter values needed for a calculation have arrived.
+/// </summary>
+public enum SmartMeterValueState
+{
+    Incomplete,
+    Complete,
+}

@@ -1,0 +1,15 @@
+using HardwareComponents.ChargePoints;
+using LoadManagementPv.Enums;
+
+namespace LoadManagementPv.Extensions;
+
+public static class SelectablePhasesExtensions
+{
+	public static NumberOfPhases ToNumberOfPhases(this SelectablePhases phases)
+	{
+		// Every selection other than single phase on L1 counts as three phases.
+		return phases == SelectablePhases.As1PhasesOnL1
+			       ? NumberOfPhases.P1
+			       : NumberOfPhases.P3;
+	}
+}

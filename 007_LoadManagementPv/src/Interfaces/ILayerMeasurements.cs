@@ -1,0 +1,8 @@
+namespace LoadManagementPv.Interfaces;
+
+using Schedulers;
+
+public interface ILayerMeasurements
+{
+    IDiscreteTimer MaxGridConsumptionTimer { get; }
+}

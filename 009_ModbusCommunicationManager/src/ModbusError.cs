@@ -1,0 +1,12 @@
+namespace ModbusCommunicationManager;
+
+/// <summary>
+/// Coarse error categories; ModbusErrorHelper only produces Timeout and ModbusException.
+/// </summary>
+public enum ModbusError
+{
+    NoModbusAccess,
+    Timeout,
+    ModbusException,
+    ValueOutOffRange
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Schedulers;
+
+public interface ITimeStampSource : IDisposable
+{
+    /// <summary>
+    /// Current time as an offset used to order queued items.
+    /// </summary>
+    TimeSpan GetTimeStamp();
+}

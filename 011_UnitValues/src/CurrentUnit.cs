@@ -1,0 +1,11 @@
+namespace UnitValues
+{
+    /// <summary>
+    /// Units available for current values.
+    /// </summary>
+    public enum CurrentUnit
+    {
+        Ampere,
+        MilliAmpere
+    }
+}
