@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Scheduler;
-
 namespace Schedulers.Extensions;
 
 public static class LinkedListExtensions
