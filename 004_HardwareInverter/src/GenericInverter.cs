@@ -8,7 +8,6 @@ using HardwareComponentsShared;
 using HardwareComponentsShared.Events;
 using HardwareComponentsShared.Exceptions;
 using HardwareComponentsShared.Helpers;
-using HardwareComponents.Exceptions;
 using HardwareComponentsShared.Interfaces;
 using HardwareInverter.Events;
 using HardwareInverter.Interfaces;
@@ -54,7 +53,7 @@ namespace HardwareInverter
             Logger = LogManager.GetLogger(FullName + ": ");
             // Created per slot when none is injected. Dispose disposes the scheduler in both
             // cases.
-            Scheduler = inverterInitData.Scheduler ?? new Scheduler(inverterInitData.Slot.Slot, null, null);
+            Scheduler = inverterInitData.Scheduler ?? new Scheduler($"Inverter[{inverterInitData.Slot}]", null, null);
             _modbusConnector = inverterInitData.ModbusConnector ??
                                new ModbusConnector(inverterInitData.ConnectingTimer);
             _modbusConnector.SetLogger(Logger);
@@ -244,22 +243,22 @@ namespace HardwareInverter
 
         public void SetNotReachableError()
         {
-            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.DeviceUnreachable);
+            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.NotReachable);
         }
 
         public void UnsetNotReachableError()
         {
-            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.DeviceUnreachable);
+            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.NotReachable);
         }
 
         public void SetWrongComponentError()
         {
-            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.WrongComponent);
+            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.WrongComponentFound);
         }
 
         public void UnsetWrongComponentError()
         {
-            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.WrongComponent);
+            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.WrongComponentFound);
         }
 
         public void SetConnected(bool isConnected)
@@ -308,8 +307,8 @@ namespace HardwareInverter
 
                 if (handleCommError)
                 {
-                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Communication,
-                        FunctionSpecificErrors.GetValue,
+                    ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read,
+                        FunctionSpecificErrors.NoError,
                         specificErrorIdentifier ?? address);
                 }
 
@@ -333,8 +332,8 @@ namespace HardwareInverter
                     // With handleCommError false, as during discovery, the failure is only logged.
                     if (handleCommError)
                     {
-                        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Communication,
-                            FunctionSpecificErrors.ValidateValue,
+                        ErrorHandlerDelegates.SetError(ErrorToOperationRelationship.Read,
+                            FunctionSpecificErrors.Communication,
                             specificErrorIdentifier ?? address);
                     }
 

@@ -12,7 +12,6 @@ using HardwareInverter.DataTypes;
 using HardwareInverter.Events;
 using HardwareInverter.Interfaces;
 using HardwareInverter.SunSpec;
-using HardwareInverter.SunSpec.Exceptions;
 using HardwareInverter.SunSpec.Provider;
 
 namespace HardwareInverter
@@ -366,11 +365,11 @@ namespace HardwareInverter
             // Set or unset on every cycle, so the reported error follows the latest evaluation.
             if (errorState)
             {
-                ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.WrongProductType);
+                ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.SolarInverterSpecificError);
             }
             else
             {
-                ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.WrongProductType);
+                ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.SolarInverterSpecificError);
             }
         }
 

@@ -312,11 +312,11 @@ public class HybridInverterSunSpec : GenericInverterSunSpec, ISolarInverter, IBa
         BatteryStatusChanged?.Invoke(this, new InverterStatusEventArgs(newInverterStatus));
         if (newInverterStatus == InverterStatus.Fault)
         {
-            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.InverterInternalError);
+            ErrorHandlerDelegates.SetError(FunctionUnspecificErrors.BatteryInverterSpecificError);
         }
         else
         {
-            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.InverterInternalError);
+            ErrorHandlerDelegates.UnsetError(FunctionUnspecificErrors.BatteryInverterSpecificError);
         }
     }
 

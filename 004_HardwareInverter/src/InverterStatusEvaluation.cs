@@ -69,7 +69,7 @@ public class InverterStatusEvaluation : IInverterStatusEvaluation
     /// <summary>
     /// Order of checks: fault wins over everything, then missing power gives Unknown, then the sign
     /// of the power. E.g. with the 1 W band, -50 W on a battery gives OperatingCharging, 50 W gives
-    /// OperatingMpptPowerLimited, and 0.5 W gives OperatingMppt.
+    /// OperatingFeedIn, and 0.5 W gives Available.
     /// </summary>
     private bool EvaluateState(bool isBatteryStatus, out InverterStatus evaluatedStatus, bool? internalErrorState, PowerValue powerValue, InverterStatus? currentStatus = null)
     {
@@ -94,14 +94,14 @@ public class InverterStatusEvaluation : IInverterStatusEvaluation
         }
 
         // Negative power means charging only for a battery; a negative solar value falls through
-        // to OperatingMppt.
+        // to Available.
         if (isBatteryStatus && powerValue.IsNegative(PowerDistanceFromZero))
         {
             evaluatedStatus = InverterStatus.OperatingCharging;
             return true;
         }
 
-        evaluatedStatus = powerValue.IsPositive(PowerDistanceFromZero) ? InverterStatus.OperatingMpptPowerLimited : InverterStatus.OperatingMppt;
+        evaluatedStatus = powerValue.IsPositive(PowerDistanceFromZero) ? InverterStatus.OperatingFeedIn : InverterStatus.Available;
         return true;
     }
 

@@ -24,7 +24,7 @@ public class SolarInverterSunSpecSma : SolarInverterSunSpec
             sunSpecRegisterProvider, inverterPropertyProvider, inverterPropertyReader, inverterStatusEvaluation)
     {
         // Create a new instance.
-        _acPowerReadErrorLog = new OneTimeLog(Logger, OneTimeLog.LogLevel.Debug, OneTimeLog.LogLevel.Error);
+        _acPowerReadErrorLog = new OneTimeLog(Logger, OneTimeLog.LogLevel.Error, OneTimeLog.LogLevel.Debug);
     }
 
     /// <summary>

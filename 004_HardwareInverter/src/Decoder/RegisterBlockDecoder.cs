@@ -59,7 +59,7 @@ namespace HardwareInverter.Decoder
         private readonly List<RegisterConfig> _registerConfigs;
         private SunSpec.Definitions.Models.IRegisterGroupingPointDataDefinition _registerGroupingPointDataDefinition;
 
-        public RegisterGroupDecoder(List<RegisterConfig> registerConfigs, ushort[] invalidRegisterValue = null,
+        public RegisterGroupDecoder(List<RegisterConfig> registerConfigs = null, ushort[] invalidRegisterValue = null,
             SunSpec.Definitions.Models.IRegisterGroupingPointDataDefinition registerGroupingPointDataDefinition = null) : base(invalidRegisterValue)
         {
             _registerConfigs = registerConfigs;

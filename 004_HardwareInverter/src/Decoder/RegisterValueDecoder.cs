@@ -17,7 +17,7 @@ namespace HardwareInverter.Decoder
     {
         protected ILog Logger { get; }
         private readonly Func<object, object>? _convertResultValueFunc;
-        public RegisterValueDecoder(ushort[] invalidRegisterValue, ILog? logger = null, Func<object, object>? convertResultValueFunc = null)
+        public RegisterValueDecoder(ushort[] invalidRegisterValue = null, ILog? logger = null, Func<object, object>? convertResultValueFunc = null)
         {
             InvalidRegisterValue = invalidRegisterValue;
             Logger = logger ?? LogManager.GetLogger(GetType().FullName!);

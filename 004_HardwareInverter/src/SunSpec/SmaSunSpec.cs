@@ -188,7 +188,7 @@ public class SmaSunSpec : ISunSpec
                         ValueDecoder = new RegisterBlockDecoder(new Dictionary<PropertyName, List<RegisterConfig>>
                         {
                             {
-                                PropertyName.MeterCurrentL1, new List<RegisterConfig>
+                                PropertyName.MeterAcCurrentL1, new List<RegisterConfig>
                                 {
                                     new() {Address = 0x0, Size = 2, DataName = SunSpecDataName.AphA, DataType = RegisterDataType.Int32, ValueDecoder = new RegisterValueDecoder(
                                         // M701_S15a_Sunny_Tripower_X_Modbus_de-DE_V15.pdf Seite 821 (1-basiert) (Zeichnung Mitte):
@@ -200,13 +200,13 @@ public class SmaSunSpec : ISunSpec
                                 }
                             },
                             {
-                                PropertyName.MeterCurrentL2, new List<RegisterConfig>
+                                PropertyName.MeterAcCurrentL2, new List<RegisterConfig>
                                 {
                                     new() {Address = 0x2, Size = 2, DataName = SunSpecDataName.AphB, DataType = RegisterDataType.Int32, ValueDecoder = new RegisterValueDecoder(new ushort[]{ 0x8000, 0x0000 }, null, x => Convert.ToSingle(x) * 0.001)}
                                 }
                             },
                             {
-                                PropertyName.MeterCurrentL3, new List<RegisterConfig>
+                                PropertyName.MeterAcCurrentL3, new List<RegisterConfig>
                                 {
                                     new() {Address = 0x4, Size = 2, DataName = SunSpecDataName.AphC, DataType = RegisterDataType.Int32, ValueDecoder = new RegisterValueDecoder(new ushort[]{ 0x8000, 0x0000 }, null, x => Convert.ToSingle(x) * 0.001)}
                                 }
@@ -261,7 +261,7 @@ public class SmaSunSpec : ISunSpec
                         ValueDecoder = new RegisterBlockDecoder(new Dictionary<PropertyName, List<RegisterConfig>>
                         {
                             {
-                                PropertyName.BatteryChargeLevel, new List<RegisterConfig>
+                                PropertyName.StateOfCharge, new List<RegisterConfig>
                                 {
                                     new() {Address = 0x0, Size = 2, DataName = SunSpecDataName.SoC, DataType = RegisterDataType.Uint32, ValueDecoder = new RegisterValueDecoder(new ushort[]{ 0xffff, 0xffff })}
                                 }

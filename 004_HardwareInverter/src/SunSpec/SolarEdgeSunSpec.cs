@@ -87,7 +87,7 @@ namespace HardwareInverter.SunSpec
                         ValueDecoder = new RegisterBlockDecoder(new Dictionary<PropertyName, List<RegisterConfig>>()
                         {
                             {
-                                PropertyName.BatteryStatus, new List<RegisterConfig>()
+                                PropertyName.DcPower, new List<RegisterConfig>()
                                 {
                                     new RegisterConfig()
                                     {
@@ -106,7 +106,7 @@ namespace HardwareInverter.SunSpec
                                 }
                             },
                             {
-                                PropertyName.BatteryData, new List<RegisterConfig>()
+                                PropertyName.StateOfCharge, new List<RegisterConfig>()
                                 {
                                     new RegisterConfig()
                                     {

@@ -148,7 +148,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
         var registerTemplate = new Dictionary<PropertyName, List<SunSpecRegisterConfig>>
         {
             {
-                PropertyName.FwVersion,
+                PropertyName.FirmwareVersion,
                 new List<SunSpecRegisterConfig>
                 {
                     new SunSpecRegisterConfig
@@ -185,7 +185,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
                 }
             },
             {
-                PropertyName.ErrorCode1,
+                PropertyName.Event,
                 new List<SunSpecRegisterConfig>
                 {
                     new SunSpecRegisterConfig
@@ -278,7 +278,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
                 }
             },
             {
-                PropertyName.OperatingState,
+                PropertyName.InverterStatus,
                 new List<SunSpecRegisterConfig>
                 {
                     new SunSpecRegisterConfig
@@ -453,7 +453,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
                 }
             },
             {
-                PropertyName.AcOutput,
+                PropertyName.AcEnergy,
                 new List<SunSpecRegisterConfig>
                 {
                     new SunSpecRegisterConfig
@@ -534,7 +534,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
                 }
             },
             {
-                PropertyName.ErrorCode2,
+                PropertyName.BatteryEvent,
                 new List<SunSpecRegisterConfig>
                 {
                     new SunSpecRegisterConfig
@@ -599,7 +599,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
                 }
             },
             {
-                PropertyName.BasicStorageControl,
+                PropertyName.BatteryData,
                 new List<SunSpecRegisterConfig>
                 {
                     new SunSpecRegisterConfig

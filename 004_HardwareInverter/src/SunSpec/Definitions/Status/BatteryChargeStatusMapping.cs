@@ -12,15 +12,15 @@ namespace HardwareInverter.SunSpec.Definitions.Status
         public BatteryChargeStatusMapping() : base(
             new Dictionary<SunSpecBatteryChargeStatus, InverterStatus>
             {
-                { SunSpecBatteryChargeStatus.Offline, InverterStatus.Available },
-                { SunSpecBatteryChargeStatus.Throttle, InverterStatus.Available },
-                { SunSpecBatteryChargeStatus.On, InverterStatus.Available },
+                { SunSpecBatteryChargeStatus.Off, InverterStatus.Available },
+                { SunSpecBatteryChargeStatus.Holding, InverterStatus.Available },
+                { SunSpecBatteryChargeStatus.Testing, InverterStatus.Available },
                 { SunSpecBatteryChargeStatus.Discharging, InverterStatus.Available },
                 { SunSpecBatteryChargeStatus.Charging, InverterStatus.Available },
                 { SunSpecBatteryChargeStatus.Empty, InverterStatus.Available },
                 { SunSpecBatteryChargeStatus.Full, InverterStatus.Available },
             },
-            defaultValue: InverterStatus.Unknown)
+            defaultAssignedValue: InverterStatus.Unknown)
         { }
     }
 }

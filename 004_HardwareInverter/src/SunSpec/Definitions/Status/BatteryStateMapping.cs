@@ -17,12 +17,12 @@ namespace HardwareInverter.SunSpec.Definitions.Status
     public BatteryStateMapping() : base(new Dictionary<SunSpecBatteryState, InverterStatus>()
     {
       { SunSpecBatteryState.Fault, InverterStatus.Fault },
-      { SunSpecBatteryState.Offline, InverterStatus.Available },
+      { SunSpecBatteryState.Disconnected, InverterStatus.Available },
       { SunSpecBatteryState.Standby, InverterStatus.Available },
-      { SunSpecBatteryState.Init, InverterStatus.Available },
-      { SunSpecBatteryState.Charge, InverterStatus.Available },
-      { SunSpecBatteryState.Discharge, InverterStatus.Available },
-      { SunSpecBatteryState.Idle, InverterStatus.Available },
+      { SunSpecBatteryState.Initializing, InverterStatus.Available },
+      { SunSpecBatteryState.Connected, InverterStatus.Available },
+      { SunSpecBatteryState.SocProtection, InverterStatus.Available },
+      { SunSpecBatteryState.Suspending, InverterStatus.Available },
     }, InverterStatus.Unknown) { }
   }
 }

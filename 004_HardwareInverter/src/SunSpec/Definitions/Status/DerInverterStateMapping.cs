@@ -17,12 +17,12 @@ namespace HardwareInverter.SunSpec.Definitions.Status
     public DerInverterStateMapping() : base(new Dictionary<SunSpecDerInverterState, InverterStatus>()
     {
       { SunSpecDerInverterState.Fault, InverterStatus.Fault },
-      { SunSpecDerInverterState.Startup, InverterStatus.Available },
-      { SunSpecDerInverterState.Mppt, InverterStatus.Available },
+      { SunSpecDerInverterState.Starting, InverterStatus.Available },
+      { SunSpecDerInverterState.Running, InverterStatus.Available },
       { SunSpecDerInverterState.Sleeping, InverterStatus.Available },
       { SunSpecDerInverterState.Throttled, InverterStatus.Available },
-      { SunSpecDerInverterState.Shutting, InverterStatus.Available },
-      { SunSpecDerInverterState.On, InverterStatus.Available },
+      { SunSpecDerInverterState.ShuttingDown, InverterStatus.Available },
+      { SunSpecDerInverterState.Off, InverterStatus.Available },
       { SunSpecDerInverterState.Standby, InverterStatus.Available },
     }, InverterStatus.Unknown) { }
   }

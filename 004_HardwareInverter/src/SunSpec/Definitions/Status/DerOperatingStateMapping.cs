@@ -16,8 +16,8 @@ namespace HardwareInverter.SunSpec.Definitions.Status
     /// </summary>
     public DerOperatingStateMapping() : base(new Dictionary<SunSpecDerOperatingState, InverterStatus>()
     {
-      { SunSpecDerOperatingState.Starting, InverterStatus.Available },
-      { SunSpecDerOperatingState.Mppt, InverterStatus.Available },
+      { SunSpecDerOperatingState.Off, InverterStatus.Available },
+      { SunSpecDerOperatingState.On, InverterStatus.Available },
     }, InverterStatus.Unknown) { }
   }
 }

@@ -22,7 +22,7 @@ namespace HardwareInverter.SunSpec.Definitions.Status
       { SunSpecOperatingState.ShuttingDown, InverterStatus.Available },
       { SunSpecOperatingState.Mppt, InverterStatus.Available },
       { SunSpecOperatingState.Sleeping, InverterStatus.Available },
-      { SunSpecOperatingState.On, InverterStatus.Available },
+      { SunSpecOperatingState.Off, InverterStatus.Available },
       { SunSpecOperatingState.Standby, InverterStatus.Available },
     }, InverterStatus.Unknown) { }
   }

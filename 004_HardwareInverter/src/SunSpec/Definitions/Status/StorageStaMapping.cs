@@ -16,9 +16,9 @@ namespace HardwareInverter.SunSpec.Definitions.Status
     /// </summary>
     public StorageStaMapping() : base(new Dictionary<SunSpecStorageSta, InverterStatus>()
     {
-      { SunSpecStorageSta.Discharge, InverterStatus.Available },
-      { SunSpecStorageSta.Charge, InverterStatus.Available },
-      { SunSpecStorageSta.Fault, InverterStatus.Fault },
+      { SunSpecStorageSta.Ok, InverterStatus.Available },
+      { SunSpecStorageSta.Warning, InverterStatus.Available },
+      { SunSpecStorageSta.Error, InverterStatus.Fault },
     }, InverterStatus.Unknown) { }
   }
 }

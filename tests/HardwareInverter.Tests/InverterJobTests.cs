@@ -1,0 +1,194 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using ErrorHandler;
+using ErrorHandler.Errors;
+using ErrorHandler.Errors.Inverter;
+using ErrorHandler.Interfaces;
+using HardwareInverter.DataTypes;
+using HardwareInverter.SunSpec;
+using ModbusCommunicationManager.IO.Adapter;
+using UnitValues;
+using CommunicationManager = ModbusCommunicationManager.ModbusCommunicationManager;
+
+namespace HardwareInverter.Tests;
+
+/// <summary>
+/// Each job runs through the real inverter classes and the real Modbus master against a ModbusPeer,
+/// as the app starts them: subscribe, InitModbusConnection, StartConnecting.
+/// </summary>
+public sealed class InverterJobTests : IDisposable
+{
+    private readonly ModbusPeer _device = new();
+    private readonly ErrorRecorder _errors = new();
+    private readonly List<GenericInverter> _inverters = new();
+
+    private readonly CommunicationManager _communicationManager = new(_ => throw new NotSupportedException(),
+        (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
+
+    private static readonly InverterInitSunSpecData SunSpecStart = new() { SunSpecStartRegister = 40000 };
+
+    private InverterInitData InitData(int? port = null) => new()
+    {
+        Manufacturer = "Test",
+        InverterModelName = "SunSpec",
+        Slot = SlotNumber.FromSlotId(1),
+        IpEndpoint = new IPEndPoint(IPAddress.Loopback, port ?? _device.Port),
+        ClientId = 1
+    };
+
+    private void Start(GenericInverter inverter)
+    {
+        _inverters.Add(inverter);
+        inverter.InitModbusConnection(_communicationManager);
+        inverter.StartConnecting();
+    }
+
+    private static T Await<T>(TaskCompletionSource<T> source)
+    {
+        Assert.True(source.Task.Wait(TimeSpan.FromSeconds(15)), "the event was not raised");
+        return source.Task.Result;
+    }
+
+    [Fact]
+    public void DiscoveryFindsTheModelsAndRaisesSerialNumberAndFirmware()
+    {
+        _device.SunSpec(1, (103, 50));
+        var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors);
+        var firmware = new TaskCompletionSource<string>();
+        var serial = new TaskCompletionSource<string>();
+        inverter.FirmwareVersionChanged += (_, e) => firmware.TrySetResult(e.Value.Value);
+        inverter.SerialNumberChanged += (_, e) => serial.TrySetResult(e.Value);
+
+        Start(inverter);
+
+        Assert.True(inverter.Connected);
+        Assert.Equal("1.2.3", Await(firmware));
+        Assert.Equal("SN4711", Await(serial));
+        Assert.Empty(_errors.Active);
+    }
+
+    [Fact]
+    public void StatusAcPowerAndEnergyAreReadAndRaised()
+    {
+        var model = _device.SunSpec(1, (103, 50))[0];
+        _device.Set(1, model + 14, 3000, 0); // W, W_SF
+        _device.Set(1, model + 24, 0x0012, 0xD687, 0); // WH = 1234567 (acc32), WH_SF
+        _device.Set(1, model + 38, 4); // St = MPPT
+        var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors);
+        var power = new TaskCompletionSource<double>();
+        var energy = new TaskCompletionSource<double>();
+        var feedIn = new TaskCompletionSource<InverterStatus>();
+        inverter.SolarAcPowerChanged += (_, e) => power.TrySetResult(e.Value.AsWatt);
+        inverter.SolarAcEnergyChanged += (_, e) => energy.TrySetResult(e.Value.AsWattHour);
+        inverter.StatusChanged += (_, e) => feedIn.TrySetResult(e.Value);
+
+        Start(inverter);
+
+        Assert.Equal(3000, Await(power));
+        Assert.Equal(1234567, Await(energy));
+        Assert.Equal(InverterStatus.OperatingFeedIn, Await(feedIn));
+        _device.Set(1, model + 38, 7); // St = Fault, only the status register tells it
+        Assert.True(SpinWait.SpinUntil(() => _errors.Active.Contains(FunctionUnspecificErrors.SolarInverterSpecificError), 15000));
+        Assert.Empty(_errors.ReadErrors);
+    }
+
+    [Fact]
+    public void FroniusMeterOnUnit200IsReadAndRaised()
+    {
+        _device.SunSpec(1, (113, 60));
+        var meter = _device.SunSpec(200, (213, 124))[0];
+        _device.SetFloat(200, meter + 4, -5.25f); // AphA
+        _device.SetFloat(200, meter + 30, 1150); // WphA
+        var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors, new FroniusSunSpec(1));
+        var current = new TaskCompletionSource<double>();
+        var power = new TaskCompletionSource<double>();
+        inverter.MeterCurrentL1Changed += (_, e) => current.TrySetResult(e.Value.AsAmpere);
+        inverter.MeterPowerL1Changed += (_, e) => power.TrySetResult(e.Value.AsWatt);
+
+        Start(inverter);
+
+        Assert.Equal(5.25, Await(current));
+        Assert.Equal(1150, Await(power));
+    }
+
+    [Fact]
+    public void SolarEdgeBatteryPowerAndStateOfChargeAreReadAndRaised()
+    {
+        var model = _device.SunSpec(1, (103, 50))[0];
+        _device.Set(1, model + 14, 3000, 0);
+        _device.Set(1, 57716, new ushort[18]);
+        _device.Set(1, 57716, 0x0000, 0xC3FA); // float32 -500 W, low word first; SolarEdge sign: discharge negative
+        _device.Set(1, 57732, 0x0000, 0x4281); // float32 64.5 %, low word first
+        var inverter = new HybridInverterSunSpec(InitData(), SunSpecStart, _errors, new SolarEdgeSunSpec(1));
+        var batteryPower = new TaskCompletionSource<double>();
+        var stateOfCharge = new TaskCompletionSource<float>();
+        var solarPower = new TaskCompletionSource<double>();
+        inverter.BatteryAcPowerChanged += (_, e) => batteryPower.TrySetResult(e.Value.AsWatt);
+        inverter.StateOfChargeChanged += (_, e) => stateOfCharge.TrySetResult(e.Value.Value);
+        inverter.SolarAcPowerChanged += (_, e) => solarPower.TrySetResult(e.Value.AsWatt);
+
+        Start(inverter);
+
+        Assert.Equal(500, Await(batteryPower));
+        Assert.Equal(64.5f, Await(stateOfCharge));
+        Assert.Equal(2500, Await(solarPower));
+    }
+
+    [Fact]
+    public void DeviceWithoutSunSpecGivesTheWrongComponentError()
+    {
+        _device.Set(1, 0, 1);
+        var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors);
+
+        Start(inverter);
+
+        Assert.False(inverter.Connected);
+        Assert.Equal([FunctionUnspecificErrors.WrongComponentFound], _errors.Active);
+    }
+
+    [Fact]
+    public void UnreachableDeviceGivesTheNotReachableError()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var inverter = new SolarInverterSunSpec(InitData(port), SunSpecStart, _errors);
+
+        Start(inverter);
+
+        Assert.False(inverter.Connected);
+        Assert.Equal([FunctionUnspecificErrors.NotReachable], _errors.Active);
+    }
+
+    public void Dispose()
+    {
+        foreach (var inverter in _inverters)
+            inverter.Dispose();
+        _communicationManager.Dispose();
+        _device.Dispose();
+    }
+
+    /// <summary>
+    /// Keeps the errors the inverter reports, as the app's error handler would.
+    /// </summary>
+    private sealed class ErrorRecorder : IInverterErrorDelegate
+    {
+        private readonly ConcurrentDictionary<FunctionUnspecificErrors, bool> _active = new();
+
+        public ConcurrentQueue<(ErrorToOperationRelationship, FunctionSpecificErrors, ushort)> ReadErrors { get; } = new();
+
+        public FunctionUnspecificErrors[] Active => _active.Where(e => e.Value).Select(e => e.Key).ToArray();
+
+        public void SetError(ErrorToOperationRelationship relation, FunctionSpecificErrors error, ushort specificIdentifier)
+        {
+            if (error != FunctionSpecificErrors.NoError)
+                ReadErrors.Enqueue((relation, error, specificIdentifier));
+        }
+
+        public void SetError(FunctionUnspecificErrors error) => _active[error] = true;
+
+        public void UnsetError(FunctionUnspecificErrors error) => _active[error] = false;
+    }
+}
