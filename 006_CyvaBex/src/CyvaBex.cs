@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -147,9 +148,9 @@ namespace CyvaBex
 
         /// <summary>
         /// Cache of CO number to DPT, filled lazily from GetCoDpt. It is read and written from both
-        /// the write path and the receive path without a lock.
+        /// the write path and the receive path, concurrently.
         /// </summary>
-        protected readonly Dictionary<UInt32, DataPointType> _coDptMap = new();
+        protected readonly ConcurrentDictionary<UInt32, DataPointType> _coDptMap = new();
 
         /// <summary>
         /// Guards AppState. Every change is followed by PulseAll so that waiters on this object see
@@ -286,7 +287,7 @@ namespace CyvaBex
                 // The first use of a CO costs one extra round trip to fetch its DPT. Later writes
                 // take the type from the cache.
                 coDpt = GetCoDpt(coId);
-                _coDptMap.Add(coId, coDpt);
+                _coDptMap[coId] = coDpt;
             }
             var type = GetTypeForDpt(coDpt);
             // String input is converted to the DPT's base type using XML (invariant) rules. For
@@ -569,7 +570,7 @@ namespace CyvaBex
         {
             // Off Linux, this method does nothing and does not throw, even when the sysfs file is
             // missing.
-            if (IsRunningOnIseSmartConnect)
+            if (IsRunningOnPelrivikSmartConnect)
             {
                 var deviceName = "/sys/class/leds/rs485termination/brightness";
                 if (!File.Exists(deviceName))
@@ -618,7 +619,7 @@ namespace CyvaBex
                 {
                     new Parameter
                     {
-                        Type = Helper.SystemType2TypeName(ipAddress.GetType()),
+                        Type = Helper.SystemType2TypeName(typeof(string)),
                         Value = ipAddress.ToString()
                     }
                 }
@@ -659,7 +660,7 @@ namespace CyvaBex
         {
             // Off Linux, no hardware is touched, and the result simply mirrors
             // IsSerialPortPresent.
-            if (IsRunningOnIseSmartConnect)
+            if (IsRunningOnPelrivikSmartConnect)
             {
                 var usbConfigDeviceName = "/sys/bus/usb/devices/usb1/bConfigurationValue";
 
@@ -695,7 +696,7 @@ namespace CyvaBex
         public String SerialPortName => SerialInterfaceInfoProvider.GetSerialPortName();
 
         /// <inheritdoc />
-        public Boolean IsRunningOnIseSmartConnect => Helper.IsRunningOnLinux();
+        public Boolean IsRunningOnPelrivikSmartConnect => Helper.IsRunningOnLinux();
 
         private void OnStatusReceived(StatusMessage status)
         {
@@ -772,9 +773,7 @@ namespace CyvaBex
             }
             else if (status.MessageType == "GoodBye")
             {
-                // The link is stopped before Exit, so the goodbye that Exit sends goes out over a
-                // stopped connection.
-                _connection.Stop();
+                // Main stops the link when it disposes this object after Exit.
                 Exit();
             }
         }
@@ -907,8 +906,7 @@ namespace CyvaBex
             else if (request.Method == "Exit")
             {
                 // An "Exit" request is not answered with a Response; the GoodBye status that Exit
-                // sends takes its place. The connection is left running here, unlike the "GoodBye"
-                // path.
+                // sends takes its place.
                 Exit();
             }
         }
@@ -938,7 +936,7 @@ namespace CyvaBex
             if (!_coDptMap.TryGetValue(co, out var coDpt))
             {
                 coDpt = GetCoDpt(co);
-                _coDptMap.Add(co, coDpt);
+                _coDptMap[co] = coDpt;
             }
 
             object value;
@@ -1062,9 +1060,9 @@ namespace CyvaBex
 
                     break;
                 case "DateTime":
-                    // Parsed with the current culture, so the accepted formats depend on the
-                    // process locale.
-                    value = DateTime.Parse((string)request.ParameterList[1].Value);
+                    // ISO text already arrives as a DateTime from the JSON reader; other text is
+                    // parsed with the current culture.
+                    value = Convert.ToDateTime(request.ParameterList[1].Value);
                     break;
                 case "TimeOfDay":
                     value = ParseTimeOfDay((string)request.ParameterList[1].Value);

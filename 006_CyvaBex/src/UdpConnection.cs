@@ -57,7 +57,7 @@ internal sealed class UdpConnection : IConnection, IDisposable
     
     public void Dispose()
     {
-        SendMsg("{ \"GoodBye\" }");
+        Send(new StatusMessage { MessageType = "GoodBye", Port = ReceivePort, State = AppState.Exit });
         Stop();
     }
 
@@ -254,7 +254,7 @@ internal sealed class UdpConnection : IConnection, IDisposable
         };
 
         var json = JsonConvert.SerializeObject(obj,
-            new IsoDateTimeConverter { DateTimeFormat = "yyyy-MM-ddThh:mm:ss" });
+            new IsoDateTimeConverter { DateTimeFormat = "yyyy-MM-ddTHH:mm:ss" });
 
         json = (int)msgType + json;
         var sendBytes = Encoding.UTF8.GetBytes(json);
@@ -299,11 +299,11 @@ internal sealed class UdpConnection : IConnection, IDisposable
 
     public void Stop()
     {
-        TryCloseUdpClient();
         lock (_receiveThread)
         {
             _stopReceiveThread = true;
         }
+        TryCloseUdpClient();
 
         _receiveThread.Join();
     }
