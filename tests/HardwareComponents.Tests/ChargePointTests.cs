@@ -1,0 +1,259 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using HardwareComponents.ChargePoints;
+using HardwareComponents.ChargePoints.Implementations;
+using HardwareComponents.ElectricMeters;
+using HardwareComponents.Events.ChargePoints;
+using HardwareComponents.Interfaces.ChargePoints;
+using HardwareComponents.Interfaces.ElectricMeters;
+using HardwareComponentsShared;
+using HardwareComponentsShared.DataTypes;
+using HardwareComponentsShared.Decoders;
+using ModbusCommunicationManager.IO.Adapter;
+using ModbusCommunicationManager.Settings;
+using UnitValues;
+using CoreErrors = ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors;
+using MeterErrors = ErrorHandler.Errors.ExternalElectricMeter.FunctionUnspecificErrors;
+using Manager = ModbusCommunicationManager.ModbusCommunicationManager;
+
+namespace HardwareComponents.Tests;
+
+public class ChargePointTests : IDisposable
+{
+    private const byte Keba = 255;
+    private readonly ModbusPeer _peer = new();
+    private readonly Manager _manager = new(_ => throw new NotSupportedException(),
+                                            (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
+    private readonly ErrorRecorder _errors = new();
+    private readonly List<IChargePoint> _chargePoints = new();
+
+    public ChargePointTests()
+    {
+        // A KeContact P30 charging a car on three phases.
+        _peer.SetU32(Keba, 1000, 3);
+        _peer.SetU32(Keba, 1004, 7);
+        _peer.SetU32(Keba, 1008, 16000);
+        _peer.SetU32(Keba, 1010, 15900);
+        _peer.SetU32(Keba, 1012, 16100);
+        _peer.SetU32(Keba, 1036, 123456);
+        _peer.SetU32(Keba, 1552, 1);
+    }
+
+    private ChargePointParameters Parameters(IPEndPoint endPoint, byte clientId = 1) => new()
+    {
+        Slot = SlotNumber.FromSlotId(1),
+        ClientId = clientId,
+        CurrentLimits = new CurrentLimits(new Ampere(6), new Ampere(16)),
+        ErrorCallbacks = _errors,
+        PhaseSwitchingPossible = true,
+        PhaseSwitchDelay = TimeSpan.FromMilliseconds(50),
+        EndPoint = endPoint
+    };
+
+    private T Started<T>(T chargePoint) where T : IChargePoint
+    {
+        _chargePoints.Add(chargePoint);
+        chargePoint.InitModbusConnection(_manager);
+        chargePoint.StartConnecting();
+        return chargePoint;
+    }
+
+    private IGridInterruptablzalveLorPoint KebaChargePoint(GridInterruptionType grid = GridInterruptionType.NoCharging,
+                                                          IElectricMeter meter = null, ChargingCompletedMonitoring monitoring = null)
+        => new GridInterruptablzalveLorPoint(new ChargePoint(new ChargePointKeba(Parameters(_peer.EndPoint)), meter,
+                                                             PhaseRotation.HouseL1AndChargerL1, monitoring, _errors), grid, true);
+
+    private ushort Register(ushort address) => _peer.Holding.GetValueOrDefault((Keba, address));
+
+    private static void WaitFor(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(8);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "condition not reached in time");
+            Thread.Sleep(20);
+        }
+    }
+
+    [Fact]
+    public void ChargePointRaisesItsInitialStatesAndWhatItsRegistersHold()
+    {
+        var events = new ConcurrentDictionary<string, object>();
+        var chargePoint = KebaChargePoint();
+        chargePoint.ConnectedChanged += (_, a) => events["connected"] = a.IsConnected;
+        chargePoint.InterruptionStateChanged += (_, a) => events["interruption"] = a.Value;
+        chargePoint.LoadManagementEmergencyInterruptionStateChanged += (_, a) => events["emergency"] = a.Value;
+        chargePoint.GridInterruption0AStateChanged += (_, a) => events["grid"] = a.Value;
+        chargePoint.StatusChanged += (_, a) => events["status"] = a.Value;
+        chargePoint.CarConnectionChanged += (_, a) => events["car"] = a.Value;
+        chargePoint.ChargingCurrentL3Changed += (_, a) => events["l3"] = a.Value.AsAmpere;
+        chargePoint.EnergyConsumptionTotalChanged += (_, a) => events["energy"] = a.Value.AsWattHour;
+        Assert.Throws<NotSupportedException>(() => chargePoint.CarIDChanged += (_, _) => { });
+
+        chargePoint.SetEnergyConsumptionTotal(new WattHour(1000));   // restored from the bus
+        Started(chargePoint);
+        WaitFor(() => events.ContainsKey("l3"));
+        _peer.SetU32(Keba, 1036, 123456 + 5000);                      // the station counts 500 Wh more
+
+        WaitFor(() => (double)events["energy"] > 1000 && (bool)events["connected"]);
+        Assert.Equal(InterruptionState.NotInterrupted, events["interruption"]);
+        Assert.Equal(InterruptionState.NotInterrupted, events["emergency"]);
+        Assert.Equal(InterruptionState.NotInterrupted, events["grid"]);
+        Assert.Equal(ChargePointStatus.Charging, events["status"]);
+        Assert.Equal(CarConnection.CarConnected, events["car"]);
+        Assert.Equal(16.1, (double)events["l3"], 3);
+        Assert.Equal(1500, (double)events["energy"], 3);
+    }
+
+    [Fact]
+    public void CommandsAreWrittenToTheStationsRegisters()
+    {
+        var chargePoint = Started(KebaChargePoint());
+        WaitFor(() => Register(5014) == 1);
+
+        chargePoint.SetChargingCurrentSetpoint(new Ampere(10)).Wait();
+        Assert.Equal(10000, Register(5004));
+
+        chargePoint.SwitchOperationState(OperatingState.Stop).Wait();
+        Assert.Equal(0, Register(5014));
+        chargePoint.SwitchOperationState(OperatingState.Start).Wait();
+        Assert.Equal(1, Register(5014));
+
+        chargePoint.SwitchNumberOfPhases(SelectablePhases.SinglePhase).Wait();
+        Assert.Equal(3, Register(5050));
+        Assert.Equal(0, Register(5052));
+    }
+
+    [Fact]
+    public void AlfenSocketsShareOneConnectionAndGetTheirCurrentAsFloat()
+    {
+        foreach (byte socket in new byte[] { 1, 2 })
+        {
+            _peer.Set(200, 117, 0x416C, 0x6665, 0x6E00);   // "Alfen"
+            _peer.Set(socket, 1201, 0x4332);               // mode 3 state "C2"
+            _peer.SetF32(socket, 320, 15.8f);
+        }
+
+        var station = new MultiChargePointAlfen(_peer.EndPoint);
+        var currents = new ConcurrentDictionary<int, double>();
+        var sockets = new[] { (byte)1, (byte)2 }.Select(socket =>
+        {
+            var chargePoint = station.CreateInstance(Parameters(null, socket), PhaseRotation.HouseL1AndChargerL1, null, null);
+            chargePoint.ChargingCurrentL1Changed += (_, a) => currents[socket] = a.Value.AsAmpere;
+            return Started(chargePoint);
+        }).ToList();
+
+        WaitFor(() => currents.Count == 2);
+        sockets[1].SetChargingCurrentSetpoint(new Ampere(8)).Wait();
+        Assert.Equal(8f, BitConverter.UInt32BitsToSingle(_peer.U32(2, 1210)));
+        Assert.Equal(15.8, currents[1], 3);
+        Assert.Equal(1, _peer.Connections);
+    }
+
+    [Theory]
+    [InlineData(GridInterruptionType.NoCharging, 0, InterruptionState.Interrupted)]
+    [InlineData(GridInterruptionType._6A_ContinueCharging, 1, InterruptionState.NotInterrupted)]
+    public void GridInterruptionStopsOrLimitsTo6A(GridInterruptionType type, ushort enabled, InterruptionState state0A)
+    {
+        var chargePoint = KebaChargePoint(type);
+        InterruptionState? grid0A = null;
+        chargePoint.GridInterruption0AStateChanged += (_, a) => grid0A = a.Value;
+        Started(chargePoint);
+        WaitFor(() => Register(5004) == 16000);
+
+        chargePoint.SwitchGridInterruptionState(InterruptionState.Interrupted).Wait();
+
+        Assert.Equal(enabled, Register(5014));
+        Assert.Equal(state0A, grid0A);
+        if (type == GridInterruptionType._6A_ContinueCharging)
+        {
+            Assert.Equal(6000, Register(5004));
+            Assert.Equal(6, chargePoint.LoadCurrentLimits.Max.AsAmpere);
+        }
+    }
+
+    [Fact]
+    public void ChargingCompletedFiresOnceTheCurrentStaysBelowTheThreshold()
+    {
+        var monitoring = new ChargingCompletedMonitoring(new Ampere(1), TimeSpan.FromMilliseconds(1500), 1);
+        var chargePoint = KebaChargePoint(monitoring: monitoring);
+        var states = new ConcurrentQueue<ChargingCompletedState>();
+        chargePoint.ChargingCompletedStateChanged += (_, a) => states.Enqueue(a.Value);
+        Started(chargePoint);
+        WaitFor(() => states.Contains(ChargingCompletedState.NotChargingCompleted));
+
+        foreach (ushort address in new ushort[] { 1008, 1010, 1012 })
+            _peer.SetU32(Keba, address, 500);
+        var dropped = DateTime.UtcNow;
+
+        WaitFor(() => states.Contains(ChargingCompletedState.ChargingCompleted));
+        Assert.True(DateTime.UtcNow - dropped >= TimeSpan.FromMilliseconds(1500));
+    }
+
+    [Fact]
+    public void UnreachableStationSetsTheNotReachableError()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var endPoint = (IPEndPoint)closed.LocalEndpoint;
+        closed.Stop();
+        bool? connected = null;
+        var chargePoint = new ChargePoint(new ChargePointKeba(Parameters(endPoint)), null, PhaseRotation.HouseL1AndChargerL1, null, null);
+        chargePoint.ConnectedChanged += (_, a) => connected = a.IsConnected;
+
+        Started(chargePoint);
+
+        WaitFor(() => _errors.IsActive(CoreErrors.NotReachable));
+        Assert.False(connected);
+    }
+
+    [Fact]
+    public void StationWithoutAvailableLayoutIsRefused()
+    {
+        var chargePoint = new ChargePoint(new ChargePointABB(Parameters(_peer.EndPoint)), null, PhaseRotation.HouseL1AndChargerL1, null, null);
+        Assert.Throws<NotSupportedException>(() => chargePoint.InitModbusConnection(_manager));
+    }
+
+    [Fact]
+    public void ExternalMeterValuesAreDecodedScaledAndReplaceTheStations()
+    {
+        const byte meterUnit = 7;
+        _peer.Input[(meterUnit, 10)] = 1234;                             // 12.34 A
+        _peer.Set(meterUnit, 20, 0xFFFF, 0xFC18);                        // int32 -1000 W
+        _peer.SetF32(meterUnit, 30, 4.5f);                               // 4.5 kWh
+        _peer.Set(meterUnit, 40, 3);                                     // error code 3 >= threshold 2
+        var registers = new RegistersConfiguration(
+            new RegistersConfiguration<CurrentValue>(10, null, null, null, ModbusRegisterType.Input,
+                new UInt16Decoder(1, "Current", ElectricMeterValueDecoder.Endianness.Little, 0.01)),
+            new RegistersConfiguration<PowerValue>(20, null, null, null, ModbusRegisterType.Holding,
+                new Int32Decoder(1, "Power", ElectricMeterValueDecoder.Endianness.Little, 1)),
+            new RegistersConfiguration<EnergyValue>(null, null, null, 30, ModbusRegisterType.Holding,
+                new Ieee754SingleDecoder(1, "Energy", ElectricMeterValueDecoder.Endianness.Little, 1000)),
+            new RegisterConfigurationError(40, ModbusRegisterType.Holding,
+                new UInt16Decoder(1, "Error", ElectricMeterValueDecoder.Endianness.Little, 1), 2));
+        var meter = new GenericElectricMeter(1, meterUnit, registers, new ModbusAccessProvider(new ModbusIpSettings(_peer.EndPoint, false)));
+        var chargePoint = KebaChargePoint(meter: meter);
+        var values = new ConcurrentDictionary<string, double>();
+        chargePoint.ChargingCurrentL1Changed += (_, a) => values["current"] = a.Value.AsAmpere;
+        chargePoint.ChargingPowerL1Changed += (_, a) => values["power"] = a.Value.AsWatt;
+        chargePoint.EnergyConsumptionTotalChanged += (_, a) => values["energy"] = a.Value.AsWattHour;
+
+        Started(chargePoint);
+
+        WaitFor(() => values.Count == 3 && _errors.IsActive(MeterErrors.ComponentSpecificError));
+        _peer.SetF32(meterUnit, 30, 5f);                                 // the meter counts 0.5 kWh more
+        WaitFor(() => values["energy"] > 0);
+        Assert.Equal(12.34, values["current"], 3);
+        Assert.Equal(-1000, values["power"], 3);
+        Assert.Equal(500, values["energy"], 3);
+    }
+
+    public void Dispose()
+    {
+        foreach (var chargePoint in _chargePoints)
+            chargePoint.Dispose();
+        _manager.Dispose();
+        _peer.Dispose();
+    }
+}
