@@ -1,6 +1,5 @@
 using ErrorHandler.Events;
 using ErrorHandler.Interfaces;
-using HardwareComponents;
 using HardwareComponents.ChargePoints;
 using HardwareComponents.Events.ChargePoints;
 using HardwareComponents.Extensions;
@@ -121,13 +120,13 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
         // the L2 measurement. Any unknown rotation maps every phase to itself.
         Dictionary<Phase, Phase> chargePointPhaseSearchOrder = rotation switch
         {
-            PhaseRotation.Clockwise => new Dictionary<Phase, Phase>
+            PhaseRotation.HouseL2AndChargerL1 => new Dictionary<Phase, Phase>
             {
                 [Phase.L1] = Phase.L2,
                 [Phase.L2] = Phase.L3,
                 [Phase.L3] = Phase.L1,
             },
-            PhaseRotation.Counterclockwise => new Dictionary<Phase, Phase>
+            PhaseRotation.HouseL3AndChargerL1 => new Dictionary<Phase, Phase>
             {
                 [Phase.L1] = Phase.L3,
                 [Phase.L2] = Phase.L1,
@@ -143,7 +142,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
 
         switch (maxNumberOfPhases)
         {
-            case SelectablePhases.Single:
+            case SelectablePhases.SinglePhase:
                 // A single-phase charger measures only one phase. The other two are marked valid
                 // up front so that GetIsReadyState, which requires every entry to be true, does
                 // not wait for readings that never arrive.
@@ -155,7 +154,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
                 break;
             // A three-phase charger needs valid readings on all three phases before it can report
             // ready, because ReadData starts every entry as false.
-            case SelectablePhases.Three:
+            case SelectablePhases.ThreePhase:
                 chargePointPhaseSearch[chargePointPhaseSearchOrder[Phase.L1]]();
                 chargePointPhaseSearch[chargePointPhaseSearchOrder[Phase.L2]]();
                 chargePointPhaseSearch[chargePointPhaseSearchOrder[Phase.L3]]();
@@ -404,7 +403,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
             && !liveData.GridInterrupted
             && liveData.ChargepointConnected
             && !liveData.ErrorActive
-            && liveData.LmEmergencyInterruption == InterruptionState.No)
+            && liveData.LmEmergencyInterruption == InterruptionState.NotInterrupted)
         {
             // all values should be valid -> not NaN
             return liveData.MeasuredCurrentValid.All(v => v.Value);
@@ -427,7 +426,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
             .AppendWithAnd(!liveData.CarConnected, "no Car connected")
             .AppendWithAnd(liveData.KnxInterrupted, "interrupted by KNX")
             .AppendWithAnd(liveData.GridInterrupted, "interrupted by Grid")
-            .AppendWithAnd(liveData.LmEmergencyInterruption == InterruptionState.Yes, "interrupted by emergency")
+            .AppendWithAnd(liveData.LmEmergencyInterruption == InterruptionState.Interrupted, "interrupted by emergency")
             .AppendWithAnd(liveData.ErrorActive, "an Error was active for 25s")
             .AppendWithAnd(!liveData.MeasuredCurrentValid.All(v => v.Value), "not all needed measured currents are valid")
             .Insert(0, "Not Ready because: ")
@@ -458,8 +457,8 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
             if (_liveData.PeakConsumer && isReady)
             {
                 //only directly affect ready state down the line in LoadManagementAttributes. Everything else still needs to work to have a smooth shutdown
-                if (!(oldIsReady && _liveData.LmInterruption != InterruptionState.Yes &&
-                      _liveData.LmEmergencyInterruption != InterruptionState.Yes))
+                if (!(oldIsReady && _liveData.LmInterruption != InterruptionState.Interrupted &&
+                      _liveData.LmEmergencyInterruption != InterruptionState.Interrupted))
                 {
                     isReady = false;
                     readyStateDebug = "NotReady because: blocked by PeakConsumer event.";
@@ -475,13 +474,13 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
             //update Phases Car for consumers with a fixed number of phases
             var liveNumberOfPhasesWallbox =
                 PhaseSwitchingPossible ? _liveData.NumberOfPhasesChargePoint :
-                    MaxNumberOfPhases == SelectablePhases.Single ? SelectablePhasesState.Single : SelectablePhasesState.Three;
+                    MaxNumberOfPhases == SelectablePhases.SinglePhase ? SelectablePhasesState.SinglePhase : SelectablePhasesState.ThreePhase;
 
-            // The limits collapse to the minimum during a peak event and whenever the status is
-            // not one of the suspended states. Only a suspended charger reports its full range.
-            var assumeZeroCurrent = _liveData.PeakConsumer || (_liveData.ChargePointStatus != ChargePointStatus.Suspended &&
-                                     _liveData.ChargePointStatus != ChargePointStatus.SuspendedEV &&
-                                     _liveData.ChargePointStatus != ChargePointStatus.SuspendedEVSE);
+            // The limits collapse to the minimum during a peak event and while the charger is
+            // suspended (no load), as the comment below explains.
+            var assumeZeroCurrent = _liveData.PeakConsumer || _liveData.ChargePointStatus == ChargePointStatus.Suspended ||
+                                     _liveData.ChargePointStatus == ChargePointStatus.SuspendedEV ||
+                                     _liveData.ChargePointStatus == ChargePointStatus.SuspendedEVSE;
             _cachedData = new CacheData
             {
                 /*
@@ -516,7 +515,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
 
                 NumberOfPhasesCar = liveNumberOfPhasesWallbox switch
                 {
-                    SelectablePhasesState.Single => NumberOfPhases.P1,
+                    SelectablePhasesState.SinglePhase => NumberOfPhases.P1,
                     SelectablePhasesState.Switching => NumberOfPhases.P1,
                     _ => _phasesDetector.Phases
                 },
@@ -620,9 +619,9 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
                 throw new ArgumentException($"NumberOfPhasesConsumer can't be set to {value}");
             
             _cachedData.NumberOfPhasesConsumer = value;
-            _write.NumberOfPhasesConsumer = value == SelectablePhasesState.Single
-                ? SelectablePhases.Single
-                : SelectablePhases.Three;
+            _write.NumberOfPhasesConsumer = value == SelectablePhasesState.SinglePhase
+                ? SelectablePhases.SinglePhase
+                : SelectablePhases.ThreePhase;
         }
     }
 
@@ -694,30 +693,24 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
             // Ignored
         }
 
-        // The phases left out here were never subscribed. Single skips L2 and L3, and only Three
-        // removes L3.
-        if (MaxNumberOfPhases != SelectablePhases.Single)
+        // A single-phase charger on a rotated phase subscribed L2 or L3, so every phase is
+        // removed; removing a handler that was never added does nothing.
+        try
         {
-            try
-            {
-                _chargePoint.ChargingCurrentL2Changed -= OnChargingCurrentL2Event;
-            }
-            catch (Exception)
-            {
-                // Ignored
-            }
+            _chargePoint.ChargingCurrentL2Changed -= OnChargingCurrentL2Event;
+        }
+        catch (Exception)
+        {
+            // Ignored
         }
 
-        if (MaxNumberOfPhases == SelectablePhases.Three)
+        try
         {
-            try
-            {
-                _chargePoint.ChargingCurrentL3Changed -= OnChargingCurrentL3Event;
-            }
-            catch (Exception)
-            {
-                // Ignored
-            }
+            _chargePoint.ChargingCurrentL3Changed -= OnChargingCurrentL3Event;
+        }
+        catch (Exception)
+        {
+            // Ignored
         }
         
         try
@@ -766,7 +759,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
 
             ChargedEnergySession = EnergyValue.EnergyZero;
 
-            NumberOfPhasesChargePoint = SelectablePhasesState.Three;
+            NumberOfPhasesChargePoint = SelectablePhasesState.ThreePhase;
 
             ChargepointConnected = false;
 

@@ -1,9 +1,7 @@
 using log4net;
-using HardwareComponents.Events;
 using LoadManagementPv.Enums;
 using LoadManagementPv.Helpers;
 using LoadManagementPv.Interfaces;
-using LoadManagementPv.Messages;
 using LoadManagementPv.Structs;
 using UnitValues;
 using Schedulers;

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using HardwareComponents.Events;
 using log4net;
-using HardwareComponents;
 using HardwareComponents.ChargePoints;
 using HardwareComponents.Extensions;
 using HardwareComponentsShared.DataTypes;
@@ -176,7 +174,7 @@ namespace LoadManagementPv
         {
             // Set before any early return, so a refused three-phase request still keeps the delay
             // timer counting in Push.
-            if (phases == SelectablePhases.Phase3)
+            if (phases == SelectablePhases.ThreePhase)
             {
                 _increasePhasesRequested = true;
             }
@@ -200,10 +198,10 @@ namespace LoadManagementPv
 
             switch (phases)
             {
-                case SelectablePhases.Phase1:
+                case SelectablePhases.SinglePhase:
                     _requestedSwitching = LoadCurrentsByPhaseTypes.SwitchingTo1P;
                     break;
-                case SelectablePhases.Phase3:
+                case SelectablePhases.ThreePhase:
                     // Only ready points wait for the ten-minute delay. Force or a not-ready point
                     // switches at once.
                     if (force == false && isReady && !_increasePhaseDelayTimer.IsExpired())

@@ -1,6 +1,5 @@
 using HardwareComponents.ChargePoints;
 using log4net;
-using LoadManagementPv.Configuration.Options;
 using LoadManagementPv.Enums;
 using LoadManagementPv.Extensions;
 using LoadManagementPv.Interfaces;
@@ -682,7 +681,7 @@ public class LoadManagerPv : ILoadManagerPv
         var loadManagementError = new LoadManagementError
         {
             SpecifiedErrorType = ErrorType.SmartMeterTimeout,
-            SpecifiedErrorState = state == SmartMeterState.Inactive ? ErrorState.Active : ErrorState.Inactive
+            SpecifiedErrorState = state == SmartMeterState.Dead ? ErrorState.Active : ErrorState.Inactive
         };
 
         HandleLoadManagementError(loadManagementError);
@@ -774,7 +773,7 @@ public class LoadManagerPv : ILoadManagerPv
         // Logged as info only when the first known state is Active. Every later change, and a
         // first Inactive state, is logged as a warning.
         ConditionalLog(_lastEmergencyInterruptionState == null 
-                       && emergencyInterruptionState == InterruptionState.Active,
+                       && emergencyInterruptionState == InterruptionState.Interrupted,
             $"Emergency interruption state: {emergencyInterruptionState:G}");
         _lastEmergencyInterruptionState = emergencyInterruptionState;
 

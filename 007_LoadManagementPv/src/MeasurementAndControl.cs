@@ -100,7 +100,7 @@ public class MeasurementAndControl : IMeasurementAndControl, ILayerMeasurements
 
             switch (_batteryMode)
             {
-                case BatteryMode.UsePvOnly:
+                case BatteryMode.UseOnlyPv:
                     // Logic for a PV-only inverter / hybrid inverter
                     if (!batteryMaxDischargePower.Equals(batteryInverterAcDischargePower) ||
                         batteryInverterAcDischargePower.IsPositive())
@@ -143,9 +143,9 @@ public class MeasurementAndControl : IMeasurementAndControl, ILayerMeasurements
         switch (_batteryMode)
         {
             // Battery discharge is not counted as available, so the timer only runs while grid plus battery draw is positive
-            case BatteryMode.UsePvOnly when !(smartMeterPower.Balance + batteryInverterAcDischargePower).IsPositive():
+            case BatteryMode.UseOnlyPv when !(smartMeterPower.Balance + batteryInverterAcDischargePower).IsPositive():
             // Otherwise the timer only runs while power is drawn from the grid
-            case not BatteryMode.UsePvOnly when !smartMeterPower.Balance.IsPositive():
+            case not BatteryMode.UseOnlyPv when !smartMeterPower.Balance.IsPositive():
             {
                 MaxGridConsumptionTimer.Reset();
                 break;

@@ -1,5 +1,4 @@
 using HardwareComponents.ChargePoints;
-using HardwareComponents.CurrentLimits;
 using HardwareComponents.Extensions;
 using HardwareComponentsShared.DataTypes;
 using LoadManagementPv.Enums;
@@ -11,11 +10,11 @@ namespace LoadManagementPv.Extensions;
 internal static class IElectricalConsumerExtensions
 {
 	/// <summary>
-	/// Only InterruptionState.On counts as interrupted.
+	/// Only InterruptionState.Interrupted counts as interrupted.
 	/// </summary>
 	public static bool IsInterrupted(this IElectricalConsumer consumer)
 	{
-		return consumer.Interruption == InterruptionState.On;
+		return consumer.Interruption == InterruptionState.Interrupted;
 	}
 
 
@@ -79,7 +78,7 @@ internal static class IElectricalConsumerExtensions
 	/// </summary>
 	public static bool IsCharging(this IElectricalConsumer consumer)
 	{
-		return consumer.Interruption == InterruptionState.Off
+		return consumer.Interruption == InterruptionState.NotInterrupted
 		       && consumer.SetpointCurrent > CurrentValue.CurrentZero;
 	}
 
@@ -102,17 +101,17 @@ internal static class IElectricalConsumerExtensions
 			NumberOfPhases.P3 => false,
 			NumberOfPhases.P2 => rotation switch
 			{
-				PhaseRotation.RightHanded   => highPhases.Contains(Phase.L3),
-				PhaseRotation.Anticlockwise => highPhases.Contains(Phase.L1),
-				PhaseRotation.Unknown       => highPhases.Contains(Phase.L2),
-				var _                       => false
+				PhaseRotation.HouseL1AndChargerL1 => highPhases.Contains(Phase.L3),
+				PhaseRotation.HouseL2AndChargerL1 => highPhases.Contains(Phase.L1),
+				PhaseRotation.HouseL3AndChargerL1 => highPhases.Contains(Phase.L2),
+				var _                             => false
 			},
 			NumberOfPhases.P1 => rotation switch
 			{
-				PhaseRotation.RightHanded   => lowPhases.Contains(Phase.L1),
-				PhaseRotation.Anticlockwise => lowPhases.Contains(Phase.L2),
-				PhaseRotation.Unknown       => lowPhases.Contains(Phase.L3),
-				var _                       => false
+				PhaseRotation.HouseL1AndChargerL1 => lowPhases.Contains(Phase.L1),
+				PhaseRotation.HouseL2AndChargerL1 => lowPhases.Contains(Phase.L2),
+				PhaseRotation.HouseL3AndChargerL1 => lowPhases.Contains(Phase.L3),
+				var _                             => false
 			},
 			var _ => false
 		};

@@ -18,10 +18,10 @@ public static class PhaseRotationExtensions
 		// anticlockwise rotation uses L2.
 		var activePhases = rotation switch
 		{
-			PhaseRotation.RightHanded    => new List<Phase> { Phase.L1, Phase.L2, Phase.L3 },
-			PhaseRotation.Anticlockwise  => new List<Phase> { Phase.L2, Phase.L3, Phase.L1 },
-			PhaseRotation.Unknown        => new List<Phase> { Phase.L3, Phase.L1, Phase.L2 },
-			var _                        => throw new ArgumentOutOfRangeException(nameof(rotation), rotation, null)
+			PhaseRotation.HouseL1AndChargerL1 => new List<Phase> { Phase.L1, Phase.L2, Phase.L3 },
+			PhaseRotation.HouseL2AndChargerL1 => new List<Phase> { Phase.L2, Phase.L3, Phase.L1 },
+			PhaseRotation.HouseL3AndChargerL1 => new List<Phase> { Phase.L3, Phase.L1, Phase.L2 },
+			var _                             => throw new ArgumentOutOfRangeException(nameof(rotation), rotation, null)
 		};
 		// One or two phases take the first entries of the rotated order.
 		var requestedPhases = numberOfUsedPhases switch

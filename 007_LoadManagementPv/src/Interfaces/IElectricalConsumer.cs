@@ -3,7 +3,6 @@ namespace LoadManagementPv.Interfaces;
 using System;
 using System.Threading.Tasks;
 
-using HardwareComponents;
 using HardwareComponents.ChargePoints;
 using HardwareComponents.Events.ChargePoints;
 

@@ -8,7 +8,6 @@ using LoadManagementPv.LayerManagement.Layer;
 using LoadManagementPv.Structs;
 using Math = System.Math;
 using UnitValues;
-using HardwareComponents;
 
 namespace LoadManagementPv.LayerManagement;
 
@@ -148,12 +147,12 @@ public sealed class LayerManagement : ILayerManagement
                     if (stateBuffer.ActiveChargingMode == ChargingMode.Eco && !boostState)
                     {
                         // Switch to one phase in eco mode, if no boost state is requested
-                        consumer.SetNumberOfPhasesConsumer(SelectablePhases.OnePhase);
+                        consumer.SetNumberOfPhasesConsumer(SelectablePhases.SinglePhase);
                     }
                     else
                     {
                         // Switch back to three phase if in power mode or if boost state is requested
-                        consumer.SetNumberOfPhasesConsumer();
+                        consumer.SetNumberOfPhasesConsumer(SelectablePhases.ThreePhase);
                     }   
                 }
 
@@ -225,7 +224,7 @@ public sealed class LayerManagement : ILayerManagement
         PrepareRemoveConsumerFromBoostLayers(consumer);
         PrepareRemoveConsumerFromPowerLayers(consumer);
         PrepareRemoveConsumerFromEcoLayers(consumer);
-        consumer.Interruption = InterruptionState.NoInterruption;
+        consumer.Interruption = InterruptionState.NotInterrupted;
         consumer.SetpointCurrent = consumer.CurrentLimits.Min; // Reset boost current
     }
 

@@ -170,7 +170,7 @@ public abstract class AbstractLmLayer : ILmLayer, ILmLayerControl
     {
         // A consumer without a measured current is checked as a one-phase step. This gives the
         // largest imbalance its step could cause.
-        ThreePhaseCurrent increaseStep = ThreePhaseHelper.CreateForActivePhases(c.HasMeasuredCurrent ? c.NumberOfPhasesCar : NumberOfPhases.PhaseOne, c.PhaseRotation,
+        ThreePhaseCurrent increaseStep = ThreePhaseHelper.CreateForActivePhases(c.HasMeasuredCurrent ? c.NumberOfPhasesCar : NumberOfPhases.P1, c.PhaseRotation,
             GetIncreaseStep(c));
         // A step is refused only when the result goes above MaxImbalance and is also worse than
         // before. A step that lowers an imbalance that is already too high is still allowed.

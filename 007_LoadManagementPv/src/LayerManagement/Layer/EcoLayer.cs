@@ -104,7 +104,7 @@ namespace LoadManagementPv.LayerManagement.Layer
 
                 // Only single-phase consumers whose setpoint did not change in this cycle are
                 // considered, so a consumer is not stepped and switched in the same cycle.
-                foreach (var c in ElectricalConsumers.Where(c => c.NumberOfPhasesConsumer == HardwareComponents.Events.ChargePoints.SelectablePhasesState.P1 &&
+                foreach (var c in ElectricalConsumers.Where(c => c.NumberOfPhasesConsumer == HardwareComponents.Events.ChargePoints.SelectablePhasesState.SinglePhase &&
                                                                  c.PhaseSwitchingPossible &&           // no phase switch in progress
                                                                  c.SetpointCurrent == c.OldSetpointCurrent))
                 {
@@ -124,7 +124,7 @@ namespace LoadManagementPv.LayerManagement.Layer
                         {
                             // Available current is charged only when the consumer accepts the
                             // switch; a refused or busy switch leaves it unchanged.
-                            if (c.SetNumberOfPhasesConsumer(HardwareComponents.ChargePoints.SelectablePhases.P3, false) == ILoadManagementConsumer.PhaseSwitchReturn.OK)
+                            if (c.SetNumberOfPhasesConsumer(HardwareComponents.ChargePoints.SelectablePhases.ThreePhase, false) == ILoadManagementConsumer.PhaseSwitchReturn.OK)
                             {
                                 value = newValue;
                                 maybeMoreWorkTodo = true;

@@ -134,14 +134,14 @@ namespace LoadManagementPv.LayerManagement.Layer
 
             // Mode3: 3phase all cp are active, but no power to spare.
             foreach(ILoadManagementConsumer chargePoint in ElectricalConsumers
-                .Where(c => c.NumberOfPhasesConsumer.AssumeSwitchingAsCompleted() == SelectablePhases.P3 &&
+                .Where(c => c.NumberOfPhasesConsumer.AssumeSwitchingAsCompleted() == SelectablePhases.ThreePhase &&
                             c.PhaseSwitchingPossible && 
-                            c.Interruption == InterruptionState.NotActive)
+                            c.Interruption == InterruptionState.NotInterrupted)
                 .Reverse())
             {
                 // The switch result is ignored here; a busy or refused consumer keeps three
                 // phases.
-                chargePoint.SetNumberOfPhasesConsumer(SelectablePhases.P1, false);
+                chargePoint.SetNumberOfPhasesConsumer(SelectablePhases.SinglePhase, false);
             }
 
             return currentLmControlUnit;
@@ -154,7 +154,7 @@ namespace LoadManagementPv.LayerManagement.Layer
         private static ThreePhaseCurrent ReduceCurrent(ILoadManagementConsumer c)
         {
             ThreePhaseCurrent currentThreePhaseCurrent = ReduceCurrent(c, true);
-            c.SetNumberOfPhasesConsumer(SelectablePhases.P1, false);
+            c.SetNumberOfPhasesConsumer(SelectablePhases.SinglePhase, false);
             return currentThreePhaseCurrent;
         }
 
@@ -220,7 +220,7 @@ namespace LoadManagementPv.LayerManagement.Layer
             }
 
             // Mode3: Where all cps are at minimum current
-            foreach (ILoadManagementConsumer c in ElectricalConsumers.Where(c => c.NumberOfPhasesConsumer == HardwareComponents.Events.ChargePoints.SelectablePhasesState.P3 &&
+            foreach (ILoadManagementConsumer c in ElectricalConsumers.Where(c => c.NumberOfPhasesConsumer == HardwareComponents.Events.ChargePoints.SelectablePhasesState.ThreePhase &&
                                                                                  c.PhaseSwitchingPossible &&                                            // no phase switch in progress
                                                                                  c.SetpointCurrent == c.CurrentLimits.Min &&
                         !PhaseSwitchingWouldIncreaseImbalance(c, value))
@@ -229,7 +229,7 @@ namespace LoadManagementPv.LayerManagement.Layer
                 // Current at the setpoint on three phases, from which the single-phase minimum is
                 // subtracted to get the freed current.
                 ThreePhaseCurrent current = ThreePhaseHelper.CreateForActivePhases(NumberOfPhases.P3, c.PhaseRotation, c.SetpointCurrent);
-                switch(c.SetNumberOfPhasesConsumer(SelectablePhases.P1, false))
+                switch(c.SetNumberOfPhasesConsumer(SelectablePhases.SinglePhase, false))
                 {
                     case ILoadManagementConsumer.PhaseSwitchReturn.Busy:
                         return value;

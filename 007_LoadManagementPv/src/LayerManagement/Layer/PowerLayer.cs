@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.Linq;
-using HardwareComponents.ChargePoints.Interfaces;
 using LoadManagementPv.Enums;
 using LoadManagementPv.Extensions;
 using LoadManagementPv.Helpers;

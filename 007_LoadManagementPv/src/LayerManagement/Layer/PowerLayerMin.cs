@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using HardwareComponents.ChargePoints;
-using HardwareComponents.CurrentLimits;
 using HardwareComponents.Events.ChargePoints;
 using HardwareComponents.Extensions;
 using HardwareComponentsShared.DataTypes;
@@ -90,16 +89,16 @@ public class PowerLayerMin : AbstractLmLayer
 	protected virtual LmControlUnit IncreasePhases(LmControlUnit value)
 	{
 		foreach (var c in this.ElectricalConsumers.Where(c =>
-			         c.NumberOfPhasesConsumer == SelectablePhasesState.As1PhasesOnL1
+			         c.NumberOfPhasesConsumer == SelectablePhasesState.SinglePhase
 			         && c.PhaseSwitchingPossible))
 		{
 			var oldCurrent = ThreePhaseHelper.CreateForActivePhases(NumberOfPhases.P1, c.PhaseRotation, c.SetpointCurrent);
 
-			var currentState = c.SetNumberOfPhasesConsumer(SelectablePhases.P3, true);
+			var currentState = c.SetNumberOfPhasesConsumer(SelectablePhases.ThreePhase, true);
 			// ReSharper disable once ConvertSwitchStatementToSwitchExpression
 			switch (currentState)
 			{
-				case ILoadManagementConsumer.PhaseSwitchReturn.Applied:
+				case ILoadManagementConsumer.PhaseSwitchReturn.OK:
 					var newCurrent = ThreePhaseHelper.CreateForActivePhases(NumberOfPhases.P3, c.PhaseRotation,
 						c.CurrentLimits.Min);
 					// Old minus new books the change: a 6 A single-phase setpoint and a 6 A
@@ -227,7 +226,7 @@ public class PowerLayerMin : AbstractLmLayer
 
 			// All three phases are checked here: any phase more than 5 A over makes the overload
 			// high.
-			var hugeOverCurrent = !ThreePhaseHelper.CheckForActivePhases(NumberOfPhases.P3, PhaseRotation.RightHanded,
+			var hugeOverCurrent = !ThreePhaseHelper.CheckForActivePhases(NumberOfPhases.P3, PhaseRotation.HouseL1AndChargerL1,
 				value.CurrentForPowerLayers,
 				current => current >= overCurrentMax);
 
