@@ -51,7 +51,7 @@ namespace FentaTo
             if (_lastCompletedState != null && _lastCompletedState == chargingCompletedState.Value) return;
             _lastCompletedState = chargingCompletedState.Value;
 
-            if (chargingCompletedState.Value != ChargingCompletedState.NotChargingCompleted) return;
+            if (chargingCompletedState.Value != ChargingCompletedState.ChargingCompleted) return;
 
             if (_boostState != BoostState.Active) return;
             _logger.Info("Charging completed, deactivating boost state.");

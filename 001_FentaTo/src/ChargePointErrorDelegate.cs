@@ -34,10 +34,10 @@ namespace FentaTo
                 case FunctionUnspecificErrors.ChargePointSpecificError:
                     _errorHandler.SetChargePointSpecificError();
                     return;
-                case FunctionUnspecificErrors.WrongCharger:
+                case FunctionUnspecificErrors.WrongComponentFound:
                     _errorHandler.SetWrongChargerError();
                     return;
-                case FunctionUnspecificErrors.ChargePointNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.SetChargePointNotReachableError();
                     return;
                 case FunctionUnspecificErrors.CloudError:
@@ -60,10 +60,10 @@ namespace FentaTo
                 case FunctionUnspecificErrors.ChargePointSpecificError:
                     _errorHandler.UnsetChargePointSpecificError();
                     return;
-                case FunctionUnspecificErrors.WrongCharger:
+                case FunctionUnspecificErrors.WrongComponentFound:
                     _errorHandler.UnsetWrongChargerError();
                     return;
-                case FunctionUnspecificErrors.ChargePointNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.UnsetChargePointNotReachableError();
                     return;
                 case FunctionUnspecificErrors.CloudError:

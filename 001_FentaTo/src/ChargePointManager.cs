@@ -169,7 +169,7 @@ public sealed class ChargePointManager : IChargePointManager
             IGridInterruptablzalveLorPoint? chargePoint = null;
             // A failed station check leaves chargePoint null, so the slot is stored as unused and
             // no meter is built.
-            if (saneCheckCpResult == SanityCheckResult.Success)
+            if (saneCheckCpResult == SanityCheckResult.Passed)
             {
               electricMeter = null;
               if (chargePointConfig.ExternalElectricMeter != null)
@@ -183,7 +183,7 @@ public sealed class ChargePointManager : IChargePointManager
                     SanityCheckResult saneCheckEEmResult =
                       _hardwareConfigurationSanitizer.DoExternalElectricMeterSanityChecks(slotNumber,
                         chargePointConfig.ExternalElectricMeter.Value);
-                    if (saneCheckEEmResult == SanityCheckResult.Success)
+                    if (saneCheckEEmResult == SanityCheckResult.Passed)
                     {
                       electricMeter = CreateElectricMeter(slotNumber, chargePointConfig.ExternalElectricMeter.Value);
                     }
@@ -323,10 +323,10 @@ public sealed class ChargePointManager : IChargePointManager
 
     var phaseRotation = etsCp.PhaseRotation switch
     {
-      EtsChargePoint.ChargePointPhaseRotation.L1L2L3 => PhaseRotation.L1L2L3,
-      EtsChargePoint.ChargePointPhaseRotation.L2L3L1 => PhaseRotation.L2L3L1,
-      EtsChargePoint.ChargePointPhaseRotation.L3L1L2 => PhaseRotation.L3L1L2,
-      _ => PhaseRotation.L1L2L3
+      EtsChargePoint.ChargePointPhaseRotation.L1L2L3 => PhaseRotation.HouseL1AndChargerL1,
+      EtsChargePoint.ChargePointPhaseRotation.L2L3L1 => PhaseRotation.HouseL2AndChargerL1,
+      EtsChargePoint.ChargePointPhaseRotation.L3L1L2 => PhaseRotation.HouseL3AndChargerL1,
+      _ => PhaseRotation.HouseL1AndChargerL1
     };
 
     var chargePointParameters = new ChargePointParameters
@@ -546,8 +546,8 @@ public sealed class ChargePointManager : IChargePointManager
     }
 
     ModbusRegisterType modbusRegisterTypeCurrent = etsEEM.IsCurrentInputRegister
-                                                     ? ModbusRegisterType.InputRegister
-                                                     : ModbusRegisterType.HoldingRegister;
+                                                     ? ModbusRegisterType.Input
+                                                     : ModbusRegisterType.Holding;
     IElectricMeterValueDecoder decoderCurrent = GetDecoder(
       "Current", etsEEM.DecoderCurrent, etsEEM.IsBigEndian, etsEEM.RegWidthCurrent, etsEEM.ScalingCurrent);
     
@@ -570,8 +570,8 @@ public sealed class ChargePointManager : IChargePointManager
     }
 
     ModbusRegisterType modbusRegisterTypePower = etsEEM.IsPowerInputRegister
-                                                   ? ModbusRegisterType.InputRegister
-                                                   : ModbusRegisterType.HoldingRegister;
+                                                   ? ModbusRegisterType.Input
+                                                   : ModbusRegisterType.Holding;
     IElectricMeterValueDecoder decoderPower = GetDecoder(
       "Power", etsEEM.DecoderPower, etsEEM.IsBigEndian, etsEEM.RegWidthPower, etsEEM.ScalingPower);
 
@@ -590,8 +590,8 @@ public sealed class ChargePointManager : IChargePointManager
     }
 
     ModbusRegisterType modbusRegisterTypeEnergy = etsEEM.IsEnergyInputRegister
-                                                    ? ModbusRegisterType.InputRegister
-                                                    : ModbusRegisterType.HoldingRegister;
+                                                    ? ModbusRegisterType.Input
+                                                    : ModbusRegisterType.Holding;
     IElectricMeterValueDecoder decoderEnergy = GetDecoder(
       "Energy", etsEEM.DecoderEnergy, etsEEM.IsBigEndian, etsEEM.RegWidthEnergy, etsEEM.ScalingEnergy);
 
@@ -626,8 +626,8 @@ public sealed class ChargePointManager : IChargePointManager
     }
 
     ModbusRegisterType modbusRegisterTypeError = etsEEM.IsErrorInputRegister
-                                                   ? ModbusRegisterType.InputRegister
-                                                   : ModbusRegisterType.HoldingRegister;
+                                                   ? ModbusRegisterType.Input
+                                                   : ModbusRegisterType.Holding;
     // The error register is always read as an unsigned integer with unity scaling, whatever
     // decoder the other registers use.
     IElectricMeterValueDecoder decoderError = GetDecoder(
@@ -648,8 +648,8 @@ public sealed class ChargePointManager : IChargePointManager
                                                        EtsChargePoint.ScalingType scaling)
   {
     ElectricMeterValueDecoder.Endianness endianness = isBigEndian
-                                                        ? ElectricMeterValueDecoder.Endianness.BigEndian
-                                                        : ElectricMeterValueDecoder.Endianness.LittleEndian;
+                                                        ? ElectricMeterValueDecoder.Endianness.Big
+                                                        : ElectricMeterValueDecoder.Endianness.Little;
 
     switch (decoderType)
     {

@@ -44,7 +44,7 @@ namespace FentaTo
             {
                 case CurrentUnit.Ampere:
                     return "'A'";
-                case CurrentUnit.Milliampere:
+                case CurrentUnit.MilliAmpere:
                     return "'mA'";
                 default:
                     throw new ArgumentOutOfRangeException(nameof(unit), unit, null);
@@ -81,7 +81,7 @@ namespace FentaTo
                     {
                         bool concreteVal = (bool)val;
                         // Note the swapped assignments of nonInterrupted and Interrupted!
-                        InterruptionState tmp = concreteVal ? InterruptionState.NonInterrupted : InterruptionState.Interrupted;
+                        InterruptionState tmp = concreteVal ? InterruptionState.NotInterrupted : InterruptionState.Interrupted;
                         // A true value means charging may continue, so it maps to NonInterrupted
                         // rather than Interrupted.
                         cp.SwitchInterruptionState(tmp).Wait();

@@ -36,10 +36,10 @@ namespace FentaTo
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.ExternalElectricMeterNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.SetExternalElectricMeterNotReachableError();
                     break;
-                case FunctionUnspecificErrors.ExternalElectricMeterSpecific:
+                case FunctionUnspecificErrors.ComponentSpecificError:
                     _errorHandler.SetExternalElectricMeterSpecificError();
                     break;
                 default:
@@ -55,10 +55,10 @@ namespace FentaTo
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.ExternalElectricMeterNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandler.UnsetExternalElectricMeterNotReachableError();
                     break;
-                case FunctionUnspecificErrors.ExternalElectricMeterSpecific:
+                case FunctionUnspecificErrors.ComponentSpecificError:
                     _errorHandler.UnsetExternalElectricMeterSpecificError();
                     break;
                 default:

@@ -38,19 +38,19 @@ namespace FentaTo
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.SolarInverterSpecific:
+                case FunctionUnspecificErrors.SolarInverterSpecificError:
                     _errorHandlerSolar?.SetSolarInverterSpecificError();
                     break;
-                case FunctionUnspecificErrors.BatteryInverterSpecific:
+                case FunctionUnspecificErrors.BatteryInverterSpecificError:
                     _errorHandlerBattery?.SetBatteryInverterSpecificError();
                     break;
                 // Errors that are not tied to one inverter kind are set on both handlers; the
                 // solar-specific and battery-specific errors go to their own handler only.
-                case FunctionUnspecificErrors.WrongInverter:
+                case FunctionUnspecificErrors.WrongComponentFound:
                     _errorHandlerSolar?.SetWrongInverterError();
                     _errorHandlerBattery?.SetWrongInverterError();
                     break;
-                case FunctionUnspecificErrors.InverterNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandlerSolar?.SetInverterNotReachableError();
                     _errorHandlerBattery?.SetInverterNotReachableError();
                     break;
@@ -63,17 +63,17 @@ namespace FentaTo
         {
             switch (error)
             {
-                case FunctionUnspecificErrors.SolarInverterSpecific:
+                case FunctionUnspecificErrors.SolarInverterSpecificError:
                     _errorHandlerSolar?.UnsetSolarInverterSpecificError();
                     break;
-                case FunctionUnspecificErrors.BatteryInverterSpecific:
+                case FunctionUnspecificErrors.BatteryInverterSpecificError:
                     _errorHandlerBattery?.UnsetBatteryInverterSpecificError();
                     break;
-                case FunctionUnspecificErrors.InverterNotReachable:
+                case FunctionUnspecificErrors.NotReachable:
                     _errorHandlerSolar?.UnsetInverterNotReachableError();
                     _errorHandlerBattery?.UnsetInverterNotReachableError();
                     break;
-                case FunctionUnspecificErrors.WrongInverter:
+                case FunctionUnspecificErrors.WrongComponentFound:
                     _errorHandlerSolar?.UnsetWrongInverterError();
                     _errorHandlerBattery?.UnsetWrongInverterError();
                     break;

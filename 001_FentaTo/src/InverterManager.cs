@@ -287,7 +287,7 @@ namespace FentaTo
                         var result = _hardwareConfigurationSanitizer.DoInverterSanityChecks(slotNumber, inverter);
                         ISolarInverter? solarInverter = null;
 
-                        if (result == SanityCheckResult.OkToCreate)
+                        if (result == SanityCheckResult.Passed)
                         {
                             solarInverter = CreateSolarInverter(slotNumber, inverter, getErrorHandlerDelegates);
                         }
@@ -355,7 +355,7 @@ namespace FentaTo
                         var result = _hardwareConfigurationSanitizer.DoInverterSanityChecks(slotNumber, inverter);
                         IBatteryInverter? batteryInverter = null;
 
-                        if (result == SanityCheckResult.OkToCreate)
+                        if (result == SanityCheckResult.Passed)
                         {
                             batteryInverter = CreateBatteryInverter(slotNumber, inverter, getErrorHandlerDelegates);
                         }

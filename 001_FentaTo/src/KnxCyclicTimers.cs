@@ -82,11 +82,11 @@ namespace FentaTo
 		{
 			switch (sendingBehavior.SendingType)
 			{
-				case EtsConfiguration.CoSendingType.Disabled:
+				case EtsConfiguration.CoSendingType.OnChange:
 					Logger.Info($"   {sendingType}: cyclic sending disabled");
 					return null;
 
-				case EtsConfiguration.CoSendingType.OnChange:
+				case EtsConfiguration.CoSendingType.OnChangeAndCyclic:
 				case EtsConfiguration.CoSendingType.Cyclic:
 					var timer = _createTimer.Invoke(sendingType);
 					// Interval is configured in seconds; the timer expects milliseconds, e.g. 15 s

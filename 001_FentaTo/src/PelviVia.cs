@@ -9,11 +9,7 @@ using System.Threading.Tasks;
 using FentaTo.Converters;
 using FentaTo.Exceptions;
 using FentaTo.Extensions;
-using FentaTo.HighLevelWrappers;
-using FentaTo.HighLevelWrappers.FeatureUpgrade;
-using FentaTo.ModbusMeterExtension;
-using FentaTo.ModbusMeterExtension.DeviceSpecification;
-using FentaTo.Properties;
+using FentaTo.Events;
 using ErrorHandler.Events;
 using ErrorHandler.Interfaces;
 using HardwareComponents;
@@ -21,7 +17,6 @@ using HardwareComponents.ChargePoints;
 using HardwareComponents.Events.ChargePoints;
 using HardwareComponents.Extensions;
 using HardwareComponents.Interfaces.ChargePoints;
-using HardwareComponents.Interfaces.IO.Modbus;
 using HardwareComponentsShared.DataTypes;
 using HardwareComponentsShared.Events;
 using HardwareInverter.Events;
@@ -39,6 +34,7 @@ using ModbusCommunicationManager.IO.Adapter;
 using ModbusCommunicationManager.Settings;
 using Schedulers;
 using Timers;
+using UnitValues;
 
 namespace FentaTo
 {
@@ -160,9 +156,9 @@ namespace FentaTo
         {
             return etsCurrentDptCode switch
                    {
-                       0 => CurrentUnit.MilliAmpere,
-                       1 => CurrentUnit.Ampere,
-                       2 => CurrentUnit.Ampere, // for G0 used also ampere
+                       0 => CurrentUnit.Ampere, // same table as CurrentToKnxConverterFactory: 14.019 A, 7.012 mA, 9.021 mA
+                       1 => CurrentUnit.MilliAmpere,
+                       2 => CurrentUnit.MilliAmpere,
                        _ => throw new ArgumentOutOfRangeException(nameof(etsCurrentDptCode), etsCurrentDptCode, null)
                    };
         }
@@ -190,10 +186,10 @@ namespace FentaTo
             Logger.Info("Run starts.");
 
             InitialState initialState = _errorHandlers.Gateway.StartEventing();
-            // Communication stays disabled when the gateway error handler reports ForceSafeState.
+            // Communication stays disabled when the gateway error handler reports an initialization error.
             // Communication is also disabled if Init never cleared the flag set in the
             // constructor.
-            _disabledCommunication = initialState == InitialState.ForceSafeState;
+            _disabledCommunication |= initialState == InitialState.HasInitializationError;
 
             for (uint i = 0; i < IDeviceConfigService.CountOfChargePoints; i++)
             {
@@ -232,6 +228,8 @@ namespace FentaTo
                 // With no load manager, every `_loadManager?.` call becomes a no-op and the
                 // scheduler actions do nothing.
                 _loadManager = null;
+                // The receiver is never started here, so Exit has no receiver to stop.
+                _receivingQueue = null;
                 Logger.Fatal("Errors during initialization. App started without any functionality enabled.");
             }
             else
@@ -764,7 +762,7 @@ namespace FentaTo
 
             // The CO check and the smart-meter input setup run only in dynamic load management. In
             // PV mode, the converters from the constructor or from Init remain.
-            if (lmConfig.LoadManagementMode == ETSConfiguration.EtsConfiguration.LoadManagementMode.DynamicLoadManagement)
+            if (lmConfig.LoadManagementMode == ETSConfiguration.EtsConfiguration.LoadManagementType.Dynamic)
             {
                 CheckRequiredDlmCOsActive(etsConfiguration);
 
@@ -906,7 +904,7 @@ namespace FentaTo
         {
             ETSConfiguration.EtsLoadManagement lmConfig = etsConfiguration.EtsLoadManagement;
             _dlmCurrentConverter = CurrentPowerConverterFactory.BuildToCurrent(
-                IsPvSupportedInCurrentPdb ? ETSConfiguration.EtsConfiguration.ExternalKnxSmartMeterType.Genericpower : lmConfig.MeterType,
+                IsPvSupportedInCurrentPdb ? ETSConfiguration.EtsConfiguration.ExternalKnxSmartMeterType.Current : lmConfig.MeterType,
                 lmConfig.MeterTypeCurrentDptCode);
             _dlmPowerConverter = CurrentPowerConverterFactory.BuildToPower(lmConfig.MeterTypePowerDptCode);
             // Each phase gets its own modifier with the same inversion and feed-in settings.
@@ -920,13 +918,13 @@ namespace FentaTo
             in ETSConfiguration.EtsLoadManagement loadManagementConfig,
             List<IElectricalConsumer> consumers)
         {
-            LoadManagementMode operaMode = loadManagementConfig.LoadManagementMode == ETSConfiguration.EtsConfiguration.LoadManagementMode.DynamicLoadManagement
-                                               ? LoadManagementMode.DynamicLoadManagement
-                                               : LoadManagementPv.Enums.LoadManagementMode.PhotovoltaicManagement;
+            LoadManagementMode operaMode = loadManagementConfig.LoadManagementMode == ETSConfiguration.EtsConfiguration.LoadManagementType.Dynamic
+                                               ? LoadManagementMode.Dynamic
+                                               : LoadManagementPv.Enums.LoadManagementMode.Static;
 
             NumberOfPhases numberOfPhases = loadManagementConfig.ConnectionPhase == ETSConfiguration.EtsConfiguration.DlmConnectionPhase.Dlm1Phase
-                                                ? NumberOfPhases.One
-                                                : NumberOfPhases.Three;
+                                                ? NumberOfPhases.P1
+                                                : NumberOfPhases.P3;
 
             // threshold current is reserve from given total current
             CurrentValue loadReserve = new Ampere(Convert.ToDouble(loadManagementConfig.Nh1Fuse) * loadManagementConfig.LoadReserve / 100.0);
@@ -972,7 +970,7 @@ namespace FentaTo
             _loadManager ??= loadManagerFactory.Create(config, consumers);
 
             // With one phase, L2 and L3 are fixed at zero, since no meter values arrive for them.
-            if (numberOfPhases == NumberOfPhases.One)
+            if (numberOfPhases == NumberOfPhases.P1)
             {
                 _loadManager?.SetSmartMeterCurrentL2(CurrentValue.CurrentZero);
                 _loadManager?.SetSmartMeterCurrentL3(CurrentValue.CurrentZero);
@@ -994,7 +992,7 @@ namespace FentaTo
                                                            {
                                                                _errorHandlers.Gateway.SetDlmSmartMeterTimeout();
                                                            }
-                                                           else if (arg.SpecifiedErrorState == ErrorState.NormalOperation)
+                                                           else if (arg.SpecifiedErrorState == ErrorState.Inactive)
                                                            {
                                                                _errorHandlers.Gateway.UnsetDlmSmartMeterTimeout();
                                                            }
@@ -1005,7 +1003,7 @@ namespace FentaTo
                                                            {
                                                                _errorHandlers.Gateway.SetSmartMeterValuesMissing();
                                                            }
-                                                           else if (arg.SpecifiedErrorState == ErrorState.NormalOperation)
+                                                           else if (arg.SpecifiedErrorState == ErrorState.Inactive)
                                                            {
                                                                _errorHandlers.Gateway.UnsetSmartMeterValuesMissing();
                                                            }
@@ -1016,7 +1014,7 @@ namespace FentaTo
                                                            {
                                                                _errorHandlers.Gateway.SetOvercurrent();
                                                            }
-                                                           else if (arg.SpecifiedErrorState == ErrorState.NormalOperation)
+                                                           else if (arg.SpecifiedErrorState == ErrorState.Inactive)
                                                            {
                                                                _errorHandlers.Gateway.UnsetOvercurrent();
                                                            }
@@ -1027,7 +1025,7 @@ namespace FentaTo
                                                            {
                                                                _errorHandlers.Gateway.SetLoadImbalanceExceeded();
                                                            }
-                                                           else if (arg.SpecifiedErrorState == ErrorState.NormalOperation)
+                                                           else if (arg.SpecifiedErrorState == ErrorState.Inactive)
                                                            {
                                                                _errorHandlers.Gateway.UnsetLoadImbalanceExceeded();
                                                            }
@@ -1120,7 +1118,7 @@ namespace FentaTo
         {
             // Battery values reach the load manager only when load management is enabled and in
             // dynamic mode.
-            if (commonConfig.EtsLoadManagement.IsEnabled && commonConfig.EtsLoadManagement.LoadManagementMode == ETSConfiguration.EtsConfiguration.LoadManagementMode.DynamicLoadManagement)
+            if (commonConfig.EtsLoadManagement.IsEnabled && commonConfig.EtsLoadManagement.LoadManagementMode == ETSConfiguration.EtsConfiguration.LoadManagementType.Dynamic)
             {
                 inverter.BatteryInverter.StateOfChargeChanged += (sender, args) => _loadManager.SetBatterySoc(args.Value);
                 inverter.BatteryInverter.BatteryAcPowerChanged += (sender, args) => _loadManager.SetBatteryDischargePower(args.Value);
@@ -1342,8 +1340,8 @@ namespace FentaTo
 
             NumberOfPhases numberOfPhases = etsConfiguration.EtsLoadManagement.ConnectionPhase ==
                                             ETSConfiguration.EtsConfiguration.DlmConnectionPhase.Dlm1Phase
-                                                ? NumberOfPhases.One
-                                                : NumberOfPhases.Three;
+                                                ? NumberOfPhases.P1
+                                                : NumberOfPhases.P3;
 
             SetupDlmMeasuringPointStatusEventing(meter, numberOfPhases);
         }
@@ -1361,7 +1359,7 @@ namespace FentaTo
 
             // In single-phase mode, only L1 is forwarded. L2 and L3 stay at the zero values set
             // when the load manager was created.
-            if (numberOfPhases == NumberOfPhases.Three)
+            if (numberOfPhases == NumberOfPhases.P3)
             {
                 meter.MeterCurrentL2Changed += (_, args) =>
                                                {
@@ -1586,13 +1584,13 @@ namespace FentaTo
                                                         new Tools.ValueLogSettings(Tools.ValueLogType.ChangedOnly, $"{coChargePoint:G}"));
                             break;
                         case DataTypes.Enums.CoChargePoint.CoStatusChargingCompleted:
-                            chargePoint.Value.ChargePoint.ChargingCompletedStateChanged += (_, args) => { _knxValueSender?.SetValue(absCo, args.Value == ChargingCompletedState.NotFinished); };
+                            chargePoint.Value.ChargePoint.ChargingCompletedStateChanged += (_, args) => { _knxValueSender?.SetValue(absCo, args.Value == ChargingCompletedState.ChargingCompleted); };
                             _knxValueSender?.SetupValue(absCo,
                                                         new Values.BoolValue(null, new Values.ValueSettings(Values.SendOnValueChanged.Enabled)),
                                                         new Tools.ValueLogSettings(Tools.ValueLogType.ChangedOnly, $"{coChargePoint:G}"));
                             break;
                         case DataTypes.Enums.CoChargePoint.CoStatusChargingInterruption:
-                            chargePoint.Value.ChargePoint.InterruptionStateChanged += (_, args) => { _knxValueSender?.SetValue(absCo, args.Value == InterruptionState.OK); };
+                            chargePoint.Value.ChargePoint.InterruptionStateChanged += (_, args) => { _knxValueSender?.SetValue(absCo, args.Value == InterruptionState.NotInterrupted); };
                             _knxValueSender?.SetupValue(absCo,
                                                         new Values.BoolValue(null, new Values.ValueSettings(Values.SendOnValueChanged.Enabled)),
                                                         new Tools.ValueLogSettings(Tools.ValueLogType.ChangedOnly, $"{coChargePoint:G}"));
@@ -1698,7 +1696,7 @@ namespace FentaTo
                         case DataTypes.Enums.CoChargePoint.CoStatusPhaseSwitching:
                             // Any phase setting other than one, once switching is assumed
                             // complete, is reported as true.
-                            chargePoint.Value.ChargePoint.NumberOfPhasesChanged += (_, args) => { _knxValueSender?.SetValue(absCo, args.Value.AssumeSwitchingAsCompleted() != SelectablePhases.One); };
+                            chargePoint.Value.ChargePoint.NumberOfPhasesChanged += (_, args) => { _knxValueSender?.SetValue(absCo, args.Value.AssumeSwitchingAsCompleted() != SelectablePhases.SinglePhase); };
                             _knxValueSender?.SetupValue(absCo,
                                                         new Values.BoolValue(null, new Values.ValueSettings(Values.SendOnValueChanged.Enabled)),
                                                         new Tools.ValueLogSettings(Tools.ValueLogType.ChangedOnly, $"{coChargePoint:G}"));
@@ -1993,13 +1991,13 @@ namespace FentaTo
         {
             // Duration() makes a negative offset positive, so -01:30:00 is sent as 01:30:00. Only
             // the Hours, Minutes and Seconds parts are used, so whole days are dropped: 1.02:05:00
-            // becomes 02:05:00. The day of week is always NotDefined.
+            // becomes 02:05:00. The day of week is always NoDay.
             TimeSpan absTimeStamp = timeStamp.Duration();
             return new IPelviViaLoaderInterfaces.DptTimeOfDay(
                                                             (byte)absTimeStamp.Hours,
                                                             (byte)absTimeStamp.Minutes,
                                                             (byte)absTimeStamp.Seconds,
-                                                            IPelviViaLoaderInterfaces.DayOfWeek.NotDefined);
+                                                            IPelviViaLoaderInterfaces.DayOfWeek.NoDay);
         }
 
         /// <summary>
@@ -2105,7 +2103,7 @@ namespace FentaTo
         private static InterruptionState GetInterruptionStateFromKnxValue(object value)
         {
             // false means the grid is interrupted (NOK), and true means OK.
-            return !(bool)value ? InterruptionState.NOK : InterruptionState.OK;
+            return !(bool)value ? InterruptionState.Interrupted : InterruptionState.NotInterrupted;
         }
 
         /// <summary>

@@ -58,13 +58,13 @@ namespace FentaTo.Converters
                 // 14.019 is in amperes.
                 case EtsConfiguration.LoadManagementCurrentDptCode.Dpt7_012:
                     Logger.Info("DPT 7.012 detected: interpret as 'mA'");
-                    return UnitValues.CurrentUnit.mA;
+                    return UnitValues.CurrentUnit.MilliAmpere;
                 case EtsConfiguration.LoadManagementCurrentDptCode.Dpt9_021:
                     Logger.Info("DPT 9.021 detected: interpret as 'mA'");
-                    return UnitValues.CurrentUnit.mA;
+                    return UnitValues.CurrentUnit.MilliAmpere;
                 case EtsConfiguration.LoadManagementCurrentDptCode.Dpt14_019:
                     Logger.Info("DPT 14.019 detected: interpret as 'A'");
-                    return UnitValues.CurrentUnit.A;
+                    return UnitValues.CurrentUnit.Ampere;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(etsDlmMeterTypeDptCode), etsDlmMeterTypeDptCode, null);
             }
@@ -78,10 +78,10 @@ namespace FentaTo.Converters
             {
                 case EtsConfiguration.LoadManagementPowerDptCode.Dpt9_024:
                     Logger.Info("DPT 9.024 detected: interpret as 'kW'");
-                    return UnitValues.PowerUnit.kW;
+                    return UnitValues.PowerUnit.KiloWatt;
                 case EtsConfiguration.LoadManagementPowerDptCode.Dpt14_056:
                     Logger.Info("DPT 14.056 detected: interpret as 'W'");
-                    return UnitValues.PowerUnit.W;
+                    return UnitValues.PowerUnit.Watt;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(etsDlmMeterTypeDptCode), etsDlmMeterTypeDptCode, null);
             }

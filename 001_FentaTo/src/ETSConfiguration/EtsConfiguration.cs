@@ -505,8 +505,8 @@ namespace FentaTo.ETSConfiguration
                 // ConfiguredBatteryMode unchanged.
                 EtsLoadManagement.ConfiguredBatteryMode = batteryModeValue switch
                 {
-                    1 => BatteryMode.AutoExport,
-                    2 => BatteryMode.DynamicToGridPower,
+                    1 => BatteryMode.UsePvAndBattery,
+                    2 => BatteryMode.UseOnlyPv,
                     _ => EtsLoadManagement.ConfiguredBatteryMode
                 };
             }

@@ -128,12 +128,12 @@ public struct EtsLoadManagement
         MeterMonitorObject = false;
         LoadImbalanceManagementActive = false;
         LoadImbalanceManagementLimit = 0;
-        DefaultChargingMode = ChargingMode.PvSurplus;
+        DefaultChargingMode = ChargingMode.Eco;
         // The default allowed list holds only the default mode, which keeps DefaultChargingMode
         // among the allowed modes.
-        AllowedChargingModes = new List<ChargingMode>() { ChargingMode.PvSurplus };
+        AllowedChargingModes = new List<ChargingMode>() { ChargingMode.Eco };
         MaxTimeGridConsumptionDuringEco = TimeSpan.Zero;
-        ConfiguredBatteryMode = BatteryMode.OnlyMopped;
+        ConfiguredBatteryMode = BatteryMode.NoBatteryAvailable;
     }
 
     /// <summary>

@@ -112,19 +112,19 @@ public class ValueLogger : IValueLogger
             ? $"{coNumber} ({logSettings.EntryName})"
             : $"{coNumber}";
 
-        // OnChangeNever suppresses change logs only. Unchanged values are logged only with Always,
+        // None suppresses change logs only. Unchanged values are logged only with Always,
         // and Undefined is always logged as an error.
         switch (valueState)
         {
             case ValueSetState.ChangedInternal:
-                if (logSettings.ValueLogType != ValueLogType.OnChangeNever)
+                if (logSettings.ValueLogType != ValueLogType.None)
                 {
                     Logger.Debug($"The CO {coInfo} was set to internal value {value}.");
                 }
 
                 break;
             case ValueSetState.ChangedKnx:
-                if (logSettings.ValueLogType != ValueLogType.OnChangeNever)
+                if (logSettings.ValueLogType != ValueLogType.None)
                 {
                     Logger.Info($"The CO {coInfo} was set to KNX value {value}.");
                 }

@@ -11,7 +11,7 @@ public struct ValueSettings
     /// </summary>
     /// <param name="onValueChanged">Defines if timer/reader (should) send requests always (w/wo threshold) or on value changed only (w/wo thresholds).</param>
     /// <param name="intervalTimer">Timer which triggers sending.</param>
-    public ValueSettings(SendOnValueChanged onValueChanged, Timers.ITimer? intervalTimer)
+    public ValueSettings(SendOnValueChanged onValueChanged, Timers.ITimer? intervalTimer = null)
     {
         // Both values can only be set here; the setters are private.
         SendOnValueChanged = onValueChanged;

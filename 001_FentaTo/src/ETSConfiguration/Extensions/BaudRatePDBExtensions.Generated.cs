@@ -1,4 +1,4 @@
-using ModbusCommunicationManager;
+using Settings = ModbusCommunicationManager.Settings;
 
 namespace FentaTo.ETSConfiguration.Extensions
 {
@@ -12,13 +12,13 @@ namespace FentaTo.ETSConfiguration.Extensions
         {
             return @this switch
             {
-                EtsChargePoint.BaudRatePDB.B2400 => Settings.SupportedBaudrates.B2400,
-                EtsChargePoint.BaudRatePDB.B4800 => Settings.SupportedBaudrates.B4800,
-                EtsChargePoint.BaudRatePDB.B9600 => Settings.SupportedBaudrates.B9600,
-                EtsChargePoint.BaudRatePDB.B19200 => Settings.SupportedBaudrates.B19200,
-                EtsChargePoint.BaudRatePDB.B38400 => Settings.SupportedBaudrates.B38400,
-                EtsChargePoint.BaudRatePDB.B57600 => Settings.SupportedBaudrates.B57600,
-                EtsChargePoint.BaudRatePDB.B115200 => Settings.SupportedBaudrates.B115200,
+                EtsChargePoint.BaudRatePDB.B2400 => Settings.SupportedBaudrates.Baud_2400,
+                EtsChargePoint.BaudRatePDB.B4800 => Settings.SupportedBaudrates.Baud_4800,
+                EtsChargePoint.BaudRatePDB.B9600 => Settings.SupportedBaudrates.Baud_9600,
+                EtsChargePoint.BaudRatePDB.B19200 => Settings.SupportedBaudrates.Baud_19200,
+                EtsChargePoint.BaudRatePDB.B38400 => Settings.SupportedBaudrates.Baud_38400,
+                EtsChargePoint.BaudRatePDB.B57600 => Settings.SupportedBaudrates.Baud_57600,
+                EtsChargePoint.BaudRatePDB.B115200 => Settings.SupportedBaudrates.Baud_115200,
                 _ => throw new ArgumentOutOfRangeException(nameof(@this), @this, null),
             };
         }

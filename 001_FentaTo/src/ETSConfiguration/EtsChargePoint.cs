@@ -4,12 +4,12 @@ using System.Net;
 using FentaTo.DataTypes;
 using FentaTo.DataTypes.Enums;
 
-namespace FentaTo.PRIVALINConfiguration {
+namespace FentaTo.ETSConfiguration {
     /// <summary>
     /// Plain mutable value type: assigning or passing it copies every field, so changes made to a
     /// copy never reach the stored configuration.
     /// </summary>
-    public struct PrivalinChargePoint {
+    public struct EtsChargePoint {
         /// <summary>
         /// Names give the order in which the charge point's phases map onto the grid phases L1, L2,
         /// L3.
