@@ -80,7 +80,7 @@ internal sealed class ModbusPeer : IDisposable
         }
     }
 
-    private byte[] Handle(byte unit, byte[] pdu)
+    internal byte[] Handle(byte unit, byte[] pdu)
     {
         int address = pdu[1] << 8 | pdu[2], count = pdu[3] << 8 | pdu[4];
         switch (pdu[0])

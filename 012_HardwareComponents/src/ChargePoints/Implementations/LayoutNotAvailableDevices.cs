@@ -86,13 +86,6 @@ namespace HardwareComponents.ChargePoints.Implementations
         }
     }
 
-    public class ChargePointHeidelbergEnergyControl : LayoutNotAvailableDevice
-    {
-        public ChargePointHeidelbergEnergyControl(ChargePointParameters parameters) : base(parameters)
-        {
-        }
-    }
-
     public class ChargePointHeidelbergConnectHome : LayoutNotAvailableDevice
     {
         public ChargePointHeidelbergConnectHome(ChargePointParameters parameters) : base(parameters)

@@ -1,0 +1,114 @@
+using System.Collections.Concurrent;
+using HardwareComponents.ChargePoints;
+using HardwareComponents.ChargePoints.Implementations;
+using HardwareComponentsShared;
+using HardwareComponentsShared.DataTypes;
+using ModbusCommunicationManager.Interfaces;
+using UnitValues;
+using Manager = ModbusCommunicationManager.ModbusCommunicationManager;
+
+namespace HardwareComponents.Tests;
+
+public class HeidelbergRtuTests
+{
+    [Fact]
+    public void EnergyControlIsReadAndCommandedOverModbusRtu()
+    {
+        using var peer = new ModbusPeer();
+        peer.Input[(1, 5)] = 7;                               // C2: charging
+        peer.Input[(1, 6)] = 160;                             // currents L1..L3 [0.1 A]
+        peer.Input[(1, 7)] = 159;
+        peer.Input[(1, 8)] = 161;
+        peer.Input[(1, 9)] = 325;                             // PCB temperature [0.1 °C]
+        peer.Input[(1, 17)] = 0x0012;                         // energy since installation [VAh], high word first
+        peer.Input[(1, 18)] = 0xD687;
+        string line = null;
+        using var manager = new Manager(settings => { line = settings.ToString(); return new RtuLine(peer); },
+                                        (_, _) => throw new NotSupportedException());
+        var events = new ConcurrentDictionary<string, object>();
+        using var chargePoint = new ChargePoint(new ChargePointHeidelbergEnergyControl(new ChargePointParameters
+        {
+            Slot = SlotNumber.FromSlotId(1),
+            ClientId = 1,
+            CurrentLimits = new CurrentLimits(new Ampere(6), new Ampere(16)),
+            ErrorCallbacks = new ErrorRecorder(),
+            TempLimits = new TemperatureWarningLimits(new DegCelsius(29), new DegCelsius(30))
+        }), null, PhaseRotation.HouseL1AndChargerL1, null, null);
+        chargePoint.StatusChanged += (_, a) => events["status"] = a.Value;
+        chargePoint.CarConnectionChanged += (_, a) => events["car"] = a.Value;
+        chargePoint.ChargingCurrentL3Changed += (_, a) => events["l3"] = a.Value.AsAmpere;
+        chargePoint.TemperatureWarningChanged += (_, a) => events["warning"] = a.Value;
+        chargePoint.EnergyConsumptionTotalChanged += (_, a) => events["energy"] = a.Value.AsWattHour;
+
+        chargePoint.InitModbusConnection(manager);
+        chargePoint.StartConnecting();
+        WaitFor(() => events.ContainsKey("l3"));
+        peer.Input[(1, 18)] = 0xD687 + 300;                   // the station counts 300 VAh more
+        WaitFor(() => events.TryGetValue("energy", out var e) && (double)e > 0);
+
+        Assert.Equal("19200 8E1", line);
+        Assert.Equal(ChargePointStatus.Charging, events["status"]);
+        Assert.Equal(CarConnection.CarConnected, events["car"]);
+        Assert.Equal(16.1, (double)events["l3"], 3);
+        Assert.Equal(TemperatureWarning.OverTemp, events["warning"]);
+        Assert.Equal(300, (double)events["energy"], 3);
+        Assert.Equal(4, peer.Holding[(1, 258)]);              // standby off, so that it stays reachable
+        chargePoint.SetChargingCurrentSetpoint(new Ampere(10.5)).Wait();
+        Assert.Equal(105, peer.Holding[(1, 261)]);
+        chargePoint.SwitchOperationState(OperatingState.Stop).Wait();
+        Assert.Equal(0, peer.Holding[(1, 261)]);
+    }
+
+    private static void WaitFor(Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(8);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < until, "condition not reached in time");
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary>A serial line whose far end is the peer answering Modbus RTU frames (CRC16, low byte first).</summary>
+    private sealed class RtuLine(ModbusPeer peer) : ISerialPortAdapter
+    {
+        private MemoryStream _reply = new();
+
+        public int InfiniteTimeout => -1;
+        public int ReadTimeout { get; set; }
+        public int WriteTimeout { get; set; }
+        public bool IsOpen { get; private set; }
+
+        public void Open() => IsOpen = true;
+
+        public void DiscardInBuffer() => _reply = new MemoryStream();
+
+        public int Read(byte[] buffer, int offset, int count) => _reply.Read(buffer, offset, count);
+
+        public void Write(byte[] buffer, int offset, int count)
+        {
+            var frame = buffer[offset..(offset + count)];
+            Assert.Equal(Crc16(frame[..^2]), frame[^2] | frame[^1] << 8);
+            byte[] reply = [frame[0], .. peer.Handle(frame[0], frame[1..^2])];
+            var crc = Crc16(reply);
+            _reply = new MemoryStream([.. reply, (byte)crc, (byte)(crc >> 8)]);
+        }
+
+        public void Dispose()
+        {
+        }
+
+        private static int Crc16(byte[] data)
+        {
+            var crc = 0xFFFF;
+            foreach (var b in data)
+            {
+                crc ^= b;
+                for (var i = 0; i < 8; i++)
+                    crc = (crc & 1) != 0 ? crc >> 1 ^ 0xA001 : crc >> 1;
+            }
+
+            return crc;
+        }
+    }
+}
