@@ -14,6 +14,7 @@ public class ModbusServer
 
     private readonly RegisterImage _image;
     private readonly TextWriter _log;
+    private int _connections;
 
     public ModbusServer(RegisterImage image, TextWriter log)
     {
@@ -115,14 +116,22 @@ public class ModbusServer
 
     private static byte[] Exception(byte function, byte code) => [(byte)(function | 0x80), code];
 
+    /// <summary>The Modbus TCP connections accepted so far.</summary>
+    public int Connections => _connections;
+
     /// <summary>
     /// Modbus TCP: MBAP header (transaction, protocol 0, length, unit) before each PDU.
     /// </summary>
     public async Task ServeTcpAsync(TcpListener listener)
     {
+        // Replies come from the thread pool. Run in-process next to clients that wait on it with
+        // blocking reads (the tests), enough threads from the start keep them within the clients'
+        // 1 s timeout.
+        ThreadPool.SetMinThreads(32, 32);
         while (true)
         {
             var client = await listener.AcceptTcpClientAsync();
+            Interlocked.Increment(ref _connections);
             _ = Task.Run(() => ServeTcpClientAsync(client));
         }
     }

@@ -1,28 +1,35 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using HardwareComponents.ChargePoints;
+using ModbusDevice;
 
 namespace FentaTo.Tests;
 
 /// <summary>
 /// The jobs of the app, each through PelviVia as Init joins it: the connector and a Keba charge
-/// point on 127.0.0.1 are played by the test.
+/// point on 127.0.0.1 (the ModbusDevice stand-in with keba.image) are played by the test.
 /// </summary>
 public sealed class PelviViaJobTests : IDisposable
 {
-    private readonly ModbusPeer _keba = new();
+    private readonly RegisterImage _keba = RegisterImage.Load(Path.Combine(AppContext.BaseDirectory, "keba.image"));
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly TestConnector _connector = new();
     private readonly PelviVia _app = new();
     private uint _requestCounter;
 
     public PelviViaJobTests()
     {
+        _listener.Start();
+        _ = new ModbusServer(_keba, TextWriter.Null).ServeTcpAsync(_listener);
         _connector.Numbers[2] = 1; // one charge point; load management off, current DPT code 0 = A
         _connector.Numbers[7] = 0x00020000; // PDB 2: meter power COs are needed as well
         _connector.Numbers[27] = 4; // Keba
         _connector.Numbers[28] = 1; // KeContact P30 c-series
-        _connector.Numbers[31] = _keba.Port;
+        _connector.Numbers[31] = ((IPEndPoint)_listener.LocalEndpoint).Port;
         _connector.Numbers[38] = 1; // Modbus id
         _connector.Numbers[39] = 6;
         _connector.Numbers[40] = 16;
@@ -32,14 +39,13 @@ public sealed class PelviViaJobTests : IDisposable
             _connector.ActiveCos.Add(co);
         }
 
-        _keba.SetUInt32(1000, 2); // charging state: ready
-        _keba.SetUInt32(1004, 7); // cable plugged at station and vehicle
+        _keba.Set("255 H 1000 u32:2"); // charging state: ready; the cable is plugged at station and vehicle
     }
 
     public void Dispose()
     {
         _app.Exit();
-        _keba.Dispose();
+        _listener.Stop();
     }
 
     private void Start()
@@ -72,7 +78,7 @@ public sealed class PelviViaJobTests : IDisposable
         Start();
 
         _connector.WaitForWrite(50, v => v is (byte)ChargePointStatus.SuspendedEV);
-        _keba.SetUInt32(1000, 3); // charging
+        _keba.Set("255 H 1000 u32:3"); // charging
 
         _connector.WaitForWrite(50, v => v is (byte)ChargePointStatus.Charging);
     }
@@ -85,7 +91,7 @@ public sealed class PelviViaJobTests : IDisposable
 
         Receive(60, 10); // 10 A with current DPT code 0
 
-        WaitFor(() => _keba.Writes.Contains(((ushort)5004, (ushort)10000)));
+        WaitFor(() => Register(5004) == 10000);
     }
 
     [Fact]
@@ -95,7 +101,7 @@ public sealed class PelviViaJobTests : IDisposable
         _connector.WaitForWrite(50, v => v is byte);
 
         Receive(1, false); // interrupted: no charging
-        WaitFor(() => _keba.Writes.Contains(((ushort)5014, (ushort)0)));
+        WaitFor(() => Register(5014) == 0);
         Receive(1, true);
 
         Assert.Equal(true, _connector.WaitForWrite(2, v => v is true));
@@ -122,6 +128,8 @@ public sealed class PelviViaJobTests : IDisposable
 
         Assert.Equal(new uint[] { 1, 10, 14, 22, 55 }, _connector.ReadRequests.OrderBy(co => co));
     }
+
+    private ushort Register(ushort address) => _keba.Read(255, 'H', address, 1)[0];
 
     private static void WaitFor(Func<bool> condition)
     {

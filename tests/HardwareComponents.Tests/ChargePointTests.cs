@@ -12,6 +12,7 @@ using HardwareComponentsShared.DataTypes;
 using HardwareComponentsShared.Decoders;
 using ModbusCommunicationManager.IO.Adapter;
 using ModbusCommunicationManager.Settings;
+using ModbusDevice;
 using UnitValues;
 using CoreErrors = ErrorHandler.Errors.ChargePointCore.FunctionUnspecificErrors;
 using MeterErrors = ErrorHandler.Errors.ExternalElectricMeter.FunctionUnspecificErrors;
@@ -22,22 +23,34 @@ namespace HardwareComponents.Tests;
 public class ChargePointTests : IDisposable
 {
     private const byte Keba = 255;
-    private readonly ModbusPeer _peer = new();
+    private readonly RegisterImage _image = Image("keba.image");
+    private readonly List<TcpListener> _listeners = new();
+    private readonly IPEndPoint _endPoint;
     private readonly Manager _manager = new(_ => throw new NotSupportedException(),
                                             (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
     private readonly ErrorRecorder _errors = new();
     private readonly List<IChargePoint> _chargePoints = new();
 
+
     public ChargePointTests()
     {
-        // A KeContact P30 charging a car on three phases.
-        _peer.SetU32(Keba, 1000, 3);
-        _peer.SetU32(Keba, 1004, 7);
-        _peer.SetU32(Keba, 1008, 16000);
-        _peer.SetU32(Keba, 1010, 15900);
-        _peer.SetU32(Keba, 1012, 16100);
-        _peer.SetU32(Keba, 1036, 123456);
-        _peer.SetU32(Keba, 1552, 1);
+        // A KeContact P30 charging a car on three phases; its commands cleared, so that the first write shows.
+        _image.Set("255 H 5004 0");
+        _image.Set("255 H 5014 0");
+        _endPoint = Serve(_image).EndPoint;
+    }
+
+    internal static RegisterImage Image(string name) => RegisterImage.Load(Path.Combine(AppContext.BaseDirectory, name));
+
+    /// <summary>Serves the image with the ModbusDevice stand-in on 127.0.0.1 (ephemeral port).</summary>
+    private (IPEndPoint EndPoint, ModbusServer Server) Serve(RegisterImage image)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _listeners.Add(listener);
+        var server = new ModbusServer(image, TextWriter.Null);
+        _ = server.ServeTcpAsync(listener);
+        return ((IPEndPoint)listener.LocalEndpoint, server);
     }
 
     private ChargePointParameters Parameters(IPEndPoint endPoint, byte clientId = 1) => new()
@@ -61,10 +74,10 @@ public class ChargePointTests : IDisposable
 
     private IGridInterruptablzalveLorPoint KebaChargePoint(GridInterruptionType grid = GridInterruptionType.NoCharging,
                                                           IElectricMeter meter = null, ChargingCompletedMonitoring monitoring = null)
-        => new GridInterruptablzalveLorPoint(new ChargePoint(new ChargePointKeba(Parameters(_peer.EndPoint)), meter,
+        => new GridInterruptablzalveLorPoint(new ChargePoint(new ChargePointKeba(Parameters(_endPoint)), meter,
                                                              PhaseRotation.HouseL1AndChargerL1, monitoring, _errors), grid, true);
 
-    private ushort Register(ushort address) => _peer.Holding.GetValueOrDefault((Keba, address));
+    private ushort Register(ushort address) => _image.Read(Keba, 'H', address, 1)[0];
 
     private static void WaitFor(Func<bool> condition)
     {
@@ -94,7 +107,7 @@ public class ChargePointTests : IDisposable
         chargePoint.SetEnergyConsumptionTotal(new WattHour(1000));   // restored from the bus
         Started(chargePoint);
         WaitFor(() => events.ContainsKey("l3"));
-        _peer.SetU32(Keba, 1036, 123456 + 5000);                      // the station counts 500 Wh more
+        _image.Set("255 H 1036 u32:128456");                          // the station counts 500 Wh more
 
         WaitFor(() => (double)events["energy"] > 1000 && (bool)events["connected"]);
         Assert.Equal(InterruptionState.NotInterrupted, events["interruption"]);
@@ -128,14 +141,9 @@ public class ChargePointTests : IDisposable
     [Fact]
     public void AlfenSocketsShareOneConnectionAndGetTheirCurrentAsFloat()
     {
-        foreach (byte socket in new byte[] { 1, 2 })
-        {
-            _peer.Set(200, 117, 0x416C, 0x6665, 0x6E00);   // "Alfen"
-            _peer.Set(socket, 1201, 0x4332);               // mode 3 state "C2"
-            _peer.SetF32(socket, 320, 15.8f);
-        }
-
-        var station = new MultiChargePointAlfen(_peer.EndPoint);
+        var alfen = Image("alfen.image");                  // socket 1 charging at 15.8 A, socket 2 without a car
+        var (endPoint, server) = Serve(alfen);
+        var station = new MultiChargePointAlfen(endPoint);
         var currents = new ConcurrentDictionary<int, double>();
         var sockets = new[] { (byte)1, (byte)2 }.Select(socket =>
         {
@@ -146,9 +154,10 @@ public class ChargePointTests : IDisposable
 
         WaitFor(() => currents.Count == 2);
         sockets[1].SetChargingCurrentSetpoint(new Ampere(8)).Wait();
-        Assert.Equal(8f, BitConverter.UInt32BitsToSingle(_peer.U32(2, 1210)));
+        var current = alfen.Read(2, 'H', 1210, 2);
+        Assert.Equal(8f, BitConverter.UInt32BitsToSingle((uint)current[0] << 16 | current[1]));
         Assert.Equal(15.8, currents[1], 3);
-        Assert.Equal(1, _peer.Connections);
+        Assert.Equal(1, server.Connections);
     }
 
     [Theory]
@@ -183,8 +192,7 @@ public class ChargePointTests : IDisposable
         Started(chargePoint);
         WaitFor(() => states.Contains(ChargingCompletedState.NotChargingCompleted));
 
-        foreach (ushort address in new ushort[] { 1008, 1010, 1012 })
-            _peer.SetU32(Keba, address, 500);
+        _image.Set("255 H 1008 u32:500 u32:500 u32:500");
         var dropped = DateTime.UtcNow;
 
         WaitFor(() => states.Contains(ChargingCompletedState.ChargingCompleted));
@@ -211,7 +219,7 @@ public class ChargePointTests : IDisposable
     [Fact]
     public void StationWithoutAvailableLayoutIsRefused()
     {
-        var chargePoint = new ChargePoint(new ChargePointABB(Parameters(_peer.EndPoint)), null, PhaseRotation.HouseL1AndChargerL1, null, null);
+        var chargePoint = new ChargePoint(new ChargePointABB(Parameters(_endPoint)), null, PhaseRotation.HouseL1AndChargerL1, null, null);
         Assert.Throws<NotSupportedException>(() => chargePoint.InitModbusConnection(_manager));
     }
 
@@ -219,10 +227,10 @@ public class ChargePointTests : IDisposable
     public void ExternalMeterValuesAreDecodedScaledAndReplaceTheStations()
     {
         const byte meterUnit = 7;
-        _peer.Input[(meterUnit, 10)] = 1234;                             // 12.34 A
-        _peer.Set(meterUnit, 20, 0xFFFF, 0xFC18);                        // int32 -1000 W
-        _peer.SetF32(meterUnit, 30, 4.5f);                               // 4.5 kWh
-        _peer.Set(meterUnit, 40, 3);                                     // error code 3 >= threshold 2
+        _image.Set($"{meterUnit} I 10 1234");                            // 12.34 A
+        _image.Set($"{meterUnit} H 20 i32:-1000");                       // int32 -1000 W
+        _image.Set($"{meterUnit} H 30 f32:4.5");                         // 4.5 kWh
+        _image.Set($"{meterUnit} H 40 3");                               // error code 3 >= threshold 2
         var registers = new RegistersConfiguration(
             new RegistersConfiguration<CurrentValue>(10, null, null, null, ModbusRegisterType.Input,
                 new UInt16Decoder(1, "Current", ElectricMeterValueDecoder.Endianness.Little, 0.01)),
@@ -232,7 +240,7 @@ public class ChargePointTests : IDisposable
                 new Ieee754SingleDecoder(1, "Energy", ElectricMeterValueDecoder.Endianness.Little, 1000)),
             new RegisterConfigurationError(40, ModbusRegisterType.Holding,
                 new UInt16Decoder(1, "Error", ElectricMeterValueDecoder.Endianness.Little, 1), 2));
-        var meter = new GenericElectricMeter(1, meterUnit, registers, new ModbusAccessProvider(new ModbusIpSettings(_peer.EndPoint, false)));
+        var meter = new GenericElectricMeter(1, meterUnit, registers, new ModbusAccessProvider(new ModbusIpSettings(_endPoint, false)));
         var chargePoint = KebaChargePoint(meter: meter);
         var values = new ConcurrentDictionary<string, double>();
         chargePoint.ChargingCurrentL1Changed += (_, a) => values["current"] = a.Value.AsAmpere;
@@ -242,7 +250,7 @@ public class ChargePointTests : IDisposable
         Started(chargePoint);
 
         WaitFor(() => values.Count == 3 && _errors.IsActive(MeterErrors.ComponentSpecificError));
-        _peer.SetF32(meterUnit, 30, 5f);                                 // the meter counts 0.5 kWh more
+        _image.Set($"{meterUnit} H 30 f32:5");                           // the meter counts 0.5 kWh more
         WaitFor(() => values["energy"] > 0);
         Assert.Equal(12.34, values["current"], 3);
         Assert.Equal(-1000, values["power"], 3);
@@ -254,6 +262,7 @@ public class ChargePointTests : IDisposable
         foreach (var chargePoint in _chargePoints)
             chargePoint.Dispose();
         _manager.Dispose();
-        _peer.Dispose();
+        foreach (var listener in _listeners)
+            listener.Stop();
     }
 }

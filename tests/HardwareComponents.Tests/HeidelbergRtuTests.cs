@@ -4,6 +4,7 @@ using HardwareComponents.ChargePoints.Implementations;
 using HardwareComponentsShared;
 using HardwareComponentsShared.DataTypes;
 using ModbusCommunicationManager.Interfaces;
+using ModbusDevice;
 using UnitValues;
 using Manager = ModbusCommunicationManager.ModbusCommunicationManager;
 
@@ -14,14 +15,10 @@ public class HeidelbergRtuTests
     [Fact]
     public void EnergyControlIsReadAndCommandedOverModbusRtu()
     {
-        using var peer = new ModbusPeer();
-        peer.Input[(1, 5)] = 7;                               // C2: charging
-        peer.Input[(1, 6)] = 160;                             // currents L1..L3 [0.1 A]
-        peer.Input[(1, 7)] = 159;
-        peer.Input[(1, 8)] = 161;
-        peer.Input[(1, 9)] = 325;                             // PCB temperature [0.1 °C]
-        peer.Input[(1, 17)] = 0x0012;                         // energy since installation [VAh], high word first
-        peer.Input[(1, 18)] = 0xD687;
+        // C2: charging; currents L1..L3 160, 159, 161 [0.1 A]; PCB temperature 325 [0.1 °C];
+        // energy since installation 1234567 [VAh], high word first
+        var image = ChargePointTests.Image("heidelberg.image");
+        var peer = new ModbusServer(image, TextWriter.Null);
         string line = null;
         using var manager = new Manager(settings => { line = settings.ToString(); return new RtuLine(peer); },
                                         (_, _) => throw new NotSupportedException());
@@ -43,7 +40,7 @@ public class HeidelbergRtuTests
         chargePoint.InitModbusConnection(manager);
         chargePoint.StartConnecting();
         WaitFor(() => events.ContainsKey("l3"));
-        peer.Input[(1, 18)] = 0xD687 + 300;                   // the station counts 300 VAh more
+        image.Set("1 I 17 u32:1234867");                      // the station counts 300 VAh more
         WaitFor(() => events.TryGetValue("energy", out var e) && (double)e > 0);
 
         Assert.Equal("19200 8E1", line);
@@ -52,11 +49,11 @@ public class HeidelbergRtuTests
         Assert.Equal(16.1, (double)events["l3"], 3);
         Assert.Equal(TemperatureWarning.OverTemp, events["warning"]);
         Assert.Equal(300, (double)events["energy"], 3);
-        Assert.Equal(4, peer.Holding[(1, 258)]);              // standby off, so that it stays reachable
+        Assert.Equal(4, image.Read(1, 'H', 258, 1)[0]);       // standby off, so that it stays reachable
         chargePoint.SetChargingCurrentSetpoint(new Ampere(10.5)).Wait();
-        Assert.Equal(105, peer.Holding[(1, 261)]);
+        Assert.Equal(105, image.Read(1, 'H', 261, 1)[0]);
         chargePoint.SwitchOperationState(OperatingState.Stop).Wait();
-        Assert.Equal(0, peer.Holding[(1, 261)]);
+        Assert.Equal(0, image.Read(1, 'H', 261, 1)[0]);
     }
 
     private static void WaitFor(Func<bool> condition)
@@ -70,7 +67,7 @@ public class HeidelbergRtuTests
     }
 
     /// <summary>A serial line whose far end is the peer answering Modbus RTU frames (CRC16, low byte first).</summary>
-    private sealed class RtuLine(ModbusPeer peer) : ISerialPortAdapter
+    private sealed class RtuLine(ModbusServer peer) : ISerialPortAdapter
     {
         private MemoryStream _reply = new();
 
@@ -88,27 +85,14 @@ public class HeidelbergRtuTests
         public void Write(byte[] buffer, int offset, int count)
         {
             var frame = buffer[offset..(offset + count)];
-            Assert.Equal(Crc16(frame[..^2]), frame[^2] | frame[^1] << 8);
+            Assert.Equal(ModbusServer.Crc16(frame[..^2]), frame[^2] | frame[^1] << 8);
             byte[] reply = [frame[0], .. peer.Handle(frame[0], frame[1..^2])];
-            var crc = Crc16(reply);
+            var crc = ModbusServer.Crc16(reply);
             _reply = new MemoryStream([.. reply, (byte)crc, (byte)(crc >> 8)]);
         }
 
         public void Dispose()
         {
-        }
-
-        private static int Crc16(byte[] data)
-        {
-            var crc = 0xFFFF;
-            foreach (var b in data)
-            {
-                crc ^= b;
-                for (var i = 0; i < 8; i++)
-                    crc = (crc & 1) != 0 ? crc >> 1 ^ 0xA001 : crc >> 1;
-            }
-
-            return crc;
         }
     }
 }

@@ -8,18 +8,23 @@ using ErrorHandler.Interfaces;
 using HardwareInverter.DataTypes;
 using HardwareInverter.SunSpec;
 using ModbusCommunicationManager.IO.Adapter;
+using ModbusDevice;
 using UnitValues;
 using CommunicationManager = ModbusCommunicationManager.ModbusCommunicationManager;
 
 namespace HardwareInverter.Tests;
 
 /// <summary>
-/// Each job runs through the real inverter classes and the real Modbus master against a ModbusPeer,
-/// as the app starts them: subscribe, InitModbusConnection, StartConnecting.
+/// Each job runs through the real inverter classes and the real Modbus master against the ModbusDevice
+/// stand-in on 127.0.0.1, as the app starts them: subscribe, InitModbusConnection, StartConnecting.
 /// </summary>
 public sealed class InverterJobTests : IDisposable
 {
-    private readonly ModbusPeer _device = new();
+    /// <summary>"SunS", model 1 (firmware "1.2.3", serial "SN4711") and model 103 at 40069 filled with 0, the end marker.</summary>
+    private const string SunSpec103 = "1 H 40000 \"SunS\" 1 65 \"\":40 \"1.2.3\":8 \"SN4711\":16 0 103 50 \"\":50 0xFFFF 0";
+
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private RegisterImage _device = new();
     private readonly ErrorRecorder _errors = new();
     private readonly List<GenericInverter> _inverters = new();
 
@@ -33,9 +38,16 @@ public sealed class InverterJobTests : IDisposable
         Manufacturer = "Test",
         InverterModelName = "SunSpec",
         Slot = SlotNumber.FromSlotId(1),
-        IpEndpoint = new IPEndPoint(IPAddress.Loopback, port ?? _device.Port),
+        IpEndpoint = new IPEndPoint(IPAddress.Loopback, port ?? Serve()),
         ClientId = 1
     };
+
+    private int Serve()
+    {
+        _listener.Start();
+        _ = new ModbusServer(_device, TextWriter.Null).ServeTcpAsync(_listener);
+        return ((IPEndPoint)_listener.LocalEndpoint).Port;
+    }
 
     private void Start(GenericInverter inverter)
     {
@@ -53,7 +65,7 @@ public sealed class InverterJobTests : IDisposable
     [Fact]
     public void DiscoveryFindsTheModelsAndRaisesSerialNumberAndFirmware()
     {
-        _device.SunSpec(1, (103, 50));
+        _device.Set(SunSpec103);
         var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors);
         var firmware = new TaskCompletionSource<string>();
         var serial = new TaskCompletionSource<string>();
@@ -71,10 +83,10 @@ public sealed class InverterJobTests : IDisposable
     [Fact]
     public void StatusAcPowerAndEnergyAreReadAndRaised()
     {
-        var model = _device.SunSpec(1, (103, 50))[0];
-        _device.Set(1, model + 14, 3000, 0); // W, W_SF
-        _device.Set(1, model + 24, 0x0012, 0xD687, 0); // WH = 1234567 (acc32), WH_SF
-        _device.Set(1, model + 38, 4); // St = MPPT
+        _device.Set(SunSpec103);
+        _device.Set("1 H 40083 3000 0"); // W, W_SF
+        _device.Set("1 H 40093 u32:1234567 0"); // WH (acc32), WH_SF
+        _device.Set("1 H 40107 4"); // St = MPPT
         var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors);
         var power = new TaskCompletionSource<double>();
         var energy = new TaskCompletionSource<double>();
@@ -88,7 +100,7 @@ public sealed class InverterJobTests : IDisposable
         Assert.Equal(3000, Await(power));
         Assert.Equal(1234567, Await(energy));
         Assert.Equal(InverterStatus.OperatingFeedIn, Await(feedIn));
-        _device.Set(1, model + 38, 7); // St = Fault, only the status register tells it
+        _device.Set("1 H 40107 7"); // St = Fault, only the status register tells it
         Assert.True(SpinWait.SpinUntil(() => _errors.Active.Contains(FunctionUnspecificErrors.SolarInverterSpecificError), 15000));
         Assert.Empty(_errors.ReadErrors);
     }
@@ -96,10 +108,8 @@ public sealed class InverterJobTests : IDisposable
     [Fact]
     public void FroniusMeterOnUnit200IsReadAndRaised()
     {
-        _device.SunSpec(1, (113, 60));
-        var meter = _device.SunSpec(200, (213, 124))[0];
-        _device.SetFloat(200, meter + 4, -5.25f); // AphA
-        _device.SetFloat(200, meter + 30, 1150); // WphA
+        _device = RegisterImage.Load(Path.Combine(AppContext.BaseDirectory, "fronius.image")); // meter on unit 200: WphA 1150
+        _device.Set("200 H 40073 f32:-5.25"); // AphA
         var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors, new FroniusSunSpec(1));
         var current = new TaskCompletionSource<double>();
         var power = new TaskCompletionSource<double>();
@@ -115,11 +125,8 @@ public sealed class InverterJobTests : IDisposable
     [Fact]
     public void SolarEdgeBatteryPowerAndStateOfChargeAreReadAndRaised()
     {
-        var model = _device.SunSpec(1, (103, 50))[0];
-        _device.Set(1, model + 14, 3000, 0);
-        _device.Set(1, 57716, new ushort[18]);
-        _device.Set(1, 57716, 0x0000, 0xC3FA); // float32 -500 W, low word first; SolarEdge sign: discharge negative
-        _device.Set(1, 57732, 0x0000, 0x4281); // float32 64.5 %, low word first
+        // W 3000; float32, low word first: battery -500 W (SolarEdge sign: discharge negative), 64.5 %
+        _device = RegisterImage.Load(Path.Combine(AppContext.BaseDirectory, "solaredge.image"));
         var inverter = new HybridInverterSunSpec(InitData(), SunSpecStart, _errors, new SolarEdgeSunSpec(1));
         var batteryPower = new TaskCompletionSource<double>();
         var stateOfCharge = new TaskCompletionSource<float>();
@@ -138,7 +145,7 @@ public sealed class InverterJobTests : IDisposable
     [Fact]
     public void DeviceWithoutSunSpecGivesTheWrongComponentError()
     {
-        _device.Set(1, 0, 1);
+        _device.Set("1 H 0 1");
         var inverter = new SolarInverterSunSpec(InitData(), SunSpecStart, _errors);
 
         Start(inverter);
@@ -167,7 +174,7 @@ public sealed class InverterJobTests : IDisposable
         foreach (var inverter in _inverters)
             inverter.Dispose();
         _communicationManager.Dispose();
-        _device.Dispose();
+        _listener.Stop();
     }
 
     /// <summary>

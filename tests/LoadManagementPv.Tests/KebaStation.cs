@@ -20,12 +20,6 @@ internal sealed class KebaStation : IDisposable
     private static readonly ModbusCommunicationManager.ModbusCommunicationManager Manager =
         new(_ => throw new NotSupportedException(), (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
 
-    static KebaStation()
-    {
-        // The stand-in answers on the thread pool of this process, while the charge points wait on it
-        // with blocking reads: enough threads from the start keep its replies within the 1 s timeout.
-        ThreadPool.SetMinThreads(32, 32);
-    }
 
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly RegisterImage _image = new();
