@@ -6,7 +6,7 @@ using ModbusDevice;
 
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: ModbusDevice <image-file> [--tcp <port>] [--rtu <serial-device>]");
+    Console.Error.WriteLine("usage: ModbusDevice <image-file> [--tcp [<address>:]<port>] [--rtu <serial-device>]");
     return 1;
 }
 
@@ -17,7 +17,10 @@ for (var i = 1; i + 1 < args.Length; i += 2)
     switch (args[i])
     {
         case "--tcp":
-            var listener = new TcpListener(IPAddress.Loopback, int.Parse(args[i + 1]));
+            // [address:]port; an address of this machine (127.0.0.0/8), 127.0.0.1 by default
+            var endPoint = args[i + 1].Split(':');
+            var listener = new TcpListener(endPoint.Length == 2 ? IPAddress.Parse(endPoint[0]) : IPAddress.Loopback,
+                                           int.Parse(endPoint[^1]));
             listener.Start();
             Console.WriteLine($"Modbus TCP on {listener.LocalEndpoint}");
             _ = server.ServeTcpAsync(listener);

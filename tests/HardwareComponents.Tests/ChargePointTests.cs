@@ -79,16 +79,6 @@ public class ChargePointTests : IDisposable
 
     private ushort Register(ushort address) => _image.Read(Keba, 'H', address, 1)[0];
 
-    private static void WaitFor(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow.AddSeconds(8);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "condition not reached in time");
-            Thread.Sleep(20);
-        }
-    }
-
     [Fact]
     public void ChargePointRaisesItsInitialStatesAndWhatItsRegistersHold()
     {
@@ -106,10 +96,10 @@ public class ChargePointTests : IDisposable
 
         chargePoint.SetEnergyConsumptionTotal(new WattHour(1000));   // restored from the bus
         Started(chargePoint);
-        WaitFor(() => events.ContainsKey("l3"));
+        Station.WaitFor(() => events.ContainsKey("l3"));
         _image.Set("255 H 1036 u32:128456");                          // the station counts 500 Wh more
 
-        WaitFor(() => (double)events["energy"] > 1000 && (bool)events["connected"]);
+        Station.WaitFor(() => (double)events["energy"] > 1000 && (bool)events["connected"]);
         Assert.Equal(InterruptionState.NotInterrupted, events["interruption"]);
         Assert.Equal(InterruptionState.NotInterrupted, events["emergency"]);
         Assert.Equal(InterruptionState.NotInterrupted, events["grid"]);
@@ -123,7 +113,7 @@ public class ChargePointTests : IDisposable
     public void CommandsAreWrittenToTheStationsRegisters()
     {
         var chargePoint = Started(KebaChargePoint());
-        WaitFor(() => Register(5014) == 1);
+        Station.WaitFor(() => Register(5014) == 1);
 
         chargePoint.SetChargingCurrentSetpoint(new Ampere(10)).Wait();
         Assert.Equal(10000, Register(5004));
@@ -152,7 +142,7 @@ public class ChargePointTests : IDisposable
             return Started(chargePoint);
         }).ToList();
 
-        WaitFor(() => currents.Count == 2);
+        Station.WaitFor(() => currents.Count == 2);
         sockets[1].SetChargingCurrentSetpoint(new Ampere(8)).Wait();
         var current = alfen.Read(2, 'H', 1210, 2);
         Assert.Equal(8f, BitConverter.UInt32BitsToSingle((uint)current[0] << 16 | current[1]));
@@ -169,7 +159,7 @@ public class ChargePointTests : IDisposable
         InterruptionState? grid0A = null;
         chargePoint.GridInterruption0AStateChanged += (_, a) => grid0A = a.Value;
         Started(chargePoint);
-        WaitFor(() => Register(5004) == 16000);
+        Station.WaitFor(() => Register(5004) == 16000);
 
         chargePoint.SwitchGridInterruptionState(InterruptionState.Interrupted).Wait();
 
@@ -190,12 +180,12 @@ public class ChargePointTests : IDisposable
         var states = new ConcurrentQueue<ChargingCompletedState>();
         chargePoint.ChargingCompletedStateChanged += (_, a) => states.Enqueue(a.Value);
         Started(chargePoint);
-        WaitFor(() => states.Contains(ChargingCompletedState.NotChargingCompleted));
+        Station.WaitFor(() => states.Contains(ChargingCompletedState.NotChargingCompleted));
 
         _image.Set("255 H 1008 u32:500 u32:500 u32:500");
         var dropped = DateTime.UtcNow;
 
-        WaitFor(() => states.Contains(ChargingCompletedState.ChargingCompleted));
+        Station.WaitFor(() => states.Contains(ChargingCompletedState.ChargingCompleted));
         Assert.True(DateTime.UtcNow - dropped >= TimeSpan.FromMilliseconds(1500));
     }
 
@@ -212,14 +202,14 @@ public class ChargePointTests : IDisposable
 
         Started(chargePoint);
 
-        WaitFor(() => _errors.IsActive(CoreErrors.NotReachable));
+        Station.WaitFor(() => _errors.IsActive(CoreErrors.NotReachable));
         Assert.False(connected);
     }
 
     [Fact]
     public void StationWithoutAvailableLayoutIsRefused()
     {
-        var chargePoint = new ChargePoint(new ChargePointABB(Parameters(_endPoint)), null, PhaseRotation.HouseL1AndChargerL1, null, null);
+        var chargePoint = new ChargePoint(new ChargePointStoehr(Parameters(_endPoint)), null, PhaseRotation.HouseL1AndChargerL1, null, null);
         Assert.Throws<NotSupportedException>(() => chargePoint.InitModbusConnection(_manager));
     }
 
@@ -249,9 +239,9 @@ public class ChargePointTests : IDisposable
 
         Started(chargePoint);
 
-        WaitFor(() => values.Count == 3 && _errors.IsActive(MeterErrors.ComponentSpecificError));
+        Station.WaitFor(() => values.Count == 3 && _errors.IsActive(MeterErrors.ComponentSpecificError));
         _image.Set($"{meterUnit} H 30 f32:5");                           // the meter counts 0.5 kWh more
-        WaitFor(() => values["energy"] > 0);
+        Station.WaitFor(() => values["energy"] > 0);
         Assert.Equal(12.34, values["current"], 3);
         Assert.Equal(-1000, values["power"], 3);
         Assert.Equal(500, values["energy"], 3);

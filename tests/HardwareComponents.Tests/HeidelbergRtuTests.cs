@@ -39,9 +39,9 @@ public class HeidelbergRtuTests
 
         chargePoint.InitModbusConnection(manager);
         chargePoint.StartConnecting();
-        WaitFor(() => events.ContainsKey("l3"));
+        Station.WaitFor(() => events.ContainsKey("l3"));
         image.Set("1 I 17 u32:1234867");                      // the station counts 300 VAh more
-        WaitFor(() => events.TryGetValue("energy", out var e) && (double)e > 0);
+        Station.WaitFor(() => events.TryGetValue("energy", out var e) && (double)e > 0);
 
         Assert.Equal("19200 8E1", line);
         Assert.Equal(ChargePointStatus.Charging, events["status"]);
@@ -54,45 +54,5 @@ public class HeidelbergRtuTests
         Assert.Equal(105, image.Read(1, 'H', 261, 1)[0]);
         chargePoint.SwitchOperationState(OperatingState.Stop).Wait();
         Assert.Equal(0, image.Read(1, 'H', 261, 1)[0]);
-    }
-
-    private static void WaitFor(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow.AddSeconds(8);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "condition not reached in time");
-            Thread.Sleep(20);
-        }
-    }
-
-    /// <summary>A serial line whose far end is the peer answering Modbus RTU frames (CRC16, low byte first).</summary>
-    private sealed class RtuLine(ModbusServer peer) : ISerialPortAdapter
-    {
-        private MemoryStream _reply = new();
-
-        public int InfiniteTimeout => -1;
-        public int ReadTimeout { get; set; }
-        public int WriteTimeout { get; set; }
-        public bool IsOpen { get; private set; }
-
-        public void Open() => IsOpen = true;
-
-        public void DiscardInBuffer() => _reply = new MemoryStream();
-
-        public int Read(byte[] buffer, int offset, int count) => _reply.Read(buffer, offset, count);
-
-        public void Write(byte[] buffer, int offset, int count)
-        {
-            var frame = buffer[offset..(offset + count)];
-            Assert.Equal(ModbusServer.Crc16(frame[..^2]), frame[^2] | frame[^1] << 8);
-            byte[] reply = [frame[0], .. peer.Handle(frame[0], frame[1..^2])];
-            var crc = ModbusServer.Crc16(reply);
-            _reply = new MemoryStream([.. reply, (byte)crc, (byte)(crc >> 8)]);
-        }
-
-        public void Dispose()
-        {
-        }
     }
 }

@@ -83,11 +83,5 @@ namespace HardwareComponents.ChargePoints.Implementations
         }
 
         internal override void Unlock() => Master!.WriteSingleRegister(UnitId, UnlockPlugRegister, 0);
-
-        private uint ReadUInt32(ushort address)
-        {
-            var registers = ReadRegisters(address, 2);
-            return ((uint)registers[0] << 16) | registers[1];
-        }
     }
 }

@@ -156,6 +156,13 @@ namespace HardwareComponents.ChargePoints.Implementations
                 : master.ReadHoldingRegisters(unitId ?? UnitId, address, count);
         }
 
+        /// <summary>A 32-bit unsigned value, high word first.</summary>
+        protected uint ReadUInt32(ushort address, ModbusRegisterType type = ModbusRegisterType.Holding)
+        {
+            var registers = ReadRegisters(address, 2, type);
+            return ((uint)registers[0] << 16) | registers[1];
+        }
+
         protected string ReadText(ushort address, ushort count, byte? unitId = null)
             => Encoding.ASCII.GetString(ReadRegisters(address, count, ModbusRegisterType.Holding, unitId)
                                             .SelectMany(r => new[] { (byte)(r >> 8), (byte)r }).ToArray())

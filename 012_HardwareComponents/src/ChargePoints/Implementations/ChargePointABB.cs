@@ -1,0 +1,9 @@
+namespace HardwareComponents.ChargePoints.Implementations
+{
+    public class ChargePointABB : LayoutNotAvailableDevice
+    {
+        public ChargePointABB(ChargePointParameters parameters) : base(parameters)
+        {
+        }
+    }
+}

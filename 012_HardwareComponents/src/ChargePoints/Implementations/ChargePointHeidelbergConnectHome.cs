@@ -1,0 +1,9 @@
+namespace HardwareComponents.ChargePoints.Implementations
+{
+    public class ChargePointHeidelbergConnectHome : LayoutNotAvailableDevice
+    {
+        public ChargePointHeidelbergConnectHome(ChargePointParameters parameters) : base(parameters)
+        {
+        }
+    }
+}

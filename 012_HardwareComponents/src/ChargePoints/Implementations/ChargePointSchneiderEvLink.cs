@@ -1,0 +1,9 @@
+namespace HardwareComponents.ChargePoints.Implementations
+{
+    public class ChargePointSchneiderEvLink : LayoutNotAvailableDevice
+    {
+        public ChargePointSchneiderEvLink(ChargePointParameters parameters) : base(parameters)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace HardwareComponents.ChargePoints.Implementations
+{
+    public class ChargePointSchrackIChargeCion : LayoutNotAvailableDevice
+    {
+        public ChargePointSchrackIChargeCion(ChargePointParameters parameters) : base(parameters)
+        {
+        }
+    }
+}

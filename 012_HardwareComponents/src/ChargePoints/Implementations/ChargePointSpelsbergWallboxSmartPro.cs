@@ -1,0 +1,9 @@
+namespace HardwareComponents.ChargePoints.Implementations
+{
+    public class ChargePointSpelsbergWallboxSmartPro : LayoutNotAvailableDevice
+    {
+        public ChargePointSpelsbergWallboxSmartPro(ChargePointParameters parameters) : base(parameters)
+        {
+        }
+    }
+}
