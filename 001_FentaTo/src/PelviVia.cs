@@ -673,10 +673,6 @@ namespace FentaTo
                 #endregion
             }
 
-            // Eventing starts only after all charge point handlers are wired. Run calls
-            // StartEventing again.
-            _errorHandlers.ChargePoints.ForEach(e =>e.StartEventing());
-
             #endregion
 
             #region Solar Inverters 

@@ -300,8 +300,8 @@ public class LoadManagerPv : ILoadManagerPv
         {
             // Keeps the highest L1 current since the last snapshot. Example: readings 12 A, 18 A
             // and 15 A leave 18 A. A missing value counts as 0 A, so any negative reading is
-            // stored as 0 A.
-            _maxCurrentForNextCalculation.L1 =
+            // stored as 0 A. A NaN is kept, so that the reading counts as incomplete.
+            _maxCurrentForNextCalculation.L1 = currentValue.IsNaN ? currentValue :
                 CurrentValue.Max(_maxCurrentForNextCalculation.L1 ?? CurrentValue.CurrentZero, currentValue);
             // The buffer and the overcurrent supervisor get the running maximum, not the latest
             // sample, so a short peak between steps is not lost.
@@ -324,7 +324,7 @@ public class LoadManagerPv : ILoadManagerPv
 
         lock (_lockStateBuffer)
         {
-            _maxCurrentForNextCalculation.L2 =
+            _maxCurrentForNextCalculation.L2 = currentValue.IsNaN ? currentValue :
                 CurrentValue.Max(_maxCurrentForNextCalculation.L2 ?? CurrentValue.CurrentZero, currentValue);
             _stateBufferIn.SmartMeterCurrent.L2 = _maxCurrentForNextCalculation.L2;
 
@@ -345,7 +345,7 @@ public class LoadManagerPv : ILoadManagerPv
 
         lock (_lockStateBuffer)
         {
-            _maxCurrentForNextCalculation.L3 =
+            _maxCurrentForNextCalculation.L3 = currentValue.IsNaN ? currentValue :
                 CurrentValue.Max(_maxCurrentForNextCalculation.L3 ?? CurrentValue.CurrentZero, currentValue);
             _stateBufferIn.SmartMeterCurrent.L3 = _maxCurrentForNextCalculation.L3;
 

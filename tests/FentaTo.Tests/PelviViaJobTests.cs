@@ -60,11 +60,15 @@ public sealed class PelviViaJobTests : IDisposable
     public void BadConfigurationSetsGatewayErrorAndLedCode5AndRunsWithCommunicationDisabled()
     {
         _connector.Ips[1] = "255.255.255.255";
+        _connector.ActiveCos.UnionWith(new uint[] { 94, 95 });
 
-        Start();
+        _app.Init(_connector);
+        Assert.DoesNotContain(_connector.Written, w => w.Co == 95); // the loader drops writes until Run
+        _app.Run();
 
         Assert.Equal(true, _connector.WaitForWrite(8, v => v is true));
         Assert.Equal("Conf Charger", _connector.WaitForWrite(9, v => v is string));
+        Assert.Equal("Conf Charger", _connector.WaitForWrite(95, v => v is string));
         Assert.Contains(5, _connector.LedCodes);
         Receive(1, false);
         Thread.Sleep(500);

@@ -92,11 +92,12 @@ public class ChargePointTests : IDisposable
         chargePoint.CarConnectionChanged += (_, a) => events["car"] = a.Value;
         chargePoint.ChargingCurrentL3Changed += (_, a) => events["l3"] = a.Value.AsAmpere;
         chargePoint.EnergyConsumptionTotalChanged += (_, a) => events["energy"] = a.Value.AsWattHour;
+        chargePoint.EnergyConsumptionLastChargeChanged += (_, a) => events["lastCharge"] = a.Value.AsWattHour;
         Assert.Throws<NotSupportedException>(() => chargePoint.CarIDChanged += (_, _) => { });
 
-        chargePoint.SetEnergyConsumptionTotal(new WattHour(1000));   // restored from the bus
         Started(chargePoint);
         Station.WaitFor(() => events.ContainsKey("l3"));
+        chargePoint.SetEnergyConsumptionTotal(new WattHour(1000));   // restored from the bus, the car connected
         _image.Set("255 H 1036 u32:128456");                          // the station counts 500 Wh more
 
         Station.WaitFor(() => (double)events["energy"] > 1000 && (bool)events["connected"]);
@@ -107,6 +108,7 @@ public class ChargePointTests : IDisposable
         Assert.Equal(CarConnection.CarConnected, events["car"]);
         Assert.Equal(16.1, (double)events["l3"], 3);
         Assert.Equal(1500, (double)events["energy"], 3);
+        Station.WaitFor(() => (double)events["lastCharge"] == 500);
     }
 
     [Fact]
@@ -235,16 +237,41 @@ public class ChargePointTests : IDisposable
         var values = new ConcurrentDictionary<string, double>();
         chargePoint.ChargingCurrentL1Changed += (_, a) => values["current"] = a.Value.AsAmpere;
         chargePoint.ChargingPowerL1Changed += (_, a) => values["power"] = a.Value.AsWatt;
+        chargePoint.ChargingPowerSumChanged += (_, a) => values["powerSum"] = a.Value.AsWatt;
         chargePoint.EnergyConsumptionTotalChanged += (_, a) => values["energy"] = a.Value.AsWattHour;
 
         Started(chargePoint);
 
-        Station.WaitFor(() => values.Count == 3 && _errors.IsActive(MeterErrors.ComponentSpecificError));
+        Station.WaitFor(() => values.Count == 4 && _errors.IsActive(MeterErrors.ComponentSpecificError));
         _image.Set($"{meterUnit} H 30 f32:5");                           // the meter counts 0.5 kWh more
         Station.WaitFor(() => values["energy"] > 0);
         Assert.Equal(12.34, values["current"], 3);
         Assert.Equal(-1000, values["power"], 3);
+        Assert.Equal(-1000 + 230 * (15.9 + 16.1), values["powerSum"], 3); // meter L1 + station L2, L3; not its 11040 W
         Assert.Equal(500, values["energy"], 3);
+    }
+
+    [Fact]
+    public void LostMeterLeavesTheEnergyTotalWhereItWas()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var meterEndPoint = (IPEndPoint)closed.LocalEndpoint;
+        closed.Stop();
+        var registers = new RegistersConfiguration(null, null, new RegistersConfiguration<EnergyValue>(null, null, null, 30,
+            ModbusRegisterType.Holding, new Ieee754SingleDecoder(1, "Energy", ElectricMeterValueDecoder.Endianness.Little, 1000)), null);
+        var meter = new GenericElectricMeter(1, 7, registers, new ModbusAccessProvider(new ModbusIpSettings(meterEndPoint, false)));
+        var chargePoint = KebaChargePoint(meter: meter);
+        var energy = new ConcurrentQueue<double>();
+        chargePoint.EnergyConsumptionTotalChanged += (_, a) => energy.Enqueue(a.Value.AsWattHour);
+        chargePoint.SetEnergyConsumptionTotal(new WattHour(78000));
+
+        Started(chargePoint);
+        Station.WaitFor(() => _errors.IsActive(MeterErrors.NotReachable));
+        _image.Set("255 H 1036 u32:128456");                             // only the station counts on
+        Thread.Sleep(2500);
+
+        Assert.All(energy, e => Assert.Equal(78000, e));
     }
 
     public void Dispose()

@@ -125,6 +125,11 @@ public class LoadManagerPvTests
         Assert.Equal(ErrorState.Inactive, rig.LastError(ErrorType.SmartMeterValuesMissing));
         Assert.All(rig.Stations, station => Assert.True(station.Setpoint > 0));
 
+        rig.Meter(5);
+        rig.Lm.SetSmartMeterCurrentL1(new Ampere(double.NaN));      // a NaN current is missing, not 0 A
+        await rig.Step();
+        Assert.Equal(ErrorState.Active, rig.LastError(ErrorType.SmartMeterValuesMissing));
+
         await rig.Step(4);
         Assert.Equal(ErrorState.Active, rig.LastError(ErrorType.SmartMeterTimeout));
         Assert.All(rig.Stations, station => Assert.Equal((InterruptionState.Interrupted, 0.0), (station.Emergency, station.Setpoint)));

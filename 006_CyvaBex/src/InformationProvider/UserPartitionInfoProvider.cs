@@ -7,8 +7,8 @@ internal static class UserPartitionInfoProvider
     private const string UserPartitionPath = "/opt/user";
 
     /// <summary>
-    /// The folder where the app keeps its configuration: the device's user partition, or the
-    /// development setting off the device.
+    /// The folder where the app keeps its configuration: the device's user partition on any Linux or
+    /// macOS host, the development setting elsewhere.
     /// </summary>
     public static string GetConfigRootPath()
     {

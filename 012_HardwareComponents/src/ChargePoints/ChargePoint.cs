@@ -282,6 +282,8 @@ namespace HardwareComponents.ChargePoints
         /// <summary>Restores the total energy (e.g. read back from the bus at start).</summary>
         public void SetEnergyConsumptionTotal(EnergyValue energy)
         {
+            // The session start moves with the total, so that the last charge keeps what was charged.
+            _sessionStart = new WattHour(_sessionStart.AsWattHour + energy.AsWattHour - TotalEnergy.AsWattHour);
             _energyCounter.Value = energy;
             _powerCounter.Value = energy;
             PublishEnergy(energy);
@@ -432,6 +434,11 @@ namespace HardwareComponents.ChargePoints
                 }
 
                 _meterReachable = false;
+                if (_energyFromRegister)
+                {
+                    // The total goes on from the meter once it is back, not from the station's register.
+                    reading.EnergyTotal = null;
+                }
             }
         }
 

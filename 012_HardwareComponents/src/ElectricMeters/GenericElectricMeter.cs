@@ -62,6 +62,11 @@ namespace HardwareComponents.ElectricMeters
                     }
                 }
 
+                if (_registers.Current is not null || _registers.Power is not null)
+                {
+                    into.PowerSum = null;   // the sum of the meter's phases replaces the station's
+                }
+
                 if (_registers.Energy is { } energy)
                 {
                     into.EnergyTotal = new WattHour(energy.Sum is { } sum
