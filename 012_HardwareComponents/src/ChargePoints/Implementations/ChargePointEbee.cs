@@ -10,11 +10,12 @@ namespace HardwareComponents.ChargePoints.Implementations
     /// A Bender/ebee charge controller (CC612/CC613, Mennekes "ECU") over Modbus TCP with the register
     /// address set "Open Modbus Charge Control Interface (OMCCI)", as Mennekes' "ECU-BRx and ECU-BBx
     /// Modbus TCP Server Specification" rev. 1.07 documents it: any unit id is answered (255 used),
-    /// holding registers, big-endian with 32-bit values high word first, except the error codes, which
-    /// are low word and low byte first. Only registers present from firmware 5.12 on are used: energy
+    /// holding registers (FC 3 read, FC 16 write), big-endian with 32-bit values high word first, except
+    /// the error codes, which are low word and low byte first. Only registers present from firmware 5.12 on are used: energy
     /// is the sum of 200/202/204 and power the sum of 206/208/210, each skipping 0xFFFFFFFF (not
     /// available), as the document states for 5.12, where the built-in meters put the total in 200.
-    /// 124 (availability, whose meaning flips at 5.22) is not used: 1000 = 0 A pauses. The fail-safe
+    /// 124 (availability, whose meaning flips at 5.22) is not used: 1000 = 0 A pauses. The RFID tag
+    /// needs the station's "Allow UID Disclose". The fail-safe
     /// current (131) and communication timeout (132) stay as the station has them. It has no serial
     /// number, temperature, phase switching or unlock register.
     /// </summary>
