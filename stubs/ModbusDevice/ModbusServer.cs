@@ -1,8 +1,10 @@
 // Stand-in for Modbus field devices (inverters, meters, charge points): answers Modbus requests
-// (FC 3, 4, 6, 16, 23) from a RegisterImage, over Modbus TCP and over Modbus RTU on a serial device.
+// (FC 3, 4, 6, 16, 23) from a RegisterImage, over Modbus TCP and over Modbus RTU or ASCII on a
+// serial device.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace ModbusDevice;
 
@@ -175,7 +177,15 @@ public class ModbusServer
     /// Modbus RTU on a serial device opened as a file (a tty or a pty from socat): a frame is
     /// unit, PDU and CRC16 (low byte first) and ends when the line stays silent.
     /// </summary>
-    public void ServeRtu(string devicePath, int silenceMs = 20)
+    public void ServeRtu(string devicePath, int silenceMs = 20) => ServeSerial(devicePath, silenceMs, AnswerRtu);
+
+    /// <summary>
+    /// Modbus ASCII on a serial device: a frame is ':', then unit, PDU and LRC as hex pairs, then
+    /// CRLF; it too ends when the line stays silent.
+    /// </summary>
+    public void ServeAscii(string devicePath, int silenceMs = 20) => ServeSerial(devicePath, silenceMs, AnswerAscii);
+
+    private void ServeSerial(string devicePath, int silenceMs, Func<byte[], byte[]?> answer)
     {
         using var port = new FileStream(devicePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, false);
         var received = new List<byte>();
@@ -227,22 +237,56 @@ public class ModbusServer
                 received.Clear();
             }
 
-            // A frame with a wrong CRC, broadcasts and units not in the image get no reply.
-            if (frame.Length < 4 || Crc16(frame.AsSpan(0, frame.Length - 2)) != BinaryPrimitives.ReadUInt16LittleEndian(frame.AsSpan(frame.Length - 2))
-                || frame[0] == 0 || !_image.HasUnit(frame[0]))
+            if (answer(frame) is { } reply)
             {
-                continue;
+                port.Write(reply);
+                port.Flush();
             }
-
-            var reply = Handle(frame[0], frame[1..^2]);
-            var answer = new byte[reply.Length + 3];
-            answer[0] = frame[0];
-            reply.CopyTo(answer, 1);
-            BinaryPrimitives.WriteUInt16LittleEndian(answer.AsSpan(answer.Length - 2), Crc16(answer.AsSpan(0, answer.Length - 2)));
-            port.Write(answer);
-            port.Flush();
         }
     }
+
+    /// <summary>The RTU reply to a frame; a wrong CRC, broadcasts and units not in the image get none.</summary>
+    public byte[]? AnswerRtu(byte[] frame)
+    {
+        if (frame.Length < 4 || Crc16(frame.AsSpan(0, frame.Length - 2)) != BinaryPrimitives.ReadUInt16LittleEndian(frame.AsSpan(frame.Length - 2))
+            || frame[0] == 0 || !_image.HasUnit(frame[0]))
+        {
+            return null;
+        }
+
+        var reply = Handle(frame[0], frame[1..^2]);
+        var answer = new byte[reply.Length + 3];
+        answer[0] = frame[0];
+        reply.CopyTo(answer, 1);
+        BinaryPrimitives.WriteUInt16LittleEndian(answer.AsSpan(answer.Length - 2), Crc16(answer.AsSpan(0, answer.Length - 2)));
+        return answer;
+    }
+
+    /// <summary>The ASCII reply to a frame; a malformed frame, a wrong LRC, broadcasts and units not in the image get none.</summary>
+    public byte[]? AnswerAscii(byte[] frame)
+    {
+        var text = Encoding.ASCII.GetString(frame);
+        byte[] message;
+        try
+        {
+            message = text.StartsWith(':') && text.EndsWith("\r\n") ? Convert.FromHexString(text[1..^2]) : [];
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+
+        if (message.Length < 3 || Lrc(message) != 0 || message[0] == 0 || !_image.HasUnit(message[0]))
+        {
+            return null;
+        }
+
+        byte[] reply = [message[0], .. Handle(message[0], message[1..^1])];
+        return Encoding.ASCII.GetBytes(":" + Convert.ToHexString([.. reply, Lrc(reply)]) + "\r\n");
+    }
+
+    /// <summary>The two's complement of the byte sum; over a message with its LRC it is 0.</summary>
+    public static byte Lrc(byte[] data) => (byte)-data.Sum(b => b);
 
     public static ushort Crc16(ReadOnlySpan<byte> data)
     {

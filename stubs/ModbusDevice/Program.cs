@@ -1,12 +1,13 @@
 // Stand-in for Modbus field devices (SunSpec inverters, meters, charge points) that can't be had
-// here: serves a register image over Modbus TCP on 127.0.0.1 and/or Modbus RTU on a serial device.
+// here: serves a register image over Modbus TCP on 127.0.0.1 and/or Modbus RTU or ASCII on a serial
+// device.
 using System.Net;
 using System.Net.Sockets;
 using ModbusDevice;
 
 if (args.Length < 2)
 {
-    Console.Error.WriteLine("usage: ModbusDevice <image-file> [--tcp [<address>:]<port>] [--rtu <serial-device>]");
+    Console.Error.WriteLine("usage: ModbusDevice <image-file> [--tcp [<address>:]<port>] [--rtu <serial-device>] [--ascii <serial-device>]");
     return 1;
 }
 
@@ -25,10 +26,11 @@ for (var i = 1; i + 1 < args.Length; i += 2)
             Console.WriteLine($"Modbus TCP on {listener.LocalEndpoint}");
             _ = server.ServeTcpAsync(listener);
             break;
-        case "--rtu":
+        case "--rtu" or "--ascii":
             var device = args[i + 1];
-            Console.WriteLine($"Modbus RTU on {device}");
-            new Thread(() => server.ServeRtu(device)) { IsBackground = true }.Start();
+            var ascii = args[i] == "--ascii";
+            Console.WriteLine($"Modbus {(ascii ? "ASCII" : "RTU")} on {device}");
+            new Thread(() => { if (ascii) server.ServeAscii(device); else server.ServeRtu(device); }) { IsBackground = true }.Start();
             break;
         default:
             Console.Error.WriteLine($"unknown option {args[i]}");

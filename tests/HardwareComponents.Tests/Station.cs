@@ -15,18 +15,19 @@ namespace HardwareComponents.Tests;
 
 /// <summary>
 /// A station layout run through the real ChargePoint against the device stand-in serving a register
-/// image: over Modbus TCP on 127.0.0.1, or, without tcp, over an in-memory RTU line.
+/// image: over Modbus TCP on 127.0.0.1, or, without tcp, over an in-memory RTU line (or the given line).
 /// </summary>
 internal sealed class Station : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly Manager _manager;
 
-    public Station(string image, Func<ChargePointParameters, ModbusChargePointDevice> device, bool tcp = true, byte clientId = 1)
+    public Station(string image, Func<ChargePointParameters, ModbusChargePointDevice> device, bool tcp = true, byte clientId = 1,
+                   Func<ModbusServer, ISerialPortAdapter> line = null)
     {
         Image = ChargePointTests.Image(image);
         var peer = new ModbusServer(Image, TextWriter.Null);
-        _manager = new Manager(settings => { SerialLine = settings.ToString(); return new RtuLine(peer); },
+        _manager = new Manager(settings => { SerialLine = settings.ToString(); return line?.Invoke(peer) ?? new RtuLine(peer); },
                                (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
         if (tcp)
         {
