@@ -14,7 +14,7 @@ public class RtuLayoutTests
         Station.WaitFor(() => station.Events.ContainsKey("status"));
         Assert.Equal("57600 8N2", station.SerialLine);
         Assert.Equal(ChargePointStatus.Charging, station.Events["status"]);
-        Assert.Equal(0x55AA, station.Register(50, 0x0D00));   // heartbeat kept up by the poll
+        Assert.Equal(0x55AA, station.Register(50, 0x0D00));   // heartbeat (at connect and on each poll)
         station.ChargePoint.SetChargingCurrentSetpoint(new Ampere(10)).Wait();
         Assert.Equal(10f, BitConverter.UInt32BitsToSingle((uint)station.Register(50, 0x0302) << 16 | station.Register(50, 0x0303)));
         station.ChargePoint.SetChargingCurrentSetpoint(new Ampere(0)).Wait();
