@@ -20,7 +20,7 @@ public class HeidelbergRtuTests
         var image = ChargePointTests.Image("heidelberg.image");
         var peer = new ModbusServer(image, TextWriter.Null);
         string line = null;
-        using var manager = new Manager(settings => { line = settings.ToString(); return new RtuLine(peer); },
+        using var manager = new Manager(settings => { line = settings.ToString(); return new PeerLine(peer.AnswerRtu); },
                                         (_, _) => throw new NotSupportedException());
         var events = new ConcurrentDictionary<string, object>();
         using var chargePoint = new ChargePoint(new ChargePointHeidelbergEnergyControl(new ChargePointParameters

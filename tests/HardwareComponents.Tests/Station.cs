@@ -15,7 +15,7 @@ namespace HardwareComponents.Tests;
 
 /// <summary>
 /// A station layout run through the real ChargePoint against the device stand-in serving a register
-/// image: over Modbus TCP on 127.0.0.1, or, without tcp, over an in-memory RTU line (or the given line).
+/// image: over Modbus TCP on 127.0.0.1, or, without tcp, over an in-memory RTU (or ASCII) line.
 /// </summary>
 internal sealed class Station : IDisposable
 {
@@ -23,11 +23,11 @@ internal sealed class Station : IDisposable
     private readonly Manager _manager;
 
     public Station(string image, Func<ChargePointParameters, ModbusChargePointDevice> device, bool tcp = true, byte clientId = 1,
-                   Func<ModbusServer, ISerialPortAdapter> line = null)
+                   bool ascii = false)
     {
         Image = ChargePointTests.Image(image);
         var peer = new ModbusServer(Image, TextWriter.Null);
-        _manager = new Manager(settings => { SerialLine = settings.ToString(); return line?.Invoke(peer) ?? new RtuLine(peer); },
+        _manager = new Manager(settings => { SerialLine = settings.ToString(); return new PeerLine(ascii ? peer.AnswerAscii : peer.AnswerRtu); },
                                (family, timeout) => new TcpClientAdapter(new TcpClient(family), timeout));
         if (tcp)
         {
@@ -78,8 +78,8 @@ internal sealed class Station : IDisposable
     }
 }
 
-/// <summary>A serial line whose far end is the peer answering Modbus RTU frames (CRC16, low byte first).</summary>
-internal sealed class RtuLine(ModbusServer peer) : ISerialPortAdapter
+/// <summary>A serial line whose far end is the peer answering each frame (RTU or ASCII); a frame it refuses gets no reply.</summary>
+internal sealed class PeerLine(Func<byte[], byte[]> answer) : ISerialPortAdapter
 {
     private MemoryStream _reply = new();
 
@@ -94,14 +94,7 @@ internal sealed class RtuLine(ModbusServer peer) : ISerialPortAdapter
 
     public int Read(byte[] buffer, int offset, int count) => _reply.Read(buffer, offset, count);
 
-    public void Write(byte[] buffer, int offset, int count)
-    {
-        var frame = buffer[offset..(offset + count)];
-        Assert.Equal(ModbusServer.Crc16(frame[..^2]), frame[^2] | frame[^1] << 8);
-        byte[] reply = [frame[0], .. peer.Handle(frame[0], frame[1..^2])];
-        var crc = ModbusServer.Crc16(reply);
-        _reply = new MemoryStream([.. reply, (byte)crc, (byte)(crc >> 8)]);
-    }
+    public void Write(byte[] buffer, int offset, int count) => _reply = new MemoryStream(answer(buffer[offset..(offset + count)]) ?? []);
 
     public void Dispose()
     {
