@@ -181,7 +181,7 @@ public class ModbusServer
 
     /// <summary>
     /// Modbus ASCII on a serial device: a frame is ':', then unit, PDU and LRC as hex pairs, then
-    /// CRLF; it too ends when the line stays silent.
+    /// CRLF; it too ends when the line stays silent. Replies start with '>', as the ABL eMH1's do.
     /// </summary>
     public void ServeAscii(string devicePath, int silenceMs = 20) => ServeSerial(devicePath, silenceMs, AnswerAscii);
 
@@ -282,7 +282,7 @@ public class ModbusServer
         }
 
         byte[] reply = [message[0], .. Handle(message[0], message[1..^1])];
-        return Encoding.ASCII.GetBytes(":" + Convert.ToHexString([.. reply, Lrc(reply)]) + "\r\n");
+        return Encoding.ASCII.GetBytes(">" + Convert.ToHexString([.. reply, Lrc(reply)]) + "\r\n");
     }
 
     /// <summary>The two's complement of the byte sum; over a message with its LRC it is 0.</summary>

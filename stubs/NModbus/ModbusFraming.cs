@@ -78,7 +78,7 @@ internal sealed class AsciiMaster(IStreamResource stream) : ModbusMaster(stream)
         while (line.Count < 2 || line[^2] != '\r' || line[^1] != '\n')
             line.Add(ReadExactly(1)[0]);
         string text = Encoding.ASCII.GetString(line.ToArray()).TrimEnd();
-        int start = text.IndexOf(':');
+        int start = text.IndexOfAny([':', '>']); // '>' from boxes that answer with it (ABL eMH1)
         byte[] reply;
         try
         {

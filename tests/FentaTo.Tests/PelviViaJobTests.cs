@@ -85,6 +85,9 @@ public sealed class PelviViaJobTests : IDisposable
         _keba.Set("255 H 1000 u32:3"); // charging
 
         _connector.WaitForWrite(50, v => v is (byte)ChargePointStatus.Charging);
+        _keba.Set("255 H 1000 u32:4"); // error
+
+        WaitFor(() => _connector.Written.Last(w => w.Co == 50).Value is (byte)4); // "Faulted" in the CO's ETS list
     }
 
     [Fact]

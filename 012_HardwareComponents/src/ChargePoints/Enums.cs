@@ -37,18 +37,18 @@ namespace HardwareComponents.ChargePoints
         ChargingCompleted = 1
     }
 
-    /// <summary>Sent as its byte value to KNX; the members follow the OCPP charge point status order.</summary>
+    /// <summary>Sent as its byte value to KNX (CO 50): the states the ETS list names carry its numbers (5 is its "Unknown"); the others follow after.</summary>
     public enum ChargePointStatus : byte
     {
         Available = 0,
         Preparing = 1,
         Charging = 2,
-        SuspendedEVSE = 3,
-        SuspendedEV = 4,
-        Finishing = 5,
-        Reserved = 6,
-        Unavailable = 7,
-        Faulted = 8,
+        Finishing = 3,
+        Faulted = 4,
+        Unavailable = 5,
+        SuspendedEVSE = 6,
+        SuspendedEV = 7,
+        Reserved = 8,
         /// <summary>Paused, where the device does not tell whether the car or the station paused.</summary>
         Suspended = 9
     }
