@@ -141,7 +141,12 @@ public sealed class ChargePointManager : IChargePointManager
     {
       // Required because the constructor pre-fills the keys and Dictionary.Add throws on a
       // duplicate key.
+      foreach (var existingEntry in ChargePointEntryCollection.Values)
+      {
+        existingEntry?.ChargePoint.Dispose();
+      }
       ChargePointEntryCollection.Clear();
+      _multiChargePointStore.Clear();
 
       for (uint chargePointIndex = 0; chargePointIndex < etsConfiguration.EtsChargePoints.Length; chargePointIndex++)
       {
@@ -269,7 +274,7 @@ public sealed class ChargePointManager : IChargePointManager
           CoChargePoint coChargePoint = CoConversions.ToCoChargePointEnum(co, index);
           string? coChargePointName = Enum.GetName(typeof(CoChargePoint), coChargePoint);
 
-          var chargePointEntry = ChargePointEntryCollection[index];
+          ChargePointEntryCollection.TryGetValue(index, out var chargePointEntry);
           if (chargePointEntry == null)
           {
             Logger.Debug($"Missing entry for Communication object number {co} ({coChargePointName}).");
