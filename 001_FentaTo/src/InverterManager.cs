@@ -135,6 +135,9 @@ namespace FentaTo
         {
             // Both collections are filled with Add, which throws on an existing key. The
             // constructor placeholders and any earlier run must therefore be cleared first.
+            var wasDisposed = _disposed;
+            Dispose(true);
+            _disposed = wasDisposed;
             SolarInverterEntryCollection.Clear();
             BatteryInverterEntryCollection.Clear();
 
@@ -173,10 +176,10 @@ namespace FentaTo
             try
             {
                 // Each solar slot gets 20 COs, starting at 300. For example, co 345 gives index 45
-                // / 20 = 2. Only the slot count bounds the range: with 5 slots, co 400 gives index
+                // / 20 = 2. Only the stored slot keys bound the range: with 5 slots, co 400 gives index
                 // 5 and is reported out of scope.
                 var index = (co - firstCoOfSolarInverter) / 20;
-                if (index < SolarInverterEntryCollection.Count)
+                if (SolarInverterEntryCollection.ContainsKey(index))
                 {
                     var coDeviceTypeTemp = CoConversions.ToCoSolarInverterEnum(co, index);
                     var coDeviceTypeName = Enum.GetName(typeof(CoSolarInverter), coDeviceTypeTemp);
