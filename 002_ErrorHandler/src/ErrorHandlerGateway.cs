@@ -9,6 +9,11 @@ namespace ErrorHandler
         private readonly object _accessLock = new object();
 
         /// <summary>
+        /// Keeps DLM state changes signalled one at a time, in the order the state changed.
+        /// </summary>
+        private readonly object _signalLock = new object();
+
+        /// <summary>
         /// Each DLM fault is tracked on its own, so clearing one fault leaves the others active.
         /// The most severe one is chosen in GetCurrentErrorState.
         /// </summary>
@@ -89,30 +94,24 @@ namespace ErrorHandler
 
         public void SetDlmSmartMeterTimeout()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsSmartMeterTimeoutActive = true;
-                // The combined state is computed inside the lock so that it matches the flags just
-                // written.
-                signalState = GetCurrentErrorState();
             }
 
-            // Runs outside the lock, so subscribers that call back into this handler cannot
+            // Runs outside the access lock, so subscribers that call back into this handler cannot
             // deadlock on it.
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void UnsetDlmSmartMeterTimeout()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsSmartMeterTimeoutActive = false;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         /// <summary>
@@ -137,7 +136,6 @@ namespace ErrorHandler
         /// </summary>
         private void SetLoadManagementInvalidCurrent(uint slot)
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 switch (slot)
@@ -151,11 +149,9 @@ namespace ErrorHandler
                     // stays as it was.
                     default: throw new ArgumentOutOfRangeException(nameof(slot), slot, null);
                 }
-
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         /// <summary>
@@ -164,7 +160,6 @@ namespace ErrorHandler
         /// </summary>
         private void UnsetLoadManagementInvalidCurrent(uint slot)
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 switch (slot)
@@ -176,83 +171,87 @@ namespace ErrorHandler
                     case 5: _dlmErrors.SlotsWithInvalidCurrent &= ~InvalidCurrentSlots.Slot5; break;
                     default: throw new ArgumentOutOfRangeException(nameof(slot), slot, null);
                 }
-
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void SetOvercurrent()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsOvercurrentActive = true;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void UnsetOvercurrent()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsOvercurrentActive = false;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void SetLoadImbalanceExceeded()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsLoadImbalanceActive = true;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void UnsetLoadImbalanceExceeded()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsLoadImbalanceActive = false;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void SetSmartMeterValuesMissing()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsSmartMeterValuesMissing = true;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
         }
 
         public void UnsetSmartMeterValuesMissing()
         {
-            ErrorState signalState;
             lock (_accessLock)
             {
                 _dlmErrors.IsSmartMeterValuesMissing = false;
-                signalState = GetCurrentErrorState();
             }
 
-            SetNewStateAndSignalErrorOnChange(signalState);
+            SignalLatestState();
+        }
+
+        /// <summary>
+        /// Signals one change at a time and always reports the newest combined state, so an older
+        /// state is never signalled after a newer one.
+        /// </summary>
+        private void SignalLatestState()
+        {
+            lock (_signalLock)
+            {
+                ErrorState signalState;
+                lock (_accessLock)
+                {
+                    signalState = GetCurrentErrorState();
+                }
+
+                SetNewStateAndSignalErrorOnChange(signalState);
+            }
         }
 
         /// <summary>
