@@ -245,10 +245,9 @@ public class HybridInverterSunSpec : GenericInverterSunSpec, ISolarInverter, IBa
     {
         if (!InverterPropertyReader.TryReadProperty<float>(PropertyName.AcEnergy, out var acEnergy))
         {
-            // Energy falls back to 0 Wh, not NaN, so subscribers cannot tell a failed read from a
-            // real zero.
-            acEnergy = 0;
-            _acEnergyReadErrorLog.Log("Failed get AC energy, so it is set to default");
+            // A failed read publishes nothing, so subscribers keep the last reported total.
+            _acEnergyReadErrorLog.Log("Failed get AC energy, so no value is published");
+            return;
         }
         else
         {
