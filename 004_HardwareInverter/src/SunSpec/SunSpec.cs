@@ -216,6 +216,11 @@ namespace HardwareInverter.SunSpec
                 return false;
             }
 
+            if (registerDefinitions == null)
+            {
+                return false;
+            }
+
             foreach (var registerDefinition in registerDefinitions)
             {
                 // The first template whose model was discovered wins, so the order of the
@@ -238,7 +243,7 @@ namespace HardwareInverter.SunSpec
 
             List<SunSpecRegisterConfig> sunSpecRegisterConfigs = new List<SunSpecRegisterConfig>();
 
-            foreach (var sunSpecRegisterConfig in registerConfigs)
+            foreach (var sunSpecRegisterConfig in registerConfigs ?? new List<SunSpecRegisterConfig>())
             {
                 if (GetRegisterForModel(sunSpecRegisterConfig, out var registerConfig, out var modelLength))
                 {
