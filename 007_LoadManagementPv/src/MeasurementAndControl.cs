@@ -103,7 +103,7 @@ public class MeasurementAndControl : IMeasurementAndControl, ILayerMeasurements
                 case BatteryMode.UseOnlyPv:
                     // Logic for a PV-only inverter / hybrid inverter
                     if (!batteryMaxDischargePower.Equals(batteryInverterAcDischargePower) ||
-                        batteryInverterAcDischargePower.IsPositive())
+                        !batteryInverterAcDischargePower.IsPositive())
                     {
                         // The battery's charge power counts as surplus unless the estimated
                         // maximum discharge equals the actual discharge while discharging.
