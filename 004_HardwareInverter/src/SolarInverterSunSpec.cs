@@ -152,9 +152,9 @@ public class SolarInverterSunSpec : GenericInverterSunSpec, ISolarInverter
     {
         if (!InverterPropertyReader.TryReadProperty<float>(PropertyName.AcEnergy, out var acEnergy))
         {
-            // Falls back to 0 Wh instead of NaN, so a failed read looks like zero energy.
-            acEnergy = 0;
-            _acEnergyReadErrorLog.Log("Failed get AC energy, so it is set to default");
+            // A failed read publishes nothing, so subscribers keep the last reported total.
+            _acEnergyReadErrorLog.Log("Failed get AC energy, so no value is published");
+            return;
         }
         else
         {

@@ -92,17 +92,23 @@ public sealed class InverterJobTests : IDisposable
         var energy = new TaskCompletionSource<double>();
         var feedIn = new TaskCompletionSource<InverterStatus>();
         inverter.SolarAcPowerChanged += (_, e) => power.TrySetResult(e.Value.AsWatt);
+        var energies = new ConcurrentQueue<double>();
         inverter.SolarAcEnergyChanged += (_, e) => energy.TrySetResult(e.Value.AsWattHour);
+        inverter.SolarAcEnergyChanged += (_, e) => energies.Enqueue(e.Value.AsWattHour);
         inverter.StatusChanged += (_, e) => feedIn.TrySetResult(e.Value);
 
         Start(inverter);
 
         Assert.Equal(3000, Await(power));
         Assert.Equal(1234567, Await(energy));
+        _device.Set("1 H 40093 u32:0"); // acc32 0 is no value: the next energy read fails
+        var energyReadAgain = DateTime.UtcNow.AddSeconds(6); // energy is read every 5 s
         Assert.Equal(InverterStatus.OperatingFeedIn, Await(feedIn));
         _device.Set("1 H 40107 7"); // St = Fault, only the status register tells it
         Assert.True(SpinWait.SpinUntil(() => _errors.Active.Contains(FunctionUnspecificErrors.SolarInverterSpecificError), 15000));
         Assert.Empty(_errors.ReadErrors);
+        SpinWait.SpinUntil(() => DateTime.UtcNow > energyReadAgain);
+        Assert.Equal([1234567], energies.Distinct()); // a failed read keeps the last total
     }
 
     [Fact]
