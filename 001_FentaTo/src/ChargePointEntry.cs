@@ -16,7 +16,7 @@ namespace FentaTo
 
         public ChargePointType ChargePointType { get; set; }
 
-        public IGridInterruptablzalveLorPoint ChargePoint { get; set; }
+        public IGridInterruptableChargePoint ChargePoint { get; set; }
 
         public List<UInt32> ActiveCommunicationObjectList { get; set; }
     }

@@ -90,7 +90,7 @@ public sealed class ChargePointManager : IChargePointManager
     _hardwareConfigurationSanitizer = hardwareConfigurationSanitizer
                                       ?? new HardwareConfigurationSanitizer(Logger);
 
-    // Pre-fills slots 0 to 4 with null so lookups before CreatzalveLorPoints find empty slots
+    // Pre-fills slots 0 to 4 with null so lookups before CreateChargePoints find empty slots
     // rather than missing keys.
     for (uint i = 0; i < 5; i++)
     {
@@ -131,7 +131,7 @@ public sealed class ChargePointManager : IChargePointManager
   /// instead of stopping the loop. Once all slots are processed, any recorded slot errors are
   /// thrown together as ComponentConfigException.
   /// </summary>
-  public void CreatzalveLorPoints(EtsConfiguration etsConfiguration,
+  public void CreateChargePoints(EtsConfiguration etsConfiguration,
                                  ErrorHandlerDelegateProviderGetter getErrorHandlerDelegates,
                                  ExternalElectricMeterDelegateProviderGetter getExternalElectricMeterDelegates)
   {
@@ -171,7 +171,7 @@ public sealed class ChargePointManager : IChargePointManager
             SanityCheckResult saneCheckCpResult =
               _hardwareConfigurationSanitizer.DoChargePointSanityChecks(slotNumber, chargePointConfig);
 
-            IGridInterruptablzalveLorPoint? chargePoint = null;
+            IGridInterruptableChargePoint? chargePoint = null;
             // A failed station check leaves chargePoint null, so the slot is stored as unused and
             // no meter is built.
             if (saneCheckCpResult == SanityCheckResult.Passed)
@@ -195,14 +195,14 @@ public sealed class ChargePointManager : IChargePointManager
                   });
               }
 
-              var cp = CreatzalveLorPoint(slotNumber, chargePointConfig, electricMeter,
+              var cp = CreateChargePoint(slotNumber, chargePointConfig, electricMeter,
                                          getErrorHandlerDelegates(slotNumber), getExternalElectricMeterDelegates(slotNumber));
 
               // A null result only comes from an Unknown type, and in that case nothing is
               // wrapped.
               if (cp != null)
               {
-                chargePoint = new GridInterruptablzalveLorPoint(cp,
+                chargePoint = new GridInterruptableChargePoint(cp,
                   etsConfiguration.EtsCommon.GridInterruption, 
                   etsConfiguration.EtsLoadManagement.IsEnabled);
               }
@@ -219,7 +219,7 @@ public sealed class ChargePointManager : IChargePointManager
                 Index = workingOnIndex,
                 ChargePointType = chargePointConfig.ChargePointType,
                 ChargePoint = chargePoint,
-                ActiveCommunicationObjectList = GetActivzalveLorPointCo(coNumberOffset)
+                ActiveCommunicationObjectList = GetActiveChargePointCo(coNumberOffset)
               };
 
               // The Modbus connection is opened before the entry is published. If it throws, the
@@ -252,13 +252,13 @@ public sealed class ChargePointManager : IChargePointManager
   /// Returns the station, slot index and enum member for an object number. When there is no match
   /// it returns (null, 0, 0), so callers must check the first item.
   /// </summary>
-  public Tuple<IGridInterruptablzalveLorPoint?, uint, CoChargePoint> GetChargePointForCo(uint co)
+  public Tuple<IGridInterruptableChargePoint?, uint, CoChargePoint> GetChargePointForCo(uint co)
   {
     // Numbers below 50 never map to a slot here.
     if (co < 50)
     {
       Logger.Debug($"Communication object number {co} is out of assigned range.");
-      return new Tuple<IGridInterruptablzalveLorPoint?, uint, CoChargePoint>(null, 0, 0);
+      return new Tuple<IGridInterruptableChargePoint?, uint, CoChargePoint>(null, 0, 0);
     }
 
     try
@@ -284,7 +284,7 @@ public sealed class ChargePointManager : IChargePointManager
             Logger.Debug($"Get charge point for co = {co} ({coChargePoint:G}) " +
                          $"has index = {chargePointEntry?.Index}");
 
-            return new Tuple<IGridInterruptablzalveLorPoint?, uint, CoChargePoint>(
+            return new Tuple<IGridInterruptableChargePoint?, uint, CoChargePoint>(
               chargePointEntry?.ChargePoint, index, coChargePoint);
           }
           else
@@ -305,14 +305,14 @@ public sealed class ChargePointManager : IChargePointManager
       throw;
     }
 
-    return new Tuple<IGridInterruptablzalveLorPoint?, uint, CoChargePoint>(null, 0, 0);
+    return new Tuple<IGridInterruptableChargePoint?, uint, CoChargePoint>(null, 0, 0);
   }
 
   /// <summary>
   /// Returns null only for Unknown. Any type this switch does not handle throws
   /// ArgumentOutOfRangeException, which the caller's sanitizer records as a configuration error.
   /// </summary>
-  private IChargePoint? CreatzalveLorPoint(SlotNumber slot, EtsChargePoint etsCp, 
+  private IChargePoint? CreateChargePoint(SlotNumber slot, EtsChargePoint etsCp, 
                                         IElectricMeter? electricMeter, 
                                         IChargePointCoreErrorDelegate errorCallbackDelegates, 
                                         IExternalElectricMeterErrorDelegate externalElectricMeterErrorDelegate)
@@ -781,7 +781,7 @@ public sealed class ChargePointManager : IChargePointManager
   /// Returns absolute object numbers (enum value plus slot offset) for the web page objects and for
   /// objects the predicate reports active.
   /// </summary>
-  private List<uint> GetActivzalveLorPointCo(uint coNumberOffset)
+  private List<uint> GetActiveChargePointCo(uint coNumberOffset)
   {
     List<uint> activeCoList = new();
     

@@ -55,7 +55,7 @@ namespace FentaTo
         /// Returns null for objects without an action, so callers must check before invoking; a
         /// null charge point throws instead.
         /// </summary>
-        public ChargePointOperation ChargePointOperationAction(IGridInterruptablzalveLorPoint cp, CoChargePoint co)
+        public ChargePointOperation ChargePointOperationAction(IGridInterruptableChargePoint cp, CoChargePoint co)
         {
             if (cp == default)
             {

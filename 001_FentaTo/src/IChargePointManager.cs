@@ -15,13 +15,13 @@ namespace FentaTo
     {
         Dictionary<uint, ChargePointEntry?> ChargePointEntryCollection { get; }
 
-        void CreatzalveLorPoints(EtsConfiguration etsConfiguration, ErrorHandlerDelegateProviderGetter getErrorHandlerDelegateProvider,
+        void CreateChargePoints(EtsConfiguration etsConfiguration, ErrorHandlerDelegateProviderGetter getErrorHandlerDelegateProvider,
                                             ExternalElectricMeterDelegateProviderGetter getExternalElectricMeterDelegateProvider);
 
         /// <summary>
         /// Resolves an absolute object number to the charge point, its slot and the relative object
         /// it refers to.
         /// </summary>
-        Tuple<IGridInterruptablzalveLorPoint, uint, CoChargePoint> GetChargePointForCo(uint co);
+        Tuple<IGridInterruptableChargePoint, uint, CoChargePoint> GetChargePointForCo(uint co);
     }
 }

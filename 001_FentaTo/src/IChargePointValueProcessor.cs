@@ -11,6 +11,6 @@ namespace FentaTo
         /// </summary>
         void ConfigureKnxCurrentUnit(CurrentUnit unit);
 
-        ChargePointOperation ChargePointOperationAction(IGridInterruptablzalveLorPoint cp, CoChargePoint co);
+        ChargePointOperation ChargePointOperationAction(IGridInterruptableChargePoint cp, CoChargePoint co);
     }
 }

@@ -163,7 +163,7 @@ namespace FentaTo
             bool valid = true;
             try
             {
-                _chargePointManager.CreatzalveLorPoints(etsConfiguration,
+                _chargePointManager.CreateChargePoints(etsConfiguration,
                                                         slot => new ChargePointErrorDelegate(_errorHandlers.ChargePoints[slot.ToIndex]),
                                                         slot => new ExternalElectricMeterErrorDelegate(_errorHandlers.ChargePoints[slot.ToIndex]));
             }

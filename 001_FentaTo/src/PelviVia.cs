@@ -563,7 +563,7 @@ namespace FentaTo
                 }
 
                 // determine the charge point and relative co for received coId
-                Tuple<IGridInterruptablzalveLorPoint, uint, DataTypes.Enums.CoChargePoint> chargePointInfo = _chargePointManager.GetChargePointForCo(coId);
+                Tuple<IGridInterruptableChargePoint, uint, DataTypes.Enums.CoChargePoint> chargePointInfo = _chargePointManager.GetChargePointForCo(coId);
 
                 if (chargePointInfo?.Item1 != null)
                 {
@@ -643,10 +643,10 @@ namespace FentaTo
             {
                 #region error current actice of charge point
 
-                uint coActivzalveLorPoint = CoConversions.RelCoToAbsCo(DataTypes.Enums.CoChargePoint.CoStatusErrorActive, cpSlot);
-                _knxValueSender?.SetupValue(coActivzalveLorPoint,
+                uint coActiveChargePoint = CoConversions.RelCoToAbsCo(DataTypes.Enums.CoChargePoint.CoStatusErrorActive, cpSlot);
+                _knxValueSender?.SetupValue(coActiveChargePoint,
                                             new Values.BoolValue(null, new Values.ValueSettings(errorSendOnChange, _timers.FaultTimer)));
-                _errorHandlers.ChargePoints[(int)cpSlot].ErrorCurrentlyActiveChanged += (_, args) => { _knxValueSender?.SetValue(coActivzalveLorPoint, args.IsActive); };
+                _errorHandlers.ChargePoints[(int)cpSlot].ErrorCurrentlyActiveChanged += (_, args) => { _knxValueSender?.SetValue(coActiveChargePoint, args.IsActive); };
                 // Removing a handler that was never added has no effect.
                 _errorHandlers.ChargePoints[(int)cpSlot].ErrorCurrentlyActiveChanged -= EarlyActiveErrorEventing;
 
@@ -654,11 +654,11 @@ namespace FentaTo
 
                 #region last error message of charge point
 
-                uint coLastErrorMessagzalveLorPoint = CoConversions.RelCoToAbsCo(DataTypes.Enums.CoChargePoint.CoStatusLastErrorMessage, cpSlot);
-                _knxValueSender?.SetupValue(coLastErrorMessagzalveLorPoint,
+                uint coLastErrorMessageChargePoint = CoConversions.RelCoToAbsCo(DataTypes.Enums.CoChargePoint.CoStatusLastErrorMessage, cpSlot);
+                _knxValueSender?.SetupValue(coLastErrorMessageChargePoint,
                                             new Values.StringValue(null, new Values.ValueSettings(errorSendOnChange, _timers.FaultTimer)));
 
-                _errorHandlers.ChargePoints[(int)cpSlot].LastErrorChanged += (_, args) => { _knxValueSender?.SetValue(coLastErrorMessagzalveLorPoint, args.Value.ToString()); };
+                _errorHandlers.ChargePoints[(int)cpSlot].LastErrorChanged += (_, args) => { _knxValueSender?.SetValue(coLastErrorMessageChargePoint, args.Value.ToString()); };
                 _errorHandlers.ChargePoints[(int)cpSlot].LastErrorChanged -= EarlyLastErrorEventing;
 
                 #endregion
@@ -2288,7 +2288,7 @@ namespace FentaTo
 
         private void HandleAsChargePointRequest(ReqData reqData)
         {
-            (IGridInterruptablzalveLorPoint chargePoint, uint cpIndex, DataTypes.Enums.CoChargePoint savedCo) = _chargePointManager.GetChargePointForCo(reqData.CO);
+            (IGridInterruptableChargePoint chargePoint, uint cpIndex, DataTypes.Enums.CoChargePoint savedCo) = _chargePointManager.GetChargePointForCo(reqData.CO);
 
             Logger.Info($"OnValueReceived for co {reqData.CO} ({savedCo:G}) with value {reqData.Value}.");
 

@@ -39,7 +39,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
     // data to write to attributes
     private WriteData _write;
 
-    private readonly IGridInterruptablzalveLorPoint _chargePoint;
+    private readonly IGridInterruptableChargePoint _chargePoint;
     private readonly IErrorHandlerChargePoint _errorHandlerChargePoint;
     private readonly IPhasesDetector _phasesDetector;
 
@@ -48,7 +48,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
     private string _lastReadyStateDebug = "";
 
     public ElectricalConsumerChargepoint(SlotNumber slot, uint order, SelectablePhases maxNumberOfPhases,
-        bool phaseSwitchingPossible, IGridInterruptablzalveLorPoint chargePoint,
+        bool phaseSwitchingPossible, IGridInterruptableChargePoint chargePoint,
         IErrorHandlerChargePoint errorHandlerChargePoint,
         IPhasesDetector? phasesDetector = null, IDiscreteTimer? timer = null)
     {

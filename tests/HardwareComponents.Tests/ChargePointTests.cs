@@ -72,9 +72,9 @@ public class ChargePointTests : IDisposable
         return chargePoint;
     }
 
-    private IGridInterruptablzalveLorPoint KebaChargePoint(GridInterruptionType grid = GridInterruptionType.NoCharging,
+    private IGridInterruptableChargePoint KebaChargePoint(GridInterruptionType grid = GridInterruptionType.NoCharging,
                                                           IElectricMeter meter = null, ChargingCompletedMonitoring monitoring = null)
-        => new GridInterruptablzalveLorPoint(new ChargePoint(new ChargePointKeba(Parameters(_endPoint)), meter,
+        => new GridInterruptableChargePoint(new ChargePoint(new ChargePointKeba(Parameters(_endPoint)), meter,
                                                              PhaseRotation.HouseL1AndChargerL1, monitoring, _errors), grid, true);
 
     private ushort Register(ushort address) => _image.Read(Keba, 'H', address, 1)[0];

@@ -45,7 +45,7 @@ internal sealed class KebaStation : IDisposable
             PhaseSwitchingPossible = phaseSwitching,
             EndPoint = (IPEndPoint)_listener.LocalEndpoint,
         };
-        ChargePoint = new GridInterruptablzalveLorPoint(
+        ChargePoint = new GridInterruptableChargePoint(
             new ChargePoint(new ChargePointKeba(parameters), null, rotation, null, null),
             GridInterruptionType.NoCharging, true);
         ChargePoint.InitModbusConnection(Manager);
@@ -55,7 +55,7 @@ internal sealed class KebaStation : IDisposable
         ChargePoint.LoadManagementEmergencyInterruptionStateChanged += (_, args) => Emergency = args.Value;
     }
 
-    public IGridInterruptablzalveLorPoint ChargePoint { get; }
+    public IGridInterruptableChargePoint ChargePoint { get; }
 
     public bool Connected { get; private set; }
 

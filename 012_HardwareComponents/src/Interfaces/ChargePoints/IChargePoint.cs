@@ -74,7 +74,7 @@ namespace HardwareComponents.Interfaces.ChargePoints
     }
 
     /// <summary>A charge point that also obeys the distribution system operator's interruption.</summary>
-    public interface IGridInterruptablzalveLorPoint : IChargePoint
+    public interface IGridInterruptableChargePoint : IChargePoint
     {
         event EventHandler<InterruptionStateEventArgs> GridInterruption0AStateChanged;
 

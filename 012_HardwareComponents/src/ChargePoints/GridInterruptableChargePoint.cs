@@ -14,17 +14,17 @@ namespace HardwareComponents.ChargePoints
     /// Adds the distribution system operator's interruption to a charge point: while interrupted it
     /// either stops charging (0 A) or continues at 6 A at most, as configured.
     /// </summary>
-    public class GridInterruptablzalveLorPoint : IGridInterruptablzalveLorPoint
+    public class GridInterruptableChargePoint : IGridInterruptableChargePoint
     {
         private static readonly CurrentValue ContinueChargingCurrent = new Ampere(6);
-        private static readonly ILog Logger = LogManager.GetLogger(typeof(GridInterruptablzalveLorPoint).FullName!);
+        private static readonly ILog Logger = LogManager.GetLogger(typeof(GridInterruptableChargePoint).FullName!);
 
         private readonly IChargePoint _chargePoint;
         private readonly GridInterruptionType _gridInterruption;
         private readonly bool _loadManagementEnabled;
         private InterruptionState _gridState = InterruptionState.NotInterrupted;
 
-        public GridInterruptablzalveLorPoint(IChargePoint chargePoint, GridInterruptionType gridInterruption,
+        public GridInterruptableChargePoint(IChargePoint chargePoint, GridInterruptionType gridInterruption,
                                              bool loadManagementEnabled)
         {
             _chargePoint = chargePoint;
