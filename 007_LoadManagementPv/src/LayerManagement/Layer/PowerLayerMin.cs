@@ -140,8 +140,8 @@ public class PowerLayerMin : AbstractLmLayer
 	protected override bool IncreaseConsumer(ILoadManagementConsumer c)
 	{
 		// Only a consumer whose interruption was actually lifted is given a new setpoint.
-		var interrupted = c.DeactivateInterruption();
-		if (!interrupted)
+		var interruptionLifted = c.DeactivateInterruption();
+		if (!interruptionLifted)
 			return false;
 
 		c.SetpointCurrent = c.CurrentLimits.Min; // For a new set point of an intact PWM signal
