@@ -7,7 +7,7 @@ using log4net;
 namespace HardwareInverter.Decoder
 {
     /// <summary>
-    /// Decodes two registers into an IEEE single float, high word first.
+    /// Decodes two registers into an IEEE single float, low word first.
     /// </summary>
     public class Float32Decoder : IRegisterValueDecoder
     {
@@ -33,7 +33,7 @@ namespace HardwareInverter.Decoder
                     return false;
                 }
                 // The chained reverses build a big-endian word sequence and then flip it for
-                // little-endian BitConverter. Example: registers {0x3F80, 0x0000} decode to 1.0f.
+                // little-endian BitConverter. Example: registers {0x0000, 0x3F80} decode to 1.0f.
                 var value = BitConverter.ToSingle(registerValues.Reverse()
                     .SelectMany(u => BitConverter.GetBytes(u).Reverse())
                     .Reverse().ToArray());

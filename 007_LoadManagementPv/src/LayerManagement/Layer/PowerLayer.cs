@@ -132,7 +132,7 @@ namespace LoadManagementPv.LayerManagement.Layer
                           .ToList();
 
             // Only consumers at the lowest setpoint are returned, so setpoints are raised evenly
-            // from the bottom. Min throws on an empty list.
+            // from the bottom. On an empty list Min gives null and the result stays empty.
             CurrentValue iterationSetpointMin = newList.Min(c => c.SetpointCurrent);
             return newList.Where(c => c.SetpointEquals(iterationSetpointMin)).ToList();
         }
