@@ -212,7 +212,7 @@ public sealed class ChargePointManager : IChargePointManager
             {
               // Each slot owns a block of 50 object numbers. For example, slot 2 uses offset 100,
               // so enum value 7 becomes object 107.
-              uint coNumberOffset = workingOnIndex * 50;
+              uint coNumberOffset = workingOnIndex * EtsConfiguration.ChargePointCommunicationObjectOffset;
 
               ChargePointEntry chargePointEntry = new()
               {
@@ -255,7 +255,7 @@ public sealed class ChargePointManager : IChargePointManager
   public Tuple<IGridInterruptableChargePoint?, uint, CoChargePoint> GetChargePointForCo(uint co)
   {
     // Numbers below 50 never map to a slot here.
-    if (co < 50)
+    if (co < EtsConfiguration.ChargePointCommunicationObjectOffset)
     {
       Logger.Debug($"Communication object number {co} is out of assigned range.");
       return new Tuple<IGridInterruptableChargePoint?, uint, CoChargePoint>(null, 0, 0);
@@ -266,7 +266,7 @@ public sealed class ChargePointManager : IChargePointManager
       lock (ChargePointEntryCollection)
       {
         // number of co's per charge point
-        uint index = co / 50 - 1;
+        uint index = co / EtsConfiguration.ChargePointCommunicationObjectOffset - 1;
         // The count includes empty slots, so this only bounds the index. The entry itself may
         // still be null.
         if (index < ChargePointEntryCollection.Count)

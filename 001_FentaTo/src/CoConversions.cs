@@ -1,4 +1,5 @@
 using FentaTo.DataTypes.Enums;                  //needed for CoSolarInverter, CoBatteryInverter
+using FentaTo.ETSConfiguration;
 using HardwareComponents.Interfaces;
 
 
@@ -22,7 +23,7 @@ namespace FentaTo
         {
             // Each solar inverter takes a block of 20 objects, e.g. absCo 45 with index 2 gives
             // relative object 5; an absCo below index*20 wraps around in unsigned arithmetic.
-            return (CoSolarInverter)(absCo - (zeroBasedIndex * 20u));
+            return (CoSolarInverter)(absCo - (zeroBasedIndex * EtsConfiguration.SolarInverterCommunicationObjectOffset));
         }
 
         /// <summary>
@@ -35,7 +36,7 @@ namespace FentaTo
         {
             // Inverse of ToCoSolarInverterEnum: relative object 5 at index 2 gives 45, as long as
             // the relative value stays below 20.
-            return (zeroBasedIndex * 20u) + (uint)relCo;
+            return (zeroBasedIndex * EtsConfiguration.SolarInverterCommunicationObjectOffset) + (uint)relCo;
         }
 
         #endregion
@@ -53,7 +54,7 @@ namespace FentaTo
         {
             // Battery inverters use the same block of 20 objects as solar inverters, e.g. absCo 23
             // with index 1 gives relative object 3.
-            return (CoBatteryInverter)(absCo - (zeroBasedIndex * 20u));
+            return (CoBatteryInverter)(absCo - (zeroBasedIndex * EtsConfiguration.BatteryInverterCommunicationObjectOffset));
         }
 
         /// <summary>
@@ -65,7 +66,7 @@ namespace FentaTo
         public static uint RelCoToAbsCo(CoBatteryInverter relCo, uint zeroBasedIndex)
         {
             // The result only maps back to the same index while the relative value is below 20.
-            return (zeroBasedIndex * 20u) + (uint)relCo;
+            return (zeroBasedIndex * EtsConfiguration.BatteryInverterCommunicationObjectOffset) + (uint)relCo;
         }
 
         #endregion
@@ -83,7 +84,7 @@ namespace FentaTo
         {
             // Charge points take blocks of 50 objects, e.g. absCo 112 with index 2 gives relative
             // object 12; an absCo below index*50 wraps around.
-            return (CoChargePoint)(absCo - (zeroBasedIndex * 50u));
+            return (CoChargePoint)(absCo - (zeroBasedIndex * EtsConfiguration.ChargePointCommunicationObjectOffset));
         }
 
         /// <summary>
@@ -96,7 +97,7 @@ namespace FentaTo
         {
             // Relative object 12 at index 2 gives 112, and values of 50 or more overlap the next
             // charge point's block.
-            return (zeroBasedIndex * 50u) + (uint)relCo;
+            return (zeroBasedIndex * EtsConfiguration.ChargePointCommunicationObjectOffset) + (uint)relCo;
         }
 
         #endregion

@@ -163,7 +163,7 @@ namespace FentaTo
         /// </summary>
         public Tuple<ISolarInverter?, uint, CoSolarInverter> GetSolarInverterForCo(uint co)
         {
-            const uint firstCoOfSolarInverter = 300;
+            const uint firstCoOfSolarInverter = EtsConfiguration.SolarInverterCommunicationObjectFirst;
 
             if (co < firstCoOfSolarInverter)
             {
@@ -178,7 +178,7 @@ namespace FentaTo
                 // Each solar slot gets 20 COs, starting at 300. For example, co 345 gives index 45
                 // / 20 = 2. Only the stored slot keys bound the range: with 5 slots, co 400 gives index
                 // 5 and is reported out of scope.
-                var index = (co - firstCoOfSolarInverter) / 20;
+                var index = (co - firstCoOfSolarInverter) / EtsConfiguration.SolarInverterCommunicationObjectOffset;
                 if (SolarInverterEntryCollection.ContainsKey(index))
                 {
                     var coDeviceTypeTemp = CoConversions.ToCoSolarInverterEnum(co, index);
@@ -216,7 +216,7 @@ namespace FentaTo
 
         public Tuple<IBatteryInverter?, uint, CoBatteryInverter> GetBatteryInverterForCo(uint co)
         {
-            const uint firstCoOfBatteryInverter = 400;
+            const uint firstCoOfBatteryInverter = EtsConfiguration.BatteryInverterCommunicationObjectFirst;
 
             if (co < firstCoOfBatteryInverter)
             {
@@ -228,7 +228,7 @@ namespace FentaTo
             {
                 // Same layout, starting at 400: co 405 gives index 0. With one battery slot, only
                 // 400 to 419 can match.
-                var index = (co - firstCoOfBatteryInverter) / 20;
+                var index = (co - firstCoOfBatteryInverter) / EtsConfiguration.BatteryInverterCommunicationObjectOffset;
                 if (index < BatteryInverterEntryCollection.Count)
                 {
                     var coDeviceTypeTemp = CoConversions.ToCoBatteryInverterEnum(co, index);
@@ -300,7 +300,7 @@ namespace FentaTo
                             // Each slot owns a block of 20 COs. Index 3 adds 60 to every
                             // CoSolarInverter value, and GetSolarInverterForCo divides by the same
                             // 20 to find the slot again.
-                            var coNumberOffset = workingOnIndex * 20;
+                            var coNumberOffset = workingOnIndex * EtsConfiguration.SolarInverterCommunicationObjectOffset;
 
                             var tmp = new SolarInverterEntry
                             {
@@ -365,7 +365,7 @@ namespace FentaTo
 
                         if (batteryInverter != null)
                         {
-                            var coNumberOffset = workingOnIndex * 20;
+                            var coNumberOffset = workingOnIndex * EtsConfiguration.BatteryInverterCommunicationObjectOffset;
                             var tmp = new BatteryInverterEntry
                             {
                                 Index = workingOnIndex,
@@ -405,7 +405,7 @@ namespace FentaTo
 
             // The offset comes from the battery slot index, not the solar index, so the hybrid's
             // battery COs sit in the battery block.
-            var coNumberOffset = solarInverter.HybridBatterySlot.Value.ToIndex * 20;
+            var coNumberOffset = solarInverter.HybridBatterySlot.Value.ToIndex * EtsConfiguration.BatteryInverterCommunicationObjectOffset;
             var tmp = new BatteryInverterEntry
             {
                 Index = solarInverter.HybridBatterySlot.Value.ToIndex,
