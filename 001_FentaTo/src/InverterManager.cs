@@ -181,8 +181,8 @@ namespace FentaTo
                 var index = (co - firstCoOfSolarInverter) / EtsConfiguration.SolarInverterCommunicationObjectOffset;
                 if (SolarInverterEntryCollection.ContainsKey(index))
                 {
-                    var coDeviceTypeTemp = CoConversions.ToCoSolarInverterEnum(co, index);
-                    var coDeviceTypeName = Enum.GetName(typeof(CoSolarInverter), coDeviceTypeTemp);
+                    var coDeviceType = CoConversions.ToCoSolarInverterEnum(co, index);
+                    var coDeviceTypeName = Enum.GetName(typeof(CoSolarInverter), coDeviceType);
 
                     var inverterEntry = SolarInverterEntryCollection[index];
                     if (inverterEntry is null)
@@ -195,8 +195,8 @@ namespace FentaTo
                     // is logged as an error and falls through to the empty result.
                     if (inverterEntry.Value.ActiveCommunicationObjectList?.Contains(co) == true)
                     {
-                        Logger.Debug($"Get solar inverter for co = {co} ({coDeviceTypeTemp:G}) has index = {inverterEntry.Value.Index}");
-                        return new Tuple<ISolarInverter?, uint, CoSolarInverter>(inverterEntry.Value.SolarInverter, index, coDeviceTypeTemp);
+                        Logger.Debug($"Get solar inverter for co = {co} ({coDeviceType:G}) has index = {inverterEntry.Value.Index}");
+                        return new Tuple<ISolarInverter?, uint, CoSolarInverter>(inverterEntry.Value.SolarInverter, index, coDeviceType);
                     }
                     Logger.Error($"Get solar inverter for co {co} ({coDeviceTypeName}) failed.");
                 }
@@ -231,8 +231,8 @@ namespace FentaTo
                 var index = (co - firstCoOfBatteryInverter) / EtsConfiguration.BatteryInverterCommunicationObjectOffset;
                 if (index < BatteryInverterEntryCollection.Count)
                 {
-                    var coDeviceTypeTemp = CoConversions.ToCoBatteryInverterEnum(co, index);
-                    var coDeviceTypeName = Enum.GetName(typeof(CoBatteryInverter), coDeviceTypeTemp);
+                    var coDeviceType = CoConversions.ToCoBatteryInverterEnum(co, index);
+                    var coDeviceTypeName = Enum.GetName(typeof(CoBatteryInverter), coDeviceType);
 
                     var inverterEntry = BatteryInverterEntryCollection[index];
                     if (inverterEntry is null)
@@ -243,8 +243,8 @@ namespace FentaTo
 
                     if (inverterEntry.Value.ActiveCommunicationObjectList?.Contains(co) == true)
                     {
-                        Logger.Debug($"Get battery inverter for co = {co} ({coDeviceTypeTemp:G}) has index = {inverterEntry.Value.Index}");
-                        return new Tuple<IBatteryInverter?, uint, CoBatteryInverter>(inverterEntry.Value.BatteryInverter, index, coDeviceTypeTemp);
+                        Logger.Debug($"Get battery inverter for co = {co} ({coDeviceType:G}) has index = {inverterEntry.Value.Index}");
+                        return new Tuple<IBatteryInverter?, uint, CoBatteryInverter>(inverterEntry.Value.BatteryInverter, index, coDeviceType);
                     }
                     Logger.Error($"Get battery inverter for co {co} ({coDeviceTypeName}) failed.");
                 }
@@ -302,7 +302,7 @@ namespace FentaTo
                             // 20 to find the slot again.
                             var coNumberOffset = workingOnIndex * EtsConfiguration.SolarInverterCommunicationObjectOffset;
 
-                            var tmp = new SolarInverterEntry
+                            var solarInverterEntry = new SolarInverterEntry
                             {
                                 Index = workingOnIndex,
                                 HardwareInverterType = inverter.SolarInverterType,
@@ -316,12 +316,12 @@ namespace FentaTo
                             // step below is skipped.
                             solarInverter.InitModbusConnection(this._commManager);
                             Logger.Info("   Modbus initialized successfully");
-                            SolarInverterEntryCollection.Add(workingOnIndex, tmp);
+                            SolarInverterEntryCollection.Add(workingOnIndex, solarInverterEntry);
 
                             //check for HybridInverter and create BatteryInverter object.
                             if (inverter.BatteryInverterSlot > 0)
                             {
-                                HandleHybridInverter(tmp);
+                                HandleHybridInverter(solarInverterEntry);
                             }
                         }
                         else
@@ -366,7 +366,7 @@ namespace FentaTo
                         if (batteryInverter != null)
                         {
                             var coNumberOffset = workingOnIndex * EtsConfiguration.BatteryInverterCommunicationObjectOffset;
-                            var tmp = new BatteryInverterEntry
+                            var batteryInverterEntry = new BatteryInverterEntry
                             {
                                 Index = workingOnIndex,
                                 HardwareInverterType = inverter.BatteryInverterType,
@@ -376,7 +376,7 @@ namespace FentaTo
                             };
                             batteryInverter.InitModbusConnection(this._commManager);
                             Logger.Info("   Modbus initialized successfully");
-                            BatteryInverterEntryCollection.Add(workingOnIndex, tmp);
+                            BatteryInverterEntryCollection.Add(workingOnIndex, batteryInverterEntry);
                         }
                         else
                         {
@@ -406,7 +406,7 @@ namespace FentaTo
             // The offset comes from the battery slot index, not the solar index, so the hybrid's
             // battery COs sit in the battery block.
             var coNumberOffset = solarInverter.HybridBatterySlot.Value.ToIndex * EtsConfiguration.BatteryInverterCommunicationObjectOffset;
-            var tmp = new BatteryInverterEntry
+            var batteryInverterEntry = new BatteryInverterEntry
             {
                 Index = solarInverter.HybridBatterySlot.Value.ToIndex,
                 HardwareInverterType = solarInverter.HardwareInverterType,
@@ -416,10 +416,10 @@ namespace FentaTo
             };
             // Only battery index 0 is stored. A hybrid that points at any other battery slot is
             // built here and then dropped. The log shows the slot id as index + 1.
-            if (tmp.Index < 1)
+            if (batteryInverterEntry.Index < 1)
             {
-                Logger.Info($"Add battery inverter at slot {tmp.Index + 1} for solar inverter {tmp.HybridSolarSlot}");
-                BatteryInverterEntryCollection.Add(tmp.Index, tmp);
+                Logger.Info($"Add battery inverter at slot {batteryInverterEntry.Index + 1} for solar inverter {batteryInverterEntry.HybridSolarSlot}");
+                BatteryInverterEntryCollection.Add(batteryInverterEntry.Index, batteryInverterEntry);
             }
         }
 
