@@ -92,7 +92,7 @@ public sealed class ChargePointManager : IChargePointManager
 
     // Pre-fills slots 0 to 4 with null so lookups before CreateChargePoints find empty slots
     // rather than missing keys.
-    for (uint i = 0; i < 5; i++)
+    for (uint i = 0; i < IDeviceConfigService.CountOfChargePoints; i++)
     {
       ChargePointEntryCollection[i] = null;
     }

@@ -76,11 +76,11 @@ namespace FentaTo
             _hardwareConfigurationSanitizer = hardwareConfigurationSanitizer ?? new HardwareConfigurationSanitizer(Logger);
             // Placeholders for 5 solar slots and 1 battery slot. Lookups made before
             // CreateInverters then find a null entry instead of an out-of-scope index.
-            for (uint i = 0; i < 5; ++i)
+            for (uint i = 0; i < IDeviceConfigService.CountOfSolarInverter; ++i)
             {
                 SolarInverterEntryCollection[i] = null;
             }
-            for (uint i = 0; i < 1; ++i)
+            for (uint i = 0; i < IDeviceConfigService.CountOfBatteryInverter; ++i)
             {
                 BatteryInverterEntryCollection[i] = null;
             }

@@ -86,7 +86,7 @@ namespace FentaTo
         /// Gives information if a Pv is allowed to be configured.
         /// Depends on the pdb style version.
         /// </summary>
-        private bool IsPvSupportedInCurrentPdb { get => _currentPdbVersion >= 2; }
+        private bool IsPvSupportedInCurrentPdb { get => _currentPdbVersion >= ETSConfiguration.EtsConfiguration.PdbVersionWithPv; }
 
         /// <summary>
         /// Default constructor. Injections for testing.
@@ -556,7 +556,7 @@ namespace FentaTo
                 }
 
                 // Charging Modes
-                if (coId >= 21 && coId <= 22)
+                if (coId >= (uint)DataTypes.Enums.CoDynamicLoadManagement.ChargingModeMin && coId <= (uint)DataTypes.Enums.CoDynamicLoadManagement.ChargingModeMax)
                 {
                     _receivingQueue.Add(reqCounter, coId, ChargingModeExtensions.FromKnxValue((byte)value));
                     return;
@@ -2122,7 +2122,7 @@ namespace FentaTo
 
                 // This range must match the charging-mode range in OnValueReceived. The queued
                 // value there is already a ChargingMode.
-                if (reqData.CO is >= 21 and <= 22)
+                if (reqData.CO is >= (uint)DataTypes.Enums.CoDynamicLoadManagement.ChargingModeMin and <= (uint)DataTypes.Enums.CoDynamicLoadManagement.ChargingModeMax)
                 {
                     switch ((DataTypes.Enums.CoDynamicLoadManagement)reqData.CO)
                     {

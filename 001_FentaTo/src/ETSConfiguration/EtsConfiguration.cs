@@ -355,7 +355,7 @@ namespace FentaTo.ETSConfiguration
         private static bool GetBitValueFromBitField(int parameterValue, byte bitNumber)
         {
             int shiftCount = 31 - bitNumber;
-            int value = parameterValue & (1 << (int)shiftCount);
+            int value = parameterValue & (1 << shiftCount);
 
             return (value != 0);
         }
@@ -659,12 +659,9 @@ namespace FentaTo.ETSConfiguration
             var regWidthEnergy = (EtsChargePoint.RegisterWidthType)GetByteValueFromBitField(usageConfig, StartBitNumber_REGWIDTH_ENERGY, NumBits_EEM_CURRENT_POWER_USAGE_REGWIDTHS_TYPES);
 
             // read scaling factors
-            var readScalings = (EtsChargePoint.ScalingType)GetByteValueFromBitField(scalingFactors, StartBitNumber_SCALING_CURRENT, NumBits_SCALING);
-            EtsChargePoint.ScalingType scalingCurrent = readScalings;
-            var readScalingPower = (EtsChargePoint.ScalingType)GetByteValueFromBitField(scalingFactors, StartBitNumber_SCALING_POWER, NumBits_SCALING);
-            EtsChargePoint.ScalingType scalingPower = readScalingPower;
-            var readScalingEnergy = (EtsChargePoint.ScalingType)GetByteValueFromBitField(scalingFactors, StartBitNumber_SCALING_ENERGY, NumBits_SCALING);
-            EtsChargePoint.ScalingType scalingEnergy = readScalingEnergy;
+            EtsChargePoint.ScalingType scalingCurrent = (EtsChargePoint.ScalingType)GetByteValueFromBitField(scalingFactors, StartBitNumber_SCALING_CURRENT, NumBits_SCALING);
+            EtsChargePoint.ScalingType scalingPower = (EtsChargePoint.ScalingType)GetByteValueFromBitField(scalingFactors, StartBitNumber_SCALING_POWER, NumBits_SCALING);
+            EtsChargePoint.ScalingType scalingEnergy = (EtsChargePoint.ScalingType)GetByteValueFromBitField(scalingFactors, StartBitNumber_SCALING_ENERGY, NumBits_SCALING);
 
             // read register addresses
             var registers_L1_L2 = funcReadNumberParameter(NumParam_CP_EEM_CURRENT_REG_L1_L2 + Offset_NUMPARAM_CHARGEPOINT * indexOfCP);
@@ -829,7 +826,7 @@ namespace FentaTo.ETSConfiguration
             // read functional codes
             int functionCode = funcReadNumberParameter(NumParam_BITFIELD_PARAMETER);
             // Bit 0 is the most significant bit of the function-code parameter.
-            EtsCommon.UseBatteryInverter = GetBitValueFromBitField(functionCode, 0);
+            EtsCommon.UseBatteryInverter = GetBitValueFromBitField(functionCode, BitNumber_Use_Battery_Inverter);
             EtsCommon.ActivateRtuTermination = GetBitValueFromBitField(functionCode, BitNumber_RTU_TERMINATION);
             EtsCommon.CurrentDptCode = GetByteValueFromBitField(functionCode, StartBitNumber_COMMON_CURRENT_DPT_CODE, NumBits_COMMON_DPT_CODE);
             EtsCommon.PowerDptCode = GetByteValueFromBitField(functionCode, StartBitNumber_COMMON_POWER_DPT_CODE, NumBits_COMMON_DPT_CODE);
@@ -922,7 +919,7 @@ namespace FentaTo.ETSConfiguration
                     break;
             }
             // The PV flag is bit 26 of parameter 6 (byte 4, offset 2), which is mask 0x20.
-            EtsCommon.PvEnabled = GetBoolFromBitField(funcReadNumberParameter(6), 4, 2);
+            EtsCommon.PvEnabled = GetBoolFromBitField(funcReadNumberParameter(NumParam_I6), NumParam_I6_PV_Enabled_ByteNumber, NumParam_I6_PV_Enabled_Bit_Offset);
             var measuringPoint = funcReadNumberParameter(NumParam_I4);
             // The type is the 4-bit field at MSB-start 8 of I4, which is mask 0x00F00000.
             EtsCommon.MeasuringPointType = (MeasuringPointType)GetByteValueFromBitField(measuringPoint, NumParam_I4_StartBitNumber_MeasuringPointType, NumBits_COMMON_DPT_CODE);
