@@ -864,7 +864,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
     {
         switch (modelId)
         {
-            case 1:
+            case SunSpecConstants.MODEL_ID_COMMON:
                 // Model 1 is read for the serial number at address 50 with size 16, which ends at
                 // 66.
                 return length >= 65;
@@ -921,7 +921,7 @@ public class SunSpecRegisterProvider : ISunSpecRegisterProvider
 
             // Model id 65535 is accepted only with a length of exactly 0. Any other length for
             // this id returns false.
-            case 65535:
+            case SunSpecConstants.MODEL_ID_END:
                 return length == 0;
         }
 
