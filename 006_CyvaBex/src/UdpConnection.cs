@@ -96,8 +96,7 @@ internal sealed class UdpConnection : IConnection, IDisposable
                     Log.Debug("Received: " + getString);
 
                     var first = getString.Substring(0, 1);
-                    var next = getString;
-                    var json = next.Substring(1, getString.Length - 1);
+                    var json = getString.Substring(1, getString.Length - 1);
                     var msgType = (MsgType)Convert.ToInt32(first);
                     switch (msgType)
                     {

@@ -422,7 +422,7 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
         if (!liveData.ChargepointConnected)
             return $"Not Ready because: ChargePoint not connected";
 
-        var stringBuilder = new StringBuilder()
+        return new StringBuilder()
             .AppendWithAnd(!liveData.CarConnected, "no Car connected")
             .AppendWithAnd(liveData.KnxInterrupted, "interrupted by KNX")
             .AppendWithAnd(liveData.GridInterrupted, "interrupted by Grid")
@@ -431,7 +431,6 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
             .AppendWithAnd(!liveData.MeasuredCurrentValid.All(v => v.Value), "not all needed measured currents are valid")
             .Insert(0, "Not Ready because: ")
             .ToString();
-        return stringBuilder;
     }
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace UnitValues
                 // Any unit other than kWh is treated as Wh, so 2500 Wh gives 2.5 kWh.
                 if (this.Unit != EnergyUnit.KiloWattHour)
                 {
-                    return (double)this.Value / 1000;
+                    return this.Value / 1000;
                 }
                 else
                 {
@@ -42,7 +42,7 @@ namespace UnitValues
             {
                 if (this.Unit == EnergyUnit.KiloWattHour)
                 {
-                    return (double)this.Value * 1000;
+                    return this.Value * 1000;
                 }
                 else
                 {

@@ -34,7 +34,7 @@ namespace Timers
         /// <summary>
         /// Interval is in milliseconds, as on System.Timers.Timer.
         /// </summary>
-        double ITimer.Interval { get => (double)Interval; set => Interval = value; }
+        double ITimer.Interval { get => Interval; set => Interval = value; }
         bool ITimer.AutoReset { get => AutoReset; set => AutoReset = value; }
         bool ITimer.Enabled { get => Enabled; set => Enabled = value; }
         System.ComponentModel.ISynchronizeInvoke ITimer.SynchronizingObject { get => SynchronizingObject; set => SynchronizingObject = value; }

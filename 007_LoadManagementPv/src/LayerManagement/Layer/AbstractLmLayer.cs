@@ -133,10 +133,10 @@ public abstract class AbstractLmLayer : ILmLayer, ILmLayerControl
         // Reservation currents of this layer's consumers are taken off before the request is
         // passed down, so the next layer is only asked for what this layer cannot hold back.
         LmControlUnit requestedCurrent = value - GetReservationCurrents();
-        // With no next layer the cast yields null and the next layer's share counts as zero. When
+        // With no next layer the call yields null and the next layer's share counts as zero. When
         // this layer holds eco reservation current, the next layer is asked to decrease with
         // force.
-        LmControlUnit fromNextLayer = ((ILmLayerControl)NextLayer)?.DecreaseCurrent(requestedCurrent, CheckIfIHaveEcoReservationCurrent() | force)
+        LmControlUnit fromNextLayer = NextLayer?.DecreaseCurrent(requestedCurrent, CheckIfIHaveEcoReservationCurrent() | force)
                                      ?? LmControlUnit.LmControlUnitZero;
 
 
