@@ -180,6 +180,20 @@ public class LoadManagerPvTests
     }
 
     [Fact]
+    public async Task AThreePhaseChargePointKeepsItsPhasesInEcoModeWhileThePvSurplusCarriesIt()
+    {
+        using var rig = await Rig.Start(1, phaseSwitching: true);
+        var station = rig.Stations[0];
+        await station.Plug();
+        await rig.StepWithMeter(-20, 2);
+        Assert.Equal(SelectablePhases.ThreePhase, station.Phases);
+
+        rig.Lm.SetActiveChargingMode(ChargingMode.Eco);
+        await rig.StepWithMeter(-20, 2);
+        Assert.Equal(SelectablePhases.ThreePhase, station.Phases);
+    }
+
+    [Fact]
     public async Task BoostAndPriorityGoFirst()
     {
         using (var rig = await Rig.Start(3))

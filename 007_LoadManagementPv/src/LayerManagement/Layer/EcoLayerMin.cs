@@ -133,15 +133,18 @@ namespace LoadManagementPv.LayerManagement.Layer
             }
 
             // Mode3: 3phase all cp are active, but no power to spare.
-            foreach(ILoadManagementConsumer chargePoint in ElectricalConsumers
-                .Where(c => c.NumberOfPhasesConsumer.AssumeSwitchingAsCompleted() == SelectablePhases.ThreePhase &&
-                            c.PhaseSwitchingPossible && 
-                            c.Interruption == InterruptionState.NotInterrupted)
-                .Reverse())
+            if (value.CurrentSumForEcoLayers.IsNegative() && (_maxGridConsumptionTimer.IsExpired() | force))
             {
-                // The switch result is ignored here; a busy or refused consumer keeps three
-                // phases.
-                chargePoint.SetNumberOfPhasesConsumer(SelectablePhases.SinglePhase, false);
+                foreach(ILoadManagementConsumer chargePoint in ElectricalConsumers
+                    .Where(c => c.NumberOfPhasesConsumer.AssumeSwitchingAsCompleted() == SelectablePhases.ThreePhase &&
+                                c.PhaseSwitchingPossible && 
+                                c.Interruption == InterruptionState.NotInterrupted)
+                    .Reverse())
+                {
+                    // The switch result is ignored here; a busy or refused consumer keeps three
+                    // phases.
+                    chargePoint.SetNumberOfPhasesConsumer(SelectablePhases.SinglePhase, false);
+                }
             }
 
             return currentLmControlUnit;
