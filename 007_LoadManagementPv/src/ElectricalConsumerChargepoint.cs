@@ -464,9 +464,9 @@ public class ElectricalConsumerChargepoint : IElectricalConsumer, IDisposable
                 }
             }
             
-            // This is true only while the car is connected in both the live data and the previous
-            // snapshot.
-            NewCarConnected = _liveData.CarConnected && _cachedData.CarConnected;
+            // This is true only on the first Pull that sees the car connected after the previous
+            // snapshot saw none.
+            NewCarConnected = _liveData.CarConnected && !_cachedData.CarConnected;
 
             var currentLimits = _chargePoint.LoadCurrentLimits;
 

@@ -233,6 +233,21 @@ public class LoadManagerPvTests
     }
 
     [Fact]
+    public async Task ACarCountsAsNewlyConnectedOnlyOnTheFirstPullThatSeesIt()
+    {
+        using var station = new KebaStation(1, false);
+        using var consumer = new ElectricalConsumerChargepoint(SlotNumber.FromSlotId(1), 0, SelectablePhases.ThreePhase, false,
+            station.ChargePoint, new ErrorHandlerChargePoint(1));
+        await station.Connect();
+        await station.Plug();
+
+        consumer.Pull();
+        Assert.True(consumer.NewCarConnected);
+        consumer.Pull();
+        Assert.False(consumer.NewCarConnected);
+    }
+
+    [Fact]
     public async Task DisposedSinglePhaseConsumerOnARotatedPhaseNoLongerFollowsItsChargePoint()
     {
         using var station = new KebaStation(1, false, PhaseRotation.HouseL2AndChargerL1);
