@@ -104,8 +104,8 @@ namespace UnitValues
         }
 
         /// <summary>
-        /// Tolerant equality makes values within 0.00001 °C equal even though their hash codes may
-        /// differ.
+        /// Tolerant equality makes values within 0.00001 °C equal, so the hash code takes only
+        /// whether the value is NaN, which equal values always share.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -130,7 +130,7 @@ namespace UnitValues
         public override int GetHashCode()
         {
             int hashCode = -177567199;
-            hashCode = hashCode * -1521134295 + this.Value.GetHashCode();
+            hashCode = hashCode * -1521134295 + double.IsNaN(this.Value).GetHashCode();
             hashCode = hashCode * -1521134295 + this.Unit.GetHashCode();
             return hashCode;
         }

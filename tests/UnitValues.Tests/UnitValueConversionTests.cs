@@ -23,4 +23,11 @@ public class UnitValueConversionTests
         Assert.True(Ampere.NaN.IsNaN);
         Assert.False(Ampere.NaN == Ampere.Zero);
     }
+
+    [Fact]
+    public void TemperaturesEqualWithinTheToleranceAreOneKeyInAHashSet()
+    {
+        var temperatures = new HashSet<TemperatureValue> { new DegCelsius(21.5) };
+        Assert.Contains(new DegCelsius(21.500001), temperatures);
+    }
 }
