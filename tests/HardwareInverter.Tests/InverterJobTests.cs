@@ -129,6 +129,22 @@ public sealed class InverterJobTests : IDisposable
     }
 
     [Fact]
+    public void SmaMeterIsFoundByItsCurrentsWhileItsPowersStillReadAsNoValue()
+    {
+        _device.Set(SunSpec103.Replace("1 H", "124 H")); // SunSpec on unit id + 123
+        _device.Set("1 H 31259 " + string.Concat(Enumerable.Repeat("0xFFFF ", 12))); // powers, as at installation
+        _device.Set("1 H 31435 i32:5250 i32:0 i32:0"); // currents [mA]
+        var inverter = new SolarInverterSunSpecSma(InitData(), SunSpecStart, _errors, new SmaSunSpec(1));
+        var current = new TaskCompletionSource<double>();
+        inverter.MeterCurrentL1Changed += (_, e) => current.TrySetResult(e.Value.AsAmpere);
+
+        Start(inverter);
+
+        Assert.True(inverter.Connected);
+        Assert.Equal(5.25, Await(current));
+    }
+
+    [Fact]
     public void SolarEdgeBatteryPowerAndStateOfChargeAreReadAndRaised()
     {
         // W 3000; float32, low word first: battery -500 W (SolarEdge sign: discharge negative), 64.5 %

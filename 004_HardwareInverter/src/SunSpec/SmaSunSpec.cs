@@ -87,15 +87,13 @@ public class SmaSunSpec : ISunSpec
     {
         var retVal = true;
         var filteredProperties = new List<SupportedProperty>(requiredProperties);
-        // Only when meter data is required are the SMA-specific register blocks probed.
+        // Only when meter data is required is the SMA current block probed.
         if (requiredProperties.Contains(new SupportedProperty(PropertyName.MeterData)))
         {
-            // Check for valid powers on startup, because SMA doesn't use common comparison register but unique values.
+            // Check for valid meter values on startup, because SMA doesn't use common comparison register but unique values.
             // On SMA Tripower power registers contain 0xFFFF FFFF FFFF. In final operation this value is valid.
             // Therefore, it cannot be checked for validity on installation. In this case the validity of the current
             // registers is checked.
-            retVal &= CheckRegisterAvailability(BlockPowerRegistersStart, 6, new ushort[] { 0xffff, 0xffff }, readRegisters); // SMA: W_a ... W_C
-            // Both blocks are probed even if the first fails, since &= does not short-circuit.
             retVal &= CheckRegisterAvailability(BlockCurrentRegistersStart, 3, new ushort[] { 0x8000, 0x0000 }, readRegisters); // SMA: A_a ... A_C
             if (!retVal)
             {
