@@ -29,6 +29,12 @@ namespace ErrorHandler
         private readonly Dictionary<uint, ChargePointErrorsInternal> _activeErrors = new();
         private readonly ILog _logger;
         private readonly object _accessLock = new object();
+
+        /// <summary>
+        /// Keeps each state change signalled before the next one is computed, so an older state is
+        /// never signalled after a newer one.
+        /// </summary>
+        private readonly object _signalLock = new object();
         private uint _slot;
 
         public ErrorHandlerChargePoint(uint slot)
@@ -229,53 +235,59 @@ namespace ErrorHandler
 
         private void SetError(ErrorHasher.ErrorHash uniqueHash, ChargePointErrorsInternal error)
         {
-            ErrorState localLastSignaledError;
-            lock (_accessLock)
+            lock (_signalLock)
             {
-                // Logged at Info only when the entry is new or its value changed; a repeated
-                // identical set goes to Debug.
-                if (!_activeErrors.ContainsKey(uniqueHash.Value) || _activeErrors[uniqueHash.Value] != error)
+                ErrorState localLastSignaledError;
+                lock (_accessLock)
                 {
-                    _logger.Info($"Set error {error.ToString()} ({uniqueHash})");
-                }
-                else
-                {
-                    _logger.Debug($"Set error {error.ToString()} ({uniqueHash})");
+                    // Logged at Info only when the entry is new or its value changed; a repeated
+                    // identical set goes to Debug.
+                    if (!_activeErrors.ContainsKey(uniqueHash.Value) || _activeErrors[uniqueHash.Value] != error)
+                    {
+                        _logger.Info($"Set error {error.ToString()} ({uniqueHash})");
+                    }
+                    else
+                    {
+                        _logger.Debug($"Set error {error.ToString()} ({uniqueHash})");
+                    }
+
+                    AddOrUpdateError(uniqueHash, error);
+                    // The state is computed before the transient removal below, so the error is
+                    // signaled once.
+                    localLastSignaledError = GetCurrentErrorState();
+
+                    if (error == ChargePointErrorsInternal.ValueOutOfRange ||
+                        error == ChargePointErrorsInternal.OperationCurrentlyNotPossible)
+                    {
+                        // These two errors are one-shot: signaled once, then dropped, so the next
+                        // set or clear that recomputes the state falls back to the remaining errors.
+                        _activeErrors.Remove(uniqueHash.Value);
+                    }
                 }
 
-                AddOrUpdateError(uniqueHash, error);
-                // The state is computed before the transient removal below, so the error is
-                // signaled once.
-                localLastSignaledError = GetCurrentErrorState();
-
-                if (error == ChargePointErrorsInternal.ValueOutOfRange ||
-                    error == ChargePointErrorsInternal.OperationCurrentlyNotPossible)
-                {
-                    // These two errors are one-shot: signaled once, then dropped, so the next set
-                    // or clear that recomputes the state falls back to the remaining errors.
-                    _activeErrors.Remove(uniqueHash.Value);
-                }
+                SetNewStateAndSignalErrorOnChange(localLastSignaledError, uniqueHash);
             }
-
-            SetNewStateAndSignalErrorOnChange(localLastSignaledError, uniqueHash);
         }
 
         private void ClearError(ErrorHasher.ErrorHash uniqueHash)
         {
-            ErrorState localLastSignaledError;
-            lock (_accessLock)
+            lock (_signalLock)
             {
-                // Clearing an unknown hash is harmless; it just recomputes and re-signals the
-                // unchanged state.
-                if (_activeErrors.Remove(uniqueHash.Value))
+                ErrorState localLastSignaledError;
+                lock (_accessLock)
                 {
-                    _logger.Info($"Clear error ({uniqueHash:X4})");
+                    // Clearing an unknown hash is harmless; it just recomputes and re-signals the
+                    // unchanged state.
+                    if (_activeErrors.Remove(uniqueHash.Value))
+                    {
+                        _logger.Info($"Clear error ({uniqueHash:X4})");
+                    }
+
+                    localLastSignaledError = GetCurrentErrorState();
                 }
 
-                localLastSignaledError = GetCurrentErrorState();
+                SetNewStateAndSignalErrorOnChange(localLastSignaledError, uniqueHash);
             }
-
-            SetNewStateAndSignalErrorOnChange(localLastSignaledError, uniqueHash);
         }
 
         private ErrorState GetCurrentErrorState()
